@@ -1,0 +1,1318 @@
+using diskmgmt;
+using TorritixExcaliburShare;
+using TorritixExcaliburShareWinRE;
+using Microsoft.Wim;
+using Microsoft.WMI.Storage;
+using SOSCore;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Security.Permissions;
+using System.Text.RegularExpressions;
+using utilities;
+
+namespace OSRIUtils
+{
+	public class OSRIPartitionWrapper
+	{
+		public event OSRIPartitioningEventHandler OnRecreating;
+		
+		static OSRIPartitionWrapper()
+		{
+			OSRIPartitionWrapper.ENCULTURE = new CultureInfo("en");
+			OSRIPartitionWrapper.s_isPostRecreatingProc = false;
+			OSRIPartitionWrapper.s_skipPostRecreatingProcForCloudSos = false;
+		}
+		
+		public OSRIPartitionWrapper()
+		{
+			this.OnRecreating += this.OSRIPartitionWrapper_OnRecreating;
+			this.m_bootMode = SOSUtils.SOSBootMode;
+		}
+		
+		/// <summary>
+		/// Arms the next CreatePartitions call as the post-recreating pass and drops the cached map
+		/// so the indexer rebuilds. In Cloud SOS the call is skipped once after a full wipe.
+		/// </summary>
+		public static void RestartPartitionRecreatingProcess()
+		{
+			if (SOSUtils.SOSBootMode == SOSBootMode.CLOUD_SOS && OSRIPartitionWrapper.s_skipPostRecreatingProcForCloudSos)
+			{
+				OSRIPartitionWrapper.s_skipPostRecreatingProcForCloudSos = false;
+				LogWrapper.Logger.Info("Partioning - No Need to Restart Partition Recreating Process!");
+				return;
+			}
+			LogWrapper.Logger.Info("Partioning - Restart Partition Recreating Process.");
+			OSRIPartitionWrapper.s_isPostRecreatingProc = true;
+			if (OSRIPartitionWrapper.s_specialPartitions != null)
+			{
+				OSRIPartitionWrapper.s_specialPartitions.Clear();
+				OSRIPartitionWrapper.s_specialPartitions = null;
+			}
+		}
+		
+		public static void SetOnboxCloudRestoreRequitedSize(long lSizeInBytes)
+		{
+			OSRIPartitionWrapper.s_onboxRequiredSize = lSizeInBytes;
+			LogWrapper.Logger.Info(string.Format("Partioning - " + "SetOnboxCloudRestoreRequitedSize = {0} ({1})", lSizeInBytes, FileUtils.GetFileSizeDisplayName(lSizeInBytes)));
+		}
+		
+		public static bool HasPartition(PartitionType argPartitionType)
+		{
+			return OSRIPartitionWrapper.s_specialPartitions != null && OSRIPartitionWrapper.s_specialPartitions.ContainsKey(argPartitionType);
+		}
+		
+		/// <summary>
+		/// The drive name is cached statically after the first successful lookup. Later calls
+		/// return it and leave diskNo at -1.
+		/// </summary>
+		public string GetNTFSVolumeLetterInUSB(string argBootableUSBDriveName, out int diskNo)
+		{
+			diskNo = -1;
+			if (string.IsNullOrEmpty(OSRIPartitionWrapper.s_largestNTFSDriveName))
+			{
+				diskNo = this.GetLargestNTFSVolumeLetterInUSB(argBootableUSBDriveName);
+			}
+			return OSRIPartitionWrapper.s_largestNTFSDriveName;
+		}
+		
+		private void OSRIPartitionWrapper_OnRecreating(object sender, OSRIPartitioningEventArgs e)
+		{
+		}
+		
+		/// <summary>
+		/// The first access runs CreatePartitions when no result is cached. Returns "X:\" for the
+		/// requested partition type, or throws if recreation failed or the type is missing.
+		/// </summary>
+		public string this[PartitionType argPartitionType]
+		{
+			get
+			{
+				if (OSRIPartitionWrapper.s_specialPartitions == null && !this.CreatePartitions())
+				{
+					throw new OSRIApplySchemaException("Recreating partition failed.");
+				}
+				if (OSRIPartitionWrapper.s_specialPartitions == null)
+				{
+					throw new OSRIApplySchemaException("Recreating partition failed.");
+				}
+				if (OSRIPartitionWrapper.s_specialPartitions.ContainsKey(argPartitionType))
+				{
+					return OSRIPartitionWrapper.s_specialPartitions[argPartitionType] + ":\\";
+				}
+				OSRIApplySchemaException ex = new OSRIApplySchemaException(string.Format("Special partition {0} was not found after the partition recreation.", argPartitionType.ToString()));
+				throw ex;
+			}
+		}
+		
+		/// <summary>
+		/// Parses the schema, recreates partitions using the default disk layout (the first one if
+		/// none is default), and then fills in letters for known partitions that already exist on
+		/// the disk.
+		/// </summary>
+		public bool CreatePartitions()
+		{
+			LogWrapper.Logger.Info("Partioning - Starts recreating partition.");
+			this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(OSRIPartitioningStatus.Praparing));
+			bool result = false;
+			string schemaPath = string.Empty;
+			this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(OSRIPartitioningStatus.Translating));
+			PartitionManifestParser partitionManifestParser = new PartitionManifestParser();
+			if (this.GetLocalSchemaPath(out schemaPath))
+			{
+				LogWrapper.Logger.Info("Partioning - " + string.Format("Partition schema was downloaded successfully to {0}.", schemaPath));
+				partitionManifestParser.Parse(schemaPath, SchemaCondition.None, SchemaMode.None);
+			}
+			else
+			{
+				LogWrapper.Logger.Error("Partioning - System didn't find any partition schema, cannot continue without partition schema file.");
+				return result;
+			}
+			int diskLayoutIndex = this.GetDiskLayoutIndex(partitionManifestParser.DisklayoutsData.DisklayoutList);
+			// The static map is assigned through the out parameter, so a failed run leaves a new,
+			// partly filled dictionary in place instead of null.
+			if (this.RecreatePartitions(partitionManifestParser.DisklayoutsData.DisklayoutList[diskLayoutIndex].PartionList, out OSRIPartitionWrapper.s_specialPartitions))
+			{
+				OSRIPartitionCollection.Clean();
+				OSRIPartitionCollection osripartitionCollection = new OSRIPartitionCollection((uint)OSRIPartitionWrapper.s_targetDiskNumber);
+				if (!OSRIPartitionWrapper.s_specialPartitions.ContainsKey(PartitionType.ESP) && osripartitionCollection.ContainsPartition("ESP"))
+				{
+					OSRIPartitionWrapper.s_specialPartitions.Add(PartitionType.ESP, osripartitionCollection["ESP"].DriveLetter);
+				}
+				if (!OSRIPartitionWrapper.s_specialPartitions.ContainsKey(PartitionType.TorritixSupport) && osripartitionCollection.ContainsPartition("DELLSUPPORT"))
+				{
+					OSRIPartitionWrapper.s_specialPartitions.Add(PartitionType.TorritixSupport, osripartitionCollection["DELLSUPPORT"].DriveLetter);
+				}
+				if (!OSRIPartitionWrapper.s_specialPartitions.ContainsKey(PartitionType.OSImage) && osripartitionCollection.ContainsPartition("Image"))
+				{
+					OSRIPartitionWrapper.s_specialPartitions.Add(PartitionType.OSImage, osripartitionCollection["Image"].DriveLetter);
+				}
+				if (!OSRIPartitionWrapper.s_specialPartitions.ContainsKey(PartitionType.OS) && osripartitionCollection.ContainsPartition("OS"))
+				{
+					OSRIPartitionWrapper.s_specialPartitions.Add(PartitionType.OS, osripartitionCollection["OS"].DriveLetter);
+				}
+				if (!OSRIPartitionWrapper.s_specialPartitions.ContainsKey(PartitionType.WinRE) && osripartitionCollection.ContainsPartition("WINRETOOLS"))
+				{
+					OSRIPartitionWrapper.s_specialPartitions.Add(PartitionType.WinRE, osripartitionCollection["WINRETOOLS"].DriveLetter);
+				}
+				foreach (PartitionType partitionType in OSRIPartitionWrapper.s_specialPartitions.Keys)
+				{
+					LogWrapper.Logger.Info("Partioning - " + string.Format("Partition {0}'s letter is {1}.", partitionType.ToString(), OSRIPartitionWrapper.s_specialPartitions[partitionType]));
+				}
+				result = true;
+				return result;
+			}
+			LogWrapper.Logger.Error("Partioning - " + string.Format("Recreate partition failed with disk layout {0} in the partition schema.", diskLayoutIndex));
+			return result;
+		}
+		
+		private bool GetLocalSchemaPath(out string schemaLocalPath)
+		{
+			schemaLocalPath = string.Empty;
+			// WinRE and Cloud SOS read the schema from the download folder. Other modes read it
+			// from the largest NTFS volume on the source USB, and throw if none is found.
+			if (this.m_bootMode == SOSBootMode.WINRE_SOS || this.m_bootMode == SOSBootMode.CLOUD_SOS)
+			{
+				schemaLocalPath = Path.Combine(ProgramsInfo.CloudSOSDefaultDownloadPath, this.SCHEMA_PATH_IN_RAM);
+				if (!File.Exists(schemaLocalPath))
+				{
+					return false;
+				}
+			}
+			else
+			{
+				int num = -1;
+				string sourceDrive = PartitionInfoMng.GetSourceDrive();
+				string text = this.GetNTFSVolumeLetterInUSB(sourceDrive, out num);
+				if (string.IsNullOrEmpty(text))
+				{
+					throw new Exception("System cannot find the Cloud SOS USB while doing cloud restore.");
+				}
+				schemaLocalPath = Path.Combine(new string[]
+				{
+					text, 
+					"OSRI", 
+					"Config", 
+					"partition_schema_manifest.xml"
+				});
+				if (!File.Exists(schemaLocalPath))
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+		
+		/// <summary>
+		/// Returns 0 when no layout is marked default. An empty list then fails at the caller's
+		/// indexer.
+		/// </summary>
+		private int GetDiskLayoutIndex(List<Disklayout> diskLayouts)
+		{
+			int num = diskLayouts.FindIndex(delegate(Disklayout layout)
+			{
+				return layout.IsDefault;
+			});
+			if (num <= -1)
+			{
+				return 0;
+			}
+			return num;
+		}
+		
+		private ulong GetOnbox_RequiredSize()
+		{
+			// The required Image size is the on-box size plus a 3 GiB buffer. Example: 20 GiB
+			// needed gives 23 GiB.
+			ulong num = (ulong)(OSRIPartitionWrapper.s_onboxRequiredSize + 3221225472L);
+			LogWrapper.Logger.Info("Partioning - System needs to have an Image partition of size " + FileUtils.GetFileSizeDisplayName((long)num));
+			return num;
+		}
+		
+		/// <summary>
+		/// Picks the disk that OSRIDiskDetector reports and rebuilds the layout on it. WinRE SOS,
+		/// and Cloud SOS without a wipe, keep reusable partitions and rebuild the rest in place.
+		/// USB SOS, and Cloud SOS with a wipe, clear the whole disk. Returns false on any failure.
+		/// </summary>
+		private bool RecreatePartitions(List<PartitionSchema> partitionSchemas, out Dictionary<PartitionType, string> argSpecialPartitions)
+		{
+			bool result = false;
+			argSpecialPartitions = null;
+			argSpecialPartitions = new Dictionary<PartitionType, string>();
+			try
+			{
+				List<diskmgmt.Disk> allDisks = DiskUtils.GetAllDisks();
+				if (allDisks == null)
+				{
+					LogWrapper.Logger.Info("Partioning - " + string.Format("No disks on the target machine so that the recreation of partition cannot be continued."));
+					return false;
+				}
+				int? num2 = OSRIDiskDetector.CurrentDiskNumber();
+				diskmgmt.Disk disk = null;
+				if (num2 == null)
+				{
+					LogWrapper.Logger.Info("Partioning - " + string.Format("No disks are chosen to perform the OSRI."));
+					return false;
+				}
+				for (int j = 0; j < allDisks.Count; j++)
+				{
+					if ((int)allDisks[j].Number == num2.Value)
+					{
+						disk = allDisks[j];
+						break;
+					}
+				}
+				if (disk == null)
+				{
+					LogWrapper.Logger.Error("Partioning - " + string.Format("Unable to find a disk that meets size criteria."));
+					return false;
+				}
+				int num = (int)disk.Number;
+				OSRIPartitionWrapper.s_targetDiskNumber = num;
+				OSRIPartitionCollection osripartitionCollection = new OSRIPartitionCollection((uint)num);
+				// WINRETOOLS is taken out of the schema list here. This edits the caller's parsed
+				// list in place. It is never built from the schema; an existing WINRETOOLS
+				// partition can only be preserved.
+				PartitionSchema partitionSchema = partitionSchemas.FirstOrDefault((PartitionSchema pc) => string.Equals(pc.Label, "WINRETOOLS", StringComparison.InvariantCultureIgnoreCase));
+				partitionSchemas.Remove(partitionSchema);
+				this.FormatPartitionSchemas(partitionSchemas, osripartitionCollection);
+				long totalDiskSizeInByte = 0L;
+				List<diskmgmt.Partition> list = this.FormatPartitions(partitionSchemas, Convert.ToInt64(disk.Size), num, out totalDiskSizeInByte);
+				bool flag = false;
+				if (this.m_bootMode == SOSBootMode.CLOUD_SOS && !OSRIPartitionWrapper.s_isPostRecreatingProc)
+				{
+					// In Cloud SOS on the first pass, the disk is wiped fully unless both ESP and
+					// DELLSUPPORT pass IsTorritixPartitionForCloudSos. The result is also stored
+					// so the next RestartPartitionRecreatingProcess call is skipped.
+					flag = (!osripartitionCollection.IsTorritixPartitionForCloudSos("ESP") || !osripartitionCollection.IsTorritixPartitionForCloudSos("DELLSUPPORT"));
+					LogWrapper.Logger.Info(string.Format("Should we clean the disk for cloud SOS? {0}", flag));
+				}
+				OSRIPartitionWrapper.s_skipPostRecreatingProcForCloudSos = flag;
+				this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(OSRIPartitioningStatus.Deleting));
+				string text = string.Empty;
+				if (this.m_bootMode == SOSBootMode.WINRE_SOS || (this.m_bootMode == SOSBootMode.CLOUD_SOS && !flag))
+				{
+					ulong num3 = 0UL;
+					ulong onbox_RequiredSize = this.GetOnbox_RequiredSize();
+					LogWrapper.Logger.Info("Partioning - OSRI requires Image partition to have at least " + FileUtils.GetFileSizeDisplayName((long)onbox_RequiredSize) + ".");
+					if (osripartitionCollection.ContainsPartition("Image"))
+					{
+						num3 = (ulong)osripartitionCollection["Image"].Size;
+						LogWrapper.Logger.Info("Partioning - The total size of existing Image partition is " + FileUtils.GetFileSizeDisplayName((long)num3));
+					}
+					else
+					{
+						LogWrapper.Logger.Info("Partioning - There is no Image partition on target disk.");
+					}
+					List<int> list2 = new List<int>();
+					bool flag2 = false;
+					long num4 = 0L;
+					// Walks the schema list backwards so RemoveAt(k) does not shift the indexes
+					// still to be visited. Each kept partition is removed from the build list, its
+					// letter is recorded, and its index is added to the preserve list.
+					for (int k = list.Count - 1; k >= 0; k--)
+					{
+						if (string.Compare(list[k].Label, "DELLSUPPORT", true) == 0)
+						{
+							if (osripartitionCollection.ContainsPartition("DELLSUPPORT"))
+							{
+								num4 += list[k].Size;
+								list.RemoveAt(k);
+								argSpecialPartitions.Add(PartitionType.TorritixSupport, osripartitionCollection["DELLSUPPORT"].DriveLetter);
+								list2.Add(osripartitionCollection["DELLSUPPORT"].PartitionIndex);
+								LogWrapper.Logger.Info("Partioning - DSP has been removed from partition sehema.");
+							}
+						}
+						else if (string.Compare(list[k].Label, "ESP", true) == 0)
+						{
+							if (osripartitionCollection.ContainsPartition("ESP"))
+							{
+								list.RemoveAt(k);
+								argSpecialPartitions.Add(PartitionType.ESP, osripartitionCollection["ESP"].DriveLetter);
+								list2.Add(osripartitionCollection["ESP"].PartitionIndex);
+								LogWrapper.Logger.Info("Partioning - ESP has been removed from partition sehema.");
+							}
+						}
+						else if (osripartitionCollection.ContainsPartition("WINRETOOLS") && !list2.Contains(osripartitionCollection["WINRETOOLS"].PartitionIndex) && !OSRIPartitionWrapper.s_isPostRecreatingProc)
+						{
+							if (osripartitionCollection.ContainsPartition("Image") && onbox_RequiredSize <= num3)
+							{
+								argSpecialPartitions.Add(PartitionType.WinRE, osripartitionCollection["WINRETOOLS"].DriveLetter);
+								list2.Add(osripartitionCollection["WINRETOOLS"].PartitionIndex);
+								LogWrapper.Logger.Info("Partioning - WINRETOOLS will not be changed as the image partition has no change.");
+							}
+						}
+						else if (string.Compare(list[k].Label, "Image", true) == 0)
+						{
+							// The Image partition is kept when it is already at least the required
+							// size and a support partition exists, or always in the
+							// post-recreating pass.
+							if ((onbox_RequiredSize <= num3 && osripartitionCollection.ContainsPartition("DELLSUPPORT")) || OSRIPartitionWrapper.s_isPostRecreatingProc)
+							{
+								num4 += list[k].Size;
+								list.RemoveAt(k);
+								argSpecialPartitions.Add(PartitionType.OSImage, osripartitionCollection["Image"].DriveLetter);
+								list2.Add(osripartitionCollection["Image"].PartitionIndex);
+								flag2 = true;
+								LogWrapper.Logger.Info("Partioning - Image has been removed from partition sehema.");
+							}
+						}
+						else if (string.Compare(list[k].Label, "OS", true) == 0 && this.m_bootMode == SOSBootMode.WINRE_SOS && CloudOSRIWrapper.Instance.IsInplaceBackup)
+						{
+							list.RemoveAt(k);
+							list2.Add(osripartitionCollection["OS"].PartitionIndex);
+							LogWrapper.Logger.Info("Partioning - OS has been removed from partition sehema.");
+						}
+					}
+					// On the first pass the existing OS and MSR partitions are also preserved from
+					// deletion.
+					if (!OSRIPartitionWrapper.s_isPostRecreatingProc)
+					{
+						if (osripartitionCollection.ContainsPartition("OS"))
+						{
+							list2.Add(osripartitionCollection["OS"].PartitionIndex);
+						}
+						if (osripartitionCollection.ContainsPartition("MSR"))
+						{
+							list2.Add(osripartitionCollection["MSR"].PartitionIndex);
+						}
+					}
+					this.RemovePartitionsForRecreating((uint)num, list2);
+					// When Image was kept on the first pass, the method returns after deleting,
+					// with the OS letter recorded. Layout recreation is left to the pass that
+					// RestartPartitionRecreatingProcess arms.
+					if (flag2 && !OSRIPartitionWrapper.s_isPostRecreatingProc)
+					{
+						LogWrapper.Logger.Info("Partioning - System will be pending for OSRI download and them to process partition recreation.");
+						if (osripartitionCollection.ContainsPartition("OS"))
+						{
+							argSpecialPartitions.Add(PartitionType.OS, osripartitionCollection["OS"].DriveLetter);
+						}
+						result = true;
+						return result;
+					}
+					// The collection is rebuilt after deletions so that offsets and free space
+					// reflect the disk as it is now.
+					OSRIPartitionCollection.Clean();
+					osripartitionCollection = new OSRIPartitionCollection((uint)num);
+					LogWrapper.Logger.Info("Partioning - " + string.Format("System's got {0} partitions from schema, and is going to format disk {1} in order to recreate these partitions on it.", list.Count, num));
+					string text2 = string.Empty;
+					long num5 = 0L;
+					if (!OSRIPartitionWrapper.s_isPostRecreatingProc)
+					{
+						num5 = this.GetPreCreatingOffset(list);
+						long preCreatingSpaceInBytes = this.GetPreCreatingSpaceInBytes(list, num5);
+						long num6 = osripartitionCollection.GetUserAffectedUnallocatedFreeSpaceSizeInBytes();
+						// This compares unallocated space with the space the tail partitions need.
+						// Any surplus becomes a temporary primary partition, so the tail is built
+						// at the end of the disk. Any shortfall is covered first by deleting
+						// partitions in front of the offset, then by shrinking the last basic-data
+						// partition.
+						LogWrapper.Logger.Info("Partioning - " + string.Format("lngUnallocatedSize: {0}, lngPreCreatingTotalRequiredSize: {1}", num6, preCreatingSpaceInBytes));
+						if (num6 > preCreatingSpaceInBytes)
+						{
+							LogWrapper.Logger.Info("Partioning - Now creating temporary partition.");
+							// The temporary partition takes exactly the surplus, so the schema
+							// partitions built next use up what is left.
+							PartitionUtils.CreatePrimaryPartition((uint)num, (ulong)(num6 - preCreatingSpaceInBytes), true, 0UL);
+						}
+						else if (num6 < preCreatingSpaceInBytes)
+						{
+							// num6 is passed by ref and comes back larger by the size of every
+							// partition deleted, so it must be compared with the requirement
+							// again.
+							this.RemovePreCreatingPartitions((uint)num, (ulong)num5, list2, ref num6);
+							if (num6 < preCreatingSpaceInBytes)
+							{
+								this.ShrinkFromTheLastBasicDataPartition((uint)num, (ulong)num5, preCreatingSpaceInBytes - num6);
+							}
+							else if (num6 > preCreatingSpaceInBytes)
+							{
+								LogWrapper.Logger.Info("Partioning - Now creating temporary partition.");
+								PartitionUtils.CreatePrimaryPartition((uint)num, (ulong)(num6 - preCreatingSpaceInBytes), true, 0UL);
+							}
+						}
+					}
+					for (int l = 0; l < list.Count; l++)
+					{
+						// Outside the post-recreating pass, only partitions at or past the
+						// pre-creating offset are built. Those in front are kept or were handled
+						// above.
+						if (OSRIPartitionWrapper.s_isPostRecreatingProc || list[l].Offset >= num5)
+						{
+							this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(l, list.Count));
+							bool flag3 = false;
+							if (string.IsNullOrEmpty(list[l].Label))
+							{
+								LogWrapper.Logger.Warn("Partioning - System found that one partition in schema doesn't have its label specified.");
+							}
+							else if (this.IsSpecialPartition(list[l]))
+							{
+								flag3 = true;
+								LogWrapper.Logger.Info("Partioning - " + string.Format("System will assign letter for partition {0}.", list[l].Label));
+							}
+							else
+							{
+								LogWrapper.Logger.Info("Partioning - " + string.Format("System will not assign letter for partition {0}, because it was not viewed as a special partition.", list[l].Label));
+							}
+							ulong argAllocatedSpace = (ulong)list[l].Size;
+							// The last partition gets 0 here, which the create call receives as
+							// its size.
+							if (l == list.Count - 1)
+							{
+								argAllocatedSpace = 0UL;
+							}
+							this.BuildPartition(list[l], list[l].FileSystem != FileSystem.RAW, flag3, argAllocatedSpace, ref text2, false);
+							if (flag3)
+							{
+								PartitionType partitionType = PartitionInfoMng.GetPartitionType(list[l].Label);
+								if (partitionType != PartitionType.Unknown)
+								{
+									if (argSpecialPartitions == null)
+									{
+										argSpecialPartitions = new Dictionary<PartitionType, string>();
+									}
+									argSpecialPartitions.Add(partitionType, text2);
+								}
+								if (!string.IsNullOrEmpty(text2))
+								{
+									// After a lettered partition is built, the letter string
+									// becomes the next character, e.g. "E" becomes "F".
+									// BuildPartition replaces it anyway whenever it assigns a
+									// letter.
+									text2 = Convert.ToString((char)(text2[0] + '\u0001'));
+								}
+							}
+							LogWrapper.Logger.Info("Partioning - OSRI has successfully created partition " + list[l].Label + " on drive " + text2 + " for on-box cloud restore process.");
+						}
+					}
+					OSRIPartitionCollection.Clean();
+					osripartitionCollection = new OSRIPartitionCollection((uint)num);
+					LogWrapper.Logger.Info("Partioning - OSRI has finished the process on disk partitioning for on-box cloud restore.");
+				}
+				else if (this.m_bootMode == SOSBootMode.USB_SOS || (this.m_bootMode == SOSBootMode.CLOUD_SOS && flag))
+				{
+					LogWrapper.Logger.Info("Partioning - " + string.Format("System's got {0} partitions from schema, and is going to format disk {1} in order to recreate these partitions on it.", list.Count, num));
+					if (!this.FullyDeleteDisk(num, out text))
+					{
+						LogWrapper.Logger.Error("Partioning - " + text);
+						result = false;
+						return result;
+					}
+					string text3 = string.Empty;
+					for (int m = 0; m < list.Count; m++)
+					{
+						this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(m, list.Count));
+						bool flag4 = false;
+						if (string.IsNullOrEmpty(list[m].Label))
+						{
+							LogWrapper.Logger.Warn("Partioning - System found that one partition in schema doesn't have its label specified.");
+						}
+						else if (this.IsSpecialPartition(list[m]))
+						{
+							flag4 = true;
+							LogWrapper.Logger.Info("Partioning - " + string.Format("System will assign letter for partition {0}.", list[m].Label));
+						}
+						else
+						{
+							LogWrapper.Logger.Info("Partioning - " + string.Format("System will not assign letter for partition {0}, because it was not viewed as a special partition.", list[m].Label));
+						}
+						ulong argAllocatedSpace2 = (ulong)list[m].Size;
+						if (m == list.Count - 1)
+						{
+							// In the full-wipe path, the last partition gets the disk's free size
+							// minus the SHRINK amount that FormatPartitions returned, so that
+							// amount stays unallocated.
+							argAllocatedSpace2 = DiskUtils.GetDiskFreeSizeInBytes((uint)num) - (ulong)totalDiskSizeInByte;
+						}
+						this.BuildPartition(list[m], list[m].FileSystem != FileSystem.RAW, flag4, argAllocatedSpace2, ref text3, true);
+						if (flag4)
+						{
+							PartitionType partitionType2 = PartitionInfoMng.GetPartitionType(list[m].Label);
+							if (partitionType2 != PartitionType.Unknown)
+							{
+								if (argSpecialPartitions == null)
+								{
+									argSpecialPartitions = new Dictionary<PartitionType, string>();
+								}
+								argSpecialPartitions.Add(partitionType2, text3);
+							}
+							if (!string.IsNullOrEmpty(text3))
+							{
+								text3 = Convert.ToString((char)(text3[0] + '\u0001'));
+							}
+						}
+					}
+				}
+				this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(list.Count, list.Count));
+				result = true;
+			}
+			catch (Exception ex)
+			{
+				LogWrapper.Logger.Error("Partioning - " + ex.Message);
+				LogWrapper.Logger.Error(ex.Source);
+				LogWrapper.Logger.Error(ex.StackTrace);
+			}
+			finally
+			{
+				// The post-recreating flag is cleared on every exit, including exceptions, so each
+				// restart covers exactly one recreation.
+				OSRIPartitionWrapper.s_isPostRecreatingProc = false;
+			}
+			return result;
+		}
+		
+		/// <summary>
+		/// Normalizes each schema entry in place. FSType becomes an enum name, and Size becomes a
+		/// byte count written back as a string, which FormatPartitions then parses. Returns the
+		/// total size plus a 64 GiB minimum when any entry is EXPAND. The current caller ignores
+		/// that total.
+		/// </summary>
+		private long FormatPartitionSchemas(List<PartitionSchema> partitionSchemas, OSRIPartitionCollection diskPartitions = null)
+		{
+			PartitionCalculatingSettingReader partitionCalculatingSettingReader = new PartitionCalculatingSettingReader(diskPartitions);
+			long num = 0L;
+			bool flag = false;
+			for (int i = 0; i < partitionSchemas.Count; i++)
+			{
+				string argFileSystemTypeSchema = this.ToFileSystemTypeString(partitionSchemas[i].FSType);
+				bool flag2 = false;
+				long num2 = this.ToStorageSize(partitionSchemas[i].Size, out flag2);
+				string text = (partitionSchemas[i].GUID == null) ? string.Empty : partitionSchemas[i].GUID;
+				string text2 = (partitionSchemas[i].Label == null) ? string.Empty : partitionSchemas[i].Label;
+				string text3 = (partitionSchemas[i].Type == null) ? string.Empty : partitionSchemas[i].Type.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				string text4 = (partitionSchemas[i].Kind == null) ? string.Empty : partitionSchemas[i].Kind.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				if (text == string.Empty)
+				{
+					text = this.MatchPartitionTypeID(text3);
+				}
+				if (text4 == "CALCULATE")
+				{
+					if (text2 == string.Empty)
+					{
+						if (!(argFileSystemTypeSchema.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "RAW"))
+						{
+							throw new OSRIBlankSchemaException("Label", "Calculate");
+						}
+						// A CALCULATE entry with no label must be RAW. It is sized as total memory
+						// times 1 MiB, e.g. 16384 gives 16 GiB.
+						num2 = (long)SystemInfo.GetTotalMemSize() * 1048576L;
+					}
+					else
+					{
+						long num3 = 0L;
+						// The calculated size is applied only when no weight is set, and either
+						// the size was empty or zero, or it was a "+" buffer. A buffer is added to
+						// the calculated size; otherwise the calculated size replaces it.
+						if (partitionCalculatingSettingReader.MatchPartitionSize(text2, out num3) && ((!flag2 && num2 == 0L && string.IsNullOrEmpty(partitionSchemas[i].Weight)) || (flag2 && string.IsNullOrEmpty(partitionSchemas[i].Weight))))
+						{
+							if (flag2)
+							{
+								num2 += num3;
+							}
+							else
+							{
+								num2 = num3;
+							}
+						}
+					}
+				}
+				else if (text4 == "EXPAND")
+				{
+					flag = true;
+				}
+				num += num2;
+				if (argFileSystemTypeSchema == string.Empty)
+				{
+					throw new OSRIBlankSchemaException("FSType", text4);
+				}
+				// Every kind except SHRINK must end up with a GUID, taken either from the schema
+				// or from its Type.
+				if (text4 != "SHRINK" && text == string.Empty)
+				{
+					throw new OSRIBlankSchemaException("GUID", text4);
+				}
+				partitionSchemas[i].FSType = argFileSystemTypeSchema;
+				partitionSchemas[i].Size = num2.ToString();
+			}
+			if (flag)
+			{
+				num += this.GetMinimalExpandSizeInBytes();
+			}
+			return num;
+		}
+		
+		/// <summary>
+		/// Builds the partition list in schema order. The SHRINK entry is left out and its size is
+		/// returned through argRemainUnallocated. EXPAND entries share what is left of the disk.
+		/// </summary>
+		private List<diskmgmt.Partition> FormatPartitions(List<PartitionSchema> partitionSchemas, long argTotalDiskSizeInByte, int argDiskNumber, out long argRemainUnallocated)
+		{
+			argRemainUnallocated = 0L;
+			List<diskmgmt.Partition> list = new List<diskmgmt.Partition>();
+			PartitionCalculatingSettingReader partitionCalculatingSettingReader = new PartitionCalculatingSettingReader(null);
+			long num = 0L;
+			List<int> list2 = new List<int>();
+			for (int i = 0; i < partitionSchemas.Count; i++)
+			{
+				bool argBootable = false;
+				string argDriveLetter = string.Empty;
+				string argFileSystem = partitionSchemas[i].FSType;
+				long num2 = Convert.ToInt64(partitionSchemas[i].Size);
+				string text = (partitionSchemas[i].GUID == null) ? string.Empty : partitionSchemas[i].GUID;
+				string text2 = (partitionSchemas[i].Label == null) ? string.Empty : partitionSchemas[i].Label;
+				long argOffset = -1L;
+				int num3 = (partitionSchemas[i].Index == null) ? -1 : Convert.ToInt32(partitionSchemas[i].Index);
+				long argFreespace = num2;
+				ManagementObject argPartitionObject = null;
+				ManagementObject argDiskObject = null;
+				string text3 = (partitionSchemas[i].Type == null) ? string.Empty : partitionSchemas[i].Type.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				string text4 = (partitionSchemas[i].Kind == null) ? string.Empty : partitionSchemas[i].Kind.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				if (text == string.Empty)
+				{
+					text = this.MatchPartitionTypeID(text3);
+				}
+				if (text4 == "EXPAND")
+				{
+					list2.Add(i);
+				}
+				num += argFreespace;
+				if (text4 == "SHRINK")
+				{
+					argRemainUnallocated = argFreespace;
+				}
+				else
+				{
+					diskmgmt.Partition item = new diskmgmt.Partition(argBootable, argDiskNumber, argDriveLetter, argFileSystem, num2, text, text2, argOffset, num3, argFreespace, text, argPartitionObject, argDiskObject);
+					list.Add(item);
+				}
+			}
+			if (list2.Count > 0)
+			{
+				// The remainder is the disk size minus every schema size, including SHRINK. Every
+				// EXPAND entry except the last gets remainder × weight, and the last gets whatever
+				// is left. Example: 400 GB left with weights 25% and none gives 100 GB and 300 GB.
+				long num4 = argTotalDiskSizeInByte - num;
+				long num5 = 0L;
+				for (int j = 0; j < list2.Count; j++)
+				{
+					// This index comes from the schema list but is used on list. The two match
+					// only while no SHRINK entry comes before it.
+					int num6 = list2[j];
+					if (j == list2.Count - 1)
+					{
+						list[num6].Size = num4 - num5;
+						list[num6].Freespace = list[num6].Size;
+					}
+					else
+					{
+						float num7 = this.ToWeightValue(partitionSchemas[num6].Weight);
+						list[num6].Size = Convert.ToInt64((float)num4 * num7);
+						list[num6].Freespace = list[num6].Size;
+						num5 += list[num6].Size;
+					}
+				}
+			}
+			// Offsets are laid out back to back from 0 in list order. These are logical positions
+			// used by GetPreCreatingOffset, not disk offsets.
+			long num8 = 0L;
+			for (int k = 0; k < list.Count; k++)
+			{
+				list[k].Offset = num8;
+				num8 += list[k].Size;
+			}
+			return list;
+		}
+		
+		/// <summary>
+		/// Creates one partition by GPT type, formats it when asked, and optionally assigns the
+		/// next free letter. An unsupported type leaves the partition null, which throws.
+		/// </summary>
+		private void BuildPartition(diskmgmt.Partition argPartition, bool argFormat, bool argAssignLetter, ulong argAllocatedSpace, ref string argNewLetter, bool convertToGpt = true)
+		{
+			diskmgmt.Partition partition = null;
+			if (argPartition.GptType == GptType.EFI)
+			{
+				LogWrapper.Logger.Info(string.Format("Partioning - " + "Now creating EFI partition for {0}.", argPartition.Label));
+				partition = PartitionUtils.CreateEFIPartition(Convert.ToUInt32(argPartition.DiskIndex), argAllocatedSpace, convertToGpt, 0UL);
+			}
+			else if (argPartition.GptType == GptType.MSReserved)
+			{
+				LogWrapper.Logger.Info(string.Format("Partioning - " + "Now creating MSR partition for {0}.", argPartition.Label));
+				partition = PartitionUtils.CreateMSRPartition(Convert.ToUInt32(argPartition.DiskIndex), argAllocatedSpace, convertToGpt, 0UL);
+			}
+			else if (argPartition.GptType == GptType.Basic)
+			{
+				LogWrapper.Logger.Info(string.Format("Partioning - " + "Now creating primary partition for {0}.", argPartition.Label));
+				partition = PartitionUtils.CreatePrimaryPartition(Convert.ToUInt32(argPartition.DiskIndex), argAllocatedSpace, convertToGpt, 0UL);
+			}
+			else if (argPartition.GptType == GptType.Recovery || argPartition.GptType == GptType.Microsoft_Recovery)
+			{
+				LogWrapper.Logger.Info(string.Format("Partioning - " + "Now creating recovery partition for {0}.", argPartition.Label));
+				partition = PartitionUtils.CreateRecoveryPartition(Convert.ToUInt32(argPartition.DiskIndex), argAllocatedSpace, convertToGpt, 0UL);
+			}
+			else if (argPartition.FileSystem == FileSystem.RAW)
+			{
+				LogWrapper.Logger.Info(string.Format("Partioning - " + "Now creating primary (RAW) partition for {0}.", argPartition.Label));
+				partition = PartitionUtils.CreatePrimaryPartition(Convert.ToUInt32(argPartition.DiskIndex), argAllocatedSpace, convertToGpt, 0UL);
+			}
+			else
+			{
+				LogWrapper.Logger.Error(string.Format("Partioning - " + "Partition type {0} is not supported yet.", argPartition.GptType.ToString()));
+			}
+			if (partition == null)
+			{
+				throw new Exception(string.Format("Create partition {0} failed in disk {1}.", argPartition.Label, argPartition.DiskIndex));
+			}
+			if (argFormat)
+			{
+				partition.Format(argPartition.FileSystem, argPartition.Label, true);
+				if (argAssignLetter)
+				{
+					LogWrapper.Logger.Info(string.Format("Partioning - " + "System is assigning letter for {0} partition.", argPartition.Label));
+					argNewLetter = PartitionUtils.GetNextAvailableDriveLetter();
+					LogWrapper.Logger.Info(string.Format("Partioning - " + "System is going to assign letter {0} for {1} partition.", argNewLetter, argPartition.Label));
+					// A failed letter assignment is only logged. argNewLetter still holds the
+					// letter that was tried.
+					if (!partition.AssignLetter(argNewLetter))
+					{
+						LogWrapper.Logger.Error(string.Format("Partioning - " + "System was failed to assign letter {0} for {1} partition.", argNewLetter, argPartition.Label));
+					}
+				}
+			}
+		}
+		
+		private string ToFileSystemTypeString(string argFileSystemTypeSchema)
+		{
+			if (string.IsNullOrEmpty(argFileSystemTypeSchema))
+			{
+				return FileSystem.Unknown.ToString();
+			}
+			string text = argFileSystemTypeSchema.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+			string text2 = text;
+			if (text2 != null)
+			{
+				if (text2 == "EXFAT")
+				{
+					return FileSystem.exFAT.ToString();
+				}
+				if (text2 == "FAT")
+				{
+					return FileSystem.FAT.ToString();
+				}
+				if (text2 == "FAT32")
+				{
+					return FileSystem.FAT32.ToString();
+				}
+				if (text2 == "NTFS")
+				{
+					return FileSystem.NTFS.ToString();
+				}
+				if (text2 == "REFS")
+				{
+					return FileSystem.REFS.ToString();
+				}
+				if (text2 == "RAW")
+				{
+					return FileSystem.RAW.ToString();
+				}
+			}
+			return FileSystem.Unknown.ToString();
+		}
+		
+		/// <summary>
+		/// Parses sizes such as "512", "10GB" or "+2G". A leading "+" marks a buffer size that is
+		/// added to a calculated value. Example: "1.5G" becomes 1.5 × 1073741824 = 1610612736
+		/// bytes. An unknown unit leaves the number as bytes, and parse errors give 0.
+		/// </summary>
+		private long ToStorageSize(string argSizeName, out bool argIsBufferSize)
+		{
+			argIsBufferSize = false;
+			if (string.IsNullOrEmpty(argSizeName))
+			{
+				return 0L;
+			}
+			argSizeName = argSizeName.Trim();
+			if (argSizeName.StartsWith("+"))
+			{
+				argIsBufferSize = true;
+				argSizeName = argSizeName.Substring(1);
+				if (argSizeName == string.Empty)
+				{
+					return 0L;
+				}
+			}
+			long result;
+			try
+			{
+				Regex regex = new Regex("[^\\d]");
+				// Match.Index is 0 both when there is no match and when the first character is a
+				// non-digit, so num is never negative. A plain number like "512" therefore returns
+				// 0 below.
+				int num = regex.Match(argSizeName).Index;
+				if (num < 0)
+				{
+					result = Convert.ToInt64(argSizeName);
+				}
+				else
+				{
+					if (num == 0 || num <= 0 || num >= argSizeName.Length)
+					{
+						return 0L;
+					}
+					string value = argSizeName.Substring(0, num);
+					string text = argSizeName.Substring(num);
+					double num2 = Convert.ToDouble(value);
+					string a = text.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+					if (a != null)
+					{
+						if (!(a == "G") && !(a == "GB"))
+						{
+							if (!(a == "K") && !(a == "KB"))
+							{
+								if (!(a == "M") && !(a == "MB"))
+								{
+									if (a == "T" || a == "TB")
+									{
+										num2 *= 1099511627776.0;
+									}
+								}
+								else
+								{
+									num2 *= 1048576.0;
+								}
+							}
+							else
+							{
+								num2 *= 1024.0;
+							}
+						}
+						else
+						{
+							num2 *= 1073741824.0;
+						}
+					}
+					result = (long)num2;
+				}
+			}
+			catch (Exception ex)
+			{
+				LogWrapper.Logger.Error("Partioning - " + string.Format("Error while converting partition size {0} from schema. Error: {1}", argSizeName, ex.Message));
+				result = 0L;
+			}
+			return result;
+		}
+		
+		/// <summary>
+		/// Reads a percent string, e.g. "25%" gives 0.25. Anything without a "%" after at least one
+		/// character, or anything unparsable, gives 0.
+		/// </summary>
+		private float ToWeightValue(string argWeightName)
+		{
+			if (string.IsNullOrEmpty(argWeightName))
+			{
+				return 0f;
+			}
+			float result;
+			try
+			{
+				int num = argWeightName.IndexOf('%');
+				if (num > 0)
+				{
+					result = Convert.ToSingle(argWeightName.Substring(0, num)) / 100f;
+				}
+				else
+				{
+					result = 0f;
+				}
+			}
+			catch
+			{
+				result = 0f;
+			}
+			return result;
+		}
+		
+		/// <summary>
+		/// Maps a schema Type, already uppercased, to a GPT partition type GUID. Unknown types give
+		/// an empty string, which FormatPartitionSchemas rejects for all kinds except SHRINK.
+		/// </summary>
+		private string MatchPartitionTypeID(string argPartitionTypeName)
+		{
+			string result;
+			if (argPartitionTypeName != null)
+			{
+				if (argPartitionTypeName == "PRIMARY")
+				{
+					result = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7";
+					return result;
+				}
+				if (argPartitionTypeName == "RECOVERY")
+				{
+					result = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
+					return result;
+				}
+				if (argPartitionTypeName == "RESERVED")
+				{
+					result = "E3C9E316-0B5C-4DB8-817D-F92DF00215AE";
+					return result;
+				}
+				if (argPartitionTypeName == "SYSTEM")
+				{
+					result = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
+					return result;
+				}
+			}
+			result = string.Empty;
+			return result;
+		}
+		
+		private long GetMinimalExpandSizeInBytes()
+		{
+			return 68719476736L;
+		}
+		
+		private bool FullyDeleteDisk(int argDiskNumber, out string argMessage)
+		{
+			argMessage = string.Empty;
+			if (!DiskUtils.ClearDisk(argDiskNumber))
+			{
+				argMessage = string.Format("System was failed to fully clean target disk {0}.", argDiskNumber);
+				return false;
+			}
+			return true;
+		}
+		
+		private void RemovePartitionsForRecreating(uint diskNumber, List<int> excludedPartitionNumbers)
+		{
+			foreach (Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION in Microsoft.WMI.Storage.MSFT_PARTITION.GetInstances())
+			{
+				if (msft_PARTITION.DiskNumber == diskNumber && !excludedPartitionNumbers.Contains((int)msft_PARTITION.PartitionNumber))
+				{
+					LogWrapper.Logger.Info(string.Format("Partioning - " + "System is deleting partition {0}, Letter={1}.", msft_PARTITION.PartitionNumber, msft_PARTITION.DriveLetter));
+					ManagementBaseObject managementBaseObject = null;
+					msft_PARTITION.DeleteObject(ref managementBaseObject);
+					LogWrapper.Logger.Info("Partioning - " + "System has deleted partition.");
+				}
+			}
+		}
+		
+		private bool IsSpecialPartition(diskmgmt.Partition argPartition)
+		{
+			// A partition gets a letter only when its label and GPT type match as a pair. For
+			// example, an Image partition that is not of the Recovery type gets no letter.
+			if (argPartition.GptType == GptType.Basic && argPartition.Label.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "OS".ToUpper(OSRIPartitionWrapper.ENCULTURE))
+			{
+				return true;
+			}
+			if (argPartition.GptType == GptType.EFI && argPartition.Label.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "ESP".ToUpper(OSRIPartitionWrapper.ENCULTURE))
+			{
+				return true;
+			}
+			if (argPartition.GptType == GptType.MSReserved && argPartition.Label.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "MSR".ToUpper(OSRIPartitionWrapper.ENCULTURE))
+			{
+				return true;
+			}
+			if (argPartition.GptType == GptType.Recovery && argPartition.Label.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "WINRETOOLS".ToUpper(OSRIPartitionWrapper.ENCULTURE))
+			{
+				return true;
+			}
+			if (argPartition.GptType == GptType.Recovery && argPartition.Label.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "Image".ToUpper(OSRIPartitionWrapper.ENCULTURE))
+			{
+				return true;
+			}
+			if (argPartition.GptType == GptType.Recovery && argPartition.Label.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "DELLSUPPORT".ToUpper(OSRIPartitionWrapper.ENCULTURE))
+			{
+				return true;
+			}
+			LogWrapper.Logger.Info(string.Format("Partioning - " + "Partition was not seen as a special partition. GPTType: {0}, Label: {1}.", argPartition.GptType.ToString(), argPartition.Label));
+			return false;
+		}
+		
+		/// <summary>
+		/// Finds the disk that holds the given volume letter, then caches the NTFS volume on that
+		/// disk with the most free space as "X:\". Returns the disk number, or -1 if the disk is
+		/// not found, in which case the cache is left unchanged.
+		/// </summary>
+		private int GetLargestNTFSVolumeLetterInUSB(string argUSBDriveName)
+		{
+			string pureVolumeLetter = this.GetPureVolumeLetter(argUSBDriveName);
+			int num = -1;
+			Microsoft.WMI.Storage.MSFT_PartitionToVolume.PartitionToVolumeCollection instances = Microsoft.WMI.Storage.MSFT_PartitionToVolume.GetInstances();
+			foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume msft_PartitionToVolume in instances)
+			{
+				string a = new Microsoft.WMI.Storage.MSFT_Volume(msft_PartitionToVolume.Volume).DriveLetter.ToString();
+				if (string.Compare(pureVolumeLetter, a, true) == 0)
+				{
+					num = (int)new Microsoft.WMI.Storage.MSFT_PARTITION(msft_PartitionToVolume.Partition).DiskNumber;
+					break;
+				}
+			}
+			if (num < 0)
+			{
+				LogWrapper.Logger.Error("Partioning - System was unable to locate disk of the USB drive.");
+			}
+			else
+			{
+				string text = string.Empty;
+				ulong num2 = 0UL;
+				foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume msft_PartitionToVolume2 in instances)
+				{
+					if ((int)new Microsoft.WMI.Storage.MSFT_PARTITION(msft_PartitionToVolume2.Partition).DiskNumber == num)
+					{
+						Microsoft.WMI.Storage.MSFT_Volume msft_Volume = new Microsoft.WMI.Storage.MSFT_Volume(msft_PartitionToVolume2.Volume);
+						if (msft_Volume.SizeRemaining > num2 && string.Compare(msft_Volume.FileSystem, "NTFS", true) == 0)
+						{
+							num2 = msft_Volume.SizeRemaining;
+							text = msft_Volume.DriveLetter.ToString();
+						}
+					}
+				}
+				if (text != string.Empty)
+				{
+					text += ":\\";
+				}
+				OSRIPartitionWrapper.s_largestNTFSDriveName = text;
+			}
+			return num;
+		}
+		
+		private string GetPureVolumeLetter(string argVolumeLetter)
+		{
+			int num = argVolumeLetter.IndexOf(':');
+			if (num > 0)
+			{
+				return argVolumeLetter.Substring(0, num);
+			}
+			return argVolumeLetter;
+		}
+		
+		public MSFT_DISK getUnallocatedSize(int diskNo, out ulong UnallocatedSize)
+		{
+			UnallocatedSize = 0UL;
+			foreach (Microsoft.WMI.Storage.MSFT_DISK msft_DISK in Microsoft.WMI.Storage.MSFT_DISK.GetInstances())
+			{
+				if (msft_DISK.Number == (ulong)((long)diskNo))
+				{
+					LogWrapper.Logger.Debug(string.Format("Disk Size: {0}, AllocatedSize: {1}", msft_DISK.Size, msft_DISK.AllocatedSize));
+					UnallocatedSize = msft_DISK.Size - msft_DISK.AllocatedSize;
+					return msft_DISK;
+				}
+			}
+			return null;
+		}
+		
+		/// <summary>
+		/// Creates one NTFS "Media" partition across all unallocated space. Only GPT and MBR disks
+		/// get a partition. The icon stamp is copied even when no letter could be assigned.
+		/// </summary>
+		public USB_FAIL_NTFS CreateNTFSPartiton(MSFT_DISK disk)
+		{
+			LogWrapper.Logger.Info("Partioning - CreatePartition start");
+			if (disk == null)
+			{
+				return USB_FAIL_NTFS.Others;
+			}
+			ulong num = disk.Size - disk.AllocatedSize;
+			// The ulong can only be 0 here. If AllocatedSize were larger than Size, the
+			// subtraction would wrap to a huge value instead.
+			if (num <= 0UL)
+			{
+				return USB_FAIL_NTFS.No_UnallocatedSize;
+			}
+			diskmgmt.Partition partition = null;
+			if (disk.PartitionStyle == MSFT_DISK.PartitionStyleValues.GPT)
+			{
+				partition = PartitionUtils.CreatePrimaryPartition(disk.Number, num, false, 0UL);
+			}
+			else if (disk.PartitionStyle == MSFT_DISK.PartitionStyleValues.MBR)
+			{
+				partition = PartitionUtils.CreatePrimaryPartition(disk.Number, num, true, 0UL);
+			}
+			if (partition == null)
+			{
+				return USB_FAIL_NTFS.Create_Partition_Fail;
+			}
+			if (!partition.Format(FileSystem.NTFS, "Media", true))
+			{
+				return USB_FAIL_NTFS.Format_Volume_Fail;
+			}
+			string nextAvailableDriveLetter = PartitionUtils.GetNextAvailableDriveLetter();
+			if (!string.IsNullOrEmpty(nextAvailableDriveLetter))
+			{
+				LogWrapper.Logger.Info(string.Format("Partioning - " + "System is going to assign letter {0} for {1} partition.", nextAvailableDriveLetter, "Media"));
+				if (!partition.AssignLetter(nextAvailableDriveLetter))
+				{
+					LogWrapper.Logger.Error(string.Format("Partioning - " + "System was failed to assign letter {0} for {1} partition.", nextAvailableDriveLetter, "Media"));
+				}
+			}
+			LogWrapper.Logger.Info("Copy icon stamp to new NTFS partition:" + nextAvailableDriveLetter);
+			OSRIUtilities.CopyIconStampToPaths(new string[]
+			{
+				nextAvailableDriveLetter + ":\\"
+			});
+			return USB_FAIL_NTFS.No_Error;
+		}
+		
+		/// <summary>
+		/// Shrinks the USB partition that holds argUSBDriveName down to 2 GiB, then fills the freed
+		/// space with an NTFS partition labelled "Media". Partitions of 2 GiB or less are refused.
+		/// </summary>
+		public USB_FAIL_NTFS ShrinkAndCreatePartition(string argUSBDriveName, MSFT_DISK disk)
+		{
+			LogWrapper.Logger.Info("Partioning - ShrinkAndCreatePartition start");
+			string pureVolumeLetter = this.GetPureVolumeLetter(argUSBDriveName);
+			foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume partitionToVolume in Microsoft.WMI.Storage.MSFT_PartitionToVolume.GetInstances())
+			{
+				string a = new Microsoft.WMI.Storage.MSFT_Volume(partitionToVolume.Volume).DriveLetter.ToString();
+				if (string.Compare(pureVolumeLetter, a, true) == 0)
+				{
+					Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION = new Microsoft.WMI.Storage.MSFT_PARTITION(partitionToVolume.Partition);
+					ulong size = msft_PARTITION.Size;
+					if (size <= 2147483648UL)
+					{
+						return USB_FAIL_NTFS.Size_Not_Supported;
+					}
+					if (!PartitionUtils.ShrinkPartition((int)msft_PARTITION.DiskNumber, (int)msft_PARTITION.PartitionNumber, msft_PARTITION.Size - 2147483648UL))
+					{
+						LogWrapper.Logger.Error("Partioning - " + string.Format("Failed to shrink partition {0} of disk {1} ", msft_PARTITION.PartitionNumber, msft_PARTITION.DiskNumber));
+						return USB_FAIL_NTFS.Shrink_Partition_Fail;
+					}
+					// disk must be the MSFT_DISK for this USB, read before the shrink. Its Size
+					// and AllocatedSize are stale by now, so the free space is taken from the
+					// values read before shrinking.
+					return this.CreateNTFSPartiton(disk);
+				}
+			}
+			return USB_FAIL_NTFS.Others;
+		}
+		
+		/// <summary>
+		/// Returns the offset of the first schema partition that is not basic data and comes after
+		/// at least one basic-data partition. Example: ESP, MSR, OS, WINRETOOLS, Image gives the
+		/// offset of WINRETOOLS. Returns 0 when no such partition exists, and then every schema
+		/// partition counts as pre-created.
+		/// </summary>
+		private long GetPreCreatingOffset(List<diskmgmt.Partition> partitionsInSchema)
+		{
+			bool flag = false;
+			for (int i = 0; i < partitionsInSchema.Count; i++)
+			{
+				if (flag && !Utils.CompareGuids(partitionsInSchema[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
+				{
+					return partitionsInSchema[i].Offset;
+				}
+				if (Utils.CompareGuids(partitionsInSchema[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
+				{
+					flag = true;
+				}
+			}
+			return 0L;
+		}
+		
+		/// <summary>
+		/// Sums the sizes of all schema partitions at or after the offset, which is the space the
+		/// tail of the layout needs.
+		/// </summary>
+		private long GetPreCreatingSpaceInBytes(List<diskmgmt.Partition> partitionsInSchema, long argPreCreatingOffset)
+		{
+			long num = 0L;
+			for (int i = 0; i < partitionsInSchema.Count; i++)
+			{
+				if (partitionsInSchema[i].Offset >= argPreCreatingOffset)
+				{
+					num += partitionsInSchema[i].Size;
+				}
+			}
+			return num;
+		}
+		
+		/// <summary>
+		/// Deletes every non-preserved partition on the disk that starts before the pre-creating
+		/// offset, and adds each deleted size to unallocatedSpace so the caller can compare again.
+		/// Partitions at or past the offset are left for the schema loop to rebuild.
+		/// </summary>
+		private void RemovePreCreatingPartitions(uint diskNumber, ulong preCreatingOffset, List<int> listPreservedPartitions, ref long unallocatedSpace)
+		{
+			foreach (Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION in Microsoft.WMI.Storage.MSFT_PARTITION.GetInstances())
+			{
+				if (msft_PARTITION.DiskNumber == diskNumber && msft_PARTITION.Offset < preCreatingOffset && !listPreservedPartitions.Contains((int)msft_PARTITION.PartitionNumber))
+				{
+					LogWrapper.Logger.Info(string.Format("Partioning - " + "System is deleting partition {0}, Letter={1}.", msft_PARTITION.PartitionNumber, msft_PARTITION.DriveLetter));
+					ManagementBaseObject managementBaseObject = null;
+					// The size is added before DeleteObject and the return value is never checked,
+					// so the count grows even if a delete fails.
+					unallocatedSpace += (long)msft_PARTITION.Size;
+					msft_PARTITION.DeleteObject(ref managementBaseObject);
+					LogWrapper.Logger.Info("Partioning - " + "System has deleted partition.");
+				}
+			}
+		}
+		
+		/// <summary>
+		/// Shrinks the basic-data partition with the highest offset on the disk by sizeDesired
+		/// bytes. preCreatingOffset is not used. If no basic-data partition exists, nothing is
+		/// resized. The Resize result is only logged, so a failed shrink does not stop the caller.
+		/// </summary>
+		private void ShrinkFromTheLastBasicDataPartition(uint diskNumber, ulong preCreatingOffset, long sizeDesired)
+		{
+			ulong num = 0UL;
+			Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION = null;
+			foreach (Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION2 in Microsoft.WMI.Storage.MSFT_PARTITION.GetInstances())
+			{
+				// Offset must be strictly greater than the running maximum, which starts at 0, so
+				// a basic-data partition at offset 0 is never chosen.
+				if (msft_PARTITION2.DiskNumber == diskNumber && Utils.CompareGuids(msft_PARTITION2.GptType, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7") && msft_PARTITION2.Offset > num)
+				{
+					num = msft_PARTITION2.Offset;
+					msft_PARTITION = msft_PARTITION2;
+				}
+			}
+			if (msft_PARTITION != null)
+			{
+				ManagementBaseObject managementBaseObject = new ManagementObject();
+				// Example: a 100 GB partition with sizeDesired 20 GB is resized to 80 GB. If
+				// sizeDesired is larger than the partition, the ulong subtraction wraps to a huge
+				// value instead of going negative.
+				uint num2 = msft_PARTITION.Resize(msft_PARTITION.Size - (ulong)sizeDesired, ref managementBaseObject);
+				LogWrapper.Logger.Info(string.Format("System has shrunk {0} ({1}) from partition {2}, result = {3}", new object[]
+				{
+					sizeDesired,
+					FileUtils.GetFileSizeDisplayName(sizeDesired),
+					msft_PARTITION.DriveLetter,
+					num2
+				}));
+			}
+		}
+		
+		private static CultureInfo ENCULTURE;
+		
+		private const ulong ONBOX_IMAGE_PARTITION_BUFFER_SIZE = 3221225472UL;
+		
+		private const string LOG_CONTENT_PREFIX = "Partioning - ";
+		
+		private static Dictionary<PartitionType, string> s_specialPartitions;
+		
+		private readonly string SCHEMA_PATH_IN_RAM = "Config" + Path.DirectorySeparatorChar + "partition_schema_manifest.xml";
+		
+		private const string SCHEMA_XML_FILE_NAME = "partition_schema_manifest.xml";
+		
+		private const string NTFS_PARTITION_LABLE = "Media";
+		
+		public static int s_targetDiskNumber;
+		
+		private static string s_largestNTFSDriveName;
+		
+		private SOSBootMode m_bootMode;
+		
+		private static long s_onboxRequiredSize;
+		
+		private static bool s_isPostRecreatingProc;
+		
+		private static bool s_skipPostRecreatingProcForCloudSos;
+	}
+}
