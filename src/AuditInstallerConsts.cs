@@ -33,6 +33,10 @@ namespace OSRIUtils
 
         public const string EXE_PARAMETERS = @"/quiet /s /norestart";
         public const string AUDIT_INSTALLER_PROCESS_NAME = @"AuditInstaller.exe";		
+        public const string APPS_INSTALLER_EXTENSION_SUFFIX_MSI = @".msi";
+        public const string APPS_INSTALLER_EXTENSION_SUFFIX_EXE = @".exe";
+        public const string APPS_INSTALLER_EXTENSION_SUFFIX_ZIP = @".zip";
+        public const string APPS_INSTALLER_EXTENSION_SUFFIX_MSP = @".msp";
 
         public const string UNATTEND_XML_PATH = @"Windows\panther\Unattend.xml";
 

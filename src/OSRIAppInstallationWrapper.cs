@@ -402,7 +402,7 @@ namespace OSRIUtils
         {
             string strMainOSDriveName = m_mainOSDriveName;
             string strAuditInstallerFullPath = Path.Combine(strMainOSDriveName, @"torritix\audit\AuditInstaller");
-            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_NAME);
+            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
             StringBuilder sb = new StringBuilder();
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
@@ -444,7 +444,7 @@ namespace OSRIUtils
         private string BuildInstallerAddRegKeyPath()
         {
             string strAuditInstallerFullPath = Path.Combine(m_mainOSDriveName, @"torritix\audit\AuditInstaller");
-            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_NAME);
+            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
             StringBuilder sb = new StringBuilder();
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
@@ -457,7 +457,7 @@ namespace OSRIUtils
         {
             StringBuilder sb = new StringBuilder();
             string strAuditInstallerFullPath = Path.Combine(m_mainOSDriveName, @"torritix\audit\AuditInstaller");
-            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_NAME);
+            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
             sb.Append("1");
@@ -468,7 +468,7 @@ namespace OSRIUtils
         {
             StringBuilder sb = new StringBuilder();
             string strAuditInstallerFullPath = Path.Combine(m_mainOSDriveName, @"torritix\audit\AuditInstaller");
-            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_NAME);
+            strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
             sb.Append("2");
@@ -878,7 +878,7 @@ namespace OSRIUtils
                         }
 
                         string strAuditInstallerFullPath = Path.Combine(m_mainOSDriveName, @"torritix\audit\AuditInstaller");
-                        strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_NAME);
+                        strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
 
                         StringBuilder sb = new StringBuilder();
                         sb.Append(strAuditInstallerFullPath);

@@ -1,0 +1,13 @@
+using OSRIUtils;
+using Xunit;
+
+namespace OSRIUtils.Tests
+{
+    public class DownloadSourceFileTests
+    {
+        [Fact]
+        public void Placeholder()
+        {
+        }
+    }
+}
