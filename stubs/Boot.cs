@@ -49,4 +49,13 @@ namespace utilities
     {
         public static int LaunchApp(string file, string args, int timeout, DataReceivedEventHandler outputHandler, string workDir, ProcessWindowStyle style, bool wait = true) { throw new NotImplementedException(); }
     }
+
+    public static partial class Utils
+    {
+        /// <summary>Saves the firmware folder of the current ESP.</summary>
+        public static void BackupEspBios() { throw new NotImplementedException(); }
+
+        /// <summary>Puts the saved firmware folder back on the new ESP.</summary>
+        public static void RecoveryEspBios(string esp) { throw new NotImplementedException(); }
+    }
 }

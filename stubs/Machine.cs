@@ -2,6 +2,7 @@
 // Drive_Utilities, FileSysUtils' volume side, OSUtilities) over the simulated machine.
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace utilities
 {
@@ -35,5 +36,17 @@ namespace utilities
     public static class OSUtilities
     {
         public static string GetMainOSPartitionLetter() { throw new NotImplementedException(); }
+    }
+
+    public static class FileSysUtils
+    {
+        public static List<FileInfo> ScanFolderFiles(string path) { throw new NotImplementedException(); }
+        public static void RemoveEmptyFolders(string path) { throw new NotImplementedException(); }
+    }
+
+    public static partial class Utils
+    {
+        /// <summary>True when the machine's make (machine.json) is Cyberel.</summary>
+        public static bool IsCyberel() { throw new NotImplementedException(); }
     }
 }

@@ -28,28 +28,6 @@ namespace TorritixExcaliburShareWinRE
         WinRE = 5, WinreTool = WinRE,
     }
 
-    public static class PartitionInfoMng
-    {
-        public static string GetSourceDrive()
-        {
-            throw new NotImplementedException();
-        }
-
-        public static PartitionType GetPartitionType(string label)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    public static class ProgramsInfo
-    {
-        /// <summary>Where the firmware's network boot put the downloaded files: the RAM disk's root.</summary>
-        public static string CloudSOSDefaultDownloadPath
-        {
-            get { throw new NotImplementedException(); }
-        }
-    }
-
     public static class SharedConstantsWinRE
     {
         public const string EXE_PATH_BiosUtil = @"tools\BiosUtil.exe";
