@@ -1,7 +1,17 @@
-// Stand-in for the boot configuration and firmware tools: BCDGenerator and WmiBcdstore over a BCD
-// store file of this stand-in's own format, and BiosUtils over the firmware section of machine.json.
+// Stand-in for the boot configuration and firmware tools of the utilities library: BCDGenerator
+// and WmiBcdstore over a BCD store of this stand-in's own format (a JSON list of objects, each an
+// id, a type and its elements, with type and element numbers from the BCD specification),
+// BiosUtils over the firmware section of the simulated machine (machine.json), Utils'
+// BackupEspBios/RecoveryEspBios (the ESP's EFI\Torritix\Bios folder, kept in the work folder) and
+// ProcessHelper over Process.Start. Paths are built as the library builds them.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Microsoft.WMI.Storage;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace utilities
 {
@@ -15,6 +25,7 @@ namespace utilities
         BOOT_MGR_DEFAULT_OBJECT = 0x23000003,
     }
 
+    /// <summary>An element that names another object: Id is that object's id.</summary>
     public class BcdObjectElement
     {
         public string Id { get; internal set; }
@@ -22,40 +33,201 @@ namespace utilities
 
     public class BCDObject
     {
-        public string Id { get; internal set; }
-        public BcdObjectElement GetElement(uint type) { throw new NotImplementedException(); }
+        [JsonProperty] public string Id { get; internal set; }
+        [JsonProperty] internal uint Type { get; set; }
+        [JsonProperty] internal Dictionary<uint, string> Elements { get; set; } = new Dictionary<uint, string>();
+
+        /// <summary>The element of that type, null when the object has none.</summary>
+        public BcdObjectElement GetElement(uint type)
+        {
+            string value;
+            return Elements.TryGetValue(type, out value) ? new BcdObjectElement { Id = value } : null;
+        }
     }
 
+    /// <summary>A BCD store file; opening one that is missing throws.</summary>
     public class WmiBcdstore
     {
-        public WmiBcdstore(string path) { throw new NotImplementedException(); }
-        public BCDObject[] EnumerateObjects(BCDObjectType type) { throw new NotImplementedException(); }
+        private readonly List<BCDObject> m_objects;
+
+        public WmiBcdstore(string path)
+        {
+            m_objects = JsonConvert.DeserializeObject<List<BCDObject>>(File.ReadAllText(path));
+        }
+
+        public BCDObject[] EnumerateObjects(BCDObjectType type)
+        {
+            return m_objects.Where(o => o.Type == (uint)type).ToArray();
+        }
     }
 
     public class BCDGenerator
     {
-        public bool GenerateBCD(string os, string esp) { throw new NotImplementedException(); }
-        public bool CreateSOSEntry(string guid, string storePath, string os, string esp, out string id, string locale) { throw new NotImplementedException(); }
+        private const string BOOTMGR_ID = "{9dea862c-5cdd-4e70-acc1-f32b344d4795}";
+        private const uint WINDOWS_BOOTMGR = 0x10100002, OS_LOADER = 0x10200003;
+        private const uint APP_DEVICE = 0x11000001, APP_PATH = 0x12000002, DESCRIPTION = 0x12000004, LOCALE = 0x12000005,
+            OS_DEVICE = 0x21000001, SYSTEM_ROOT = 0x22000002;
+
+        /// <summary>As bcdboot: copies the OS image's boot manager to the ESP and writes the ESP's store,
+        /// whose boot manager starts a loader of that OS by default.</summary>
+        public bool GenerateBCD(string os, string esp)
+        {
+            string bootmgr = Path.Combine(os, @"Windows\Boot\EFI\bootmgfw.efi");
+            if (!File.Exists(bootmgr) || !Directory.Exists(esp)
+                || !FileUtils.CopyFile(bootmgr, Path.Combine(esp, @"EFI\Microsoft\boot\bootmgfw.efi"), true, true))
+            {
+                LogWrapper.Logger.Error("GenerateBCD: no boot manager in " + os + " or no ESP at " + esp);
+                return false;
+            }
+            string loader = "{" + Guid.NewGuid() + "}";
+            Save(Path.Combine(esp, @"EFI\Microsoft\Boot\BCD"),
+                BootManager(esp, @"\EFI\Microsoft\Boot\bootmgfw.efi", loader),
+                Loader(loader, os, "Windows", @"\Windows\system32\winload.efi", null));
+            return true;
+        }
+
+        /// <summary>Writes the SOS store at storePath: a boot manager that starts the SOS entry guid.</summary>
+        public bool CreateSOSEntry(string guid, string storePath, string os, string esp, out string id, string locale)
+        {
+            id = string.Empty;
+            if (!Directory.Exists(esp))
+            {
+                LogWrapper.Logger.Error("CreateSOSEntry: no ESP at " + esp);
+                return false;
+            }
+            Save(storePath, BootManager(esp, @"\EFI\Torritix\SOS\bootmgfw.efi", guid),
+                Loader(guid, os, "SOS", @"\EFI\Torritix\SOS\bootx64.efi", locale));
+            id = guid;
+            return true;
+        }
+
+        private static BCDObject BootManager(string esp, string path, string defaultId)
+        {
+            return new BCDObject { Id = BOOTMGR_ID, Type = WINDOWS_BOOTMGR, Elements =
+                { [APP_DEVICE] = Device(esp), [APP_PATH] = path, [(uint)BCDElementType.BOOT_MGR_DEFAULT_OBJECT] = defaultId } };
+        }
+
+        private static BCDObject Loader(string id, string os, string description, string path, string locale)
+        {
+            BCDObject loader = new BCDObject { Id = id, Type = OS_LOADER, Elements =
+                { [APP_DEVICE] = Device(os), [APP_PATH] = path, [DESCRIPTION] = description, [OS_DEVICE] = Device(os), [SYSTEM_ROOT] = @"\Windows" } };
+            if (locale != null)
+            {
+                loader.Elements[LOCALE] = locale;
+            }
+            return loader;
+        }
+
+        private static string Device(string root)
+        {
+            return "partition=" + root.TrimEnd('\\');
+        }
+
+        private static void Save(string path, params BCDObject[] objects)
+        {
+            File.WriteAllText(path, JsonConvert.SerializeObject(objects, Formatting.Indented));
+        }
     }
 
+    /// <summary>The firmware tool: changes the firmware section of machine.json.</summary>
     public static class BiosUtils
     {
         public enum ManipulationType { UEFIBootMode, DisableLegacyRom, EnableSecureBoot }
 
-        public static int ConfigureBIOSSettings(string toolPath, ManipulationType type) { throw new NotImplementedException(); }
+        /// <summary>0 when set; 1 when the machine has no firmware to set.</summary>
+        public static int ConfigureBIOSSettings(string toolPath, ManipulationType type)
+        {
+            JObject machine = File.Exists("machine.json") ? JObject.Parse(File.ReadAllText("machine.json")) : null;
+            JObject firmware = machine?["firmware"] as JObject;
+            if (firmware == null)
+            {
+                LogWrapper.Logger.Error("ConfigureBIOSSettings: the machine has no firmware section");
+                return 1;
+            }
+            switch (type)
+            {
+                case ManipulationType.UEFIBootMode: firmware["bootMode"] = "UEFI"; break;
+                case ManipulationType.DisableLegacyRom: firmware["legacyRom"] = false; break;
+                case ManipulationType.EnableSecureBoot: firmware["secureBoot"] = true; break;
+            }
+            File.WriteAllText("machine.json", machine.ToString());
+            return 0;
+        }
     }
 
     public static class ProcessHelper
     {
-        public static int LaunchApp(string file, string args, int timeout, DataReceivedEventHandler outputHandler, string workDir, ProcessWindowStyle style, bool wait = true) { throw new NotImplementedException(); }
+        /// <summary>Runs a program: its exit code when waited for (0 when not), -1 when it cannot start
+        /// or outlasts a non-zero timeout (ms).</summary>
+        public static int LaunchApp(string file, string args, int timeout, DataReceivedEventHandler outputHandler, string workDir, ProcessWindowStyle style, bool wait = true)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, args)
+            {
+                WorkingDirectory = workDir, WindowStyle = style, UseShellExecute = false, RedirectStandardOutput = outputHandler != null,
+            };
+            Process process;
+            try
+            {
+                process = Process.Start(info);
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("LaunchApp " + file + " failed: " + ex.Message);
+                return -1;
+            }
+            using (process)
+            {
+                if (outputHandler != null)
+                {
+                    process.OutputDataReceived += outputHandler;
+                    process.BeginOutputReadLine();
+                }
+                if (!wait)
+                {
+                    return 0;
+                }
+                if (!process.WaitForExit(timeout > 0 ? timeout : -1))
+                {
+                    return -1;
+                }
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
     }
 
     public static partial class Utils
     {
-        /// <summary>Saves the firmware folder of the current ESP.</summary>
-        public static void BackupEspBios() { throw new NotImplementedException(); }
+        private const string ESP_GPT_TYPE = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
+        private const string ESP_BIOS_FOLDER = @"EFI\Torritix\Bios";
+
+        private static string EspBiosBackup
+        {
+            get { return Path.Combine(SOSCore.SOSUtils.GetWorkFolder(), "EspBios"); }
+        }
+
+        /// <summary>Saves the firmware folder of the current ESP (one with a letter).</summary>
+        public static void BackupEspBios()
+        {
+            FileUtils.DeleteDirQuietly(EspBiosBackup, true);
+            foreach (MSFT_PARTITION esp in MSFT_PARTITION.GetInstances())
+            {
+                string folder = Path.Combine(esp.DriveLetter + @":\", ESP_BIOS_FOLDER);
+                if (CompareGuids(esp.GptType, ESP_GPT_TYPE) && esp.DriveLetter != '\0' && Directory.Exists(folder))
+                {
+                    FileUtils.CopyDirectory(folder, EspBiosBackup);
+                    return;
+                }
+            }
+        }
 
         /// <summary>Puts the saved firmware folder back on the new ESP.</summary>
-        public static void RecoveryEspBios(string esp) { throw new NotImplementedException(); }
+        public static void RecoveryEspBios(string esp)
+        {
+            if (Directory.Exists(EspBiosBackup))
+            {
+                FileUtils.CopyDirectory(EspBiosBackup, Path.Combine(esp, ESP_BIOS_FOLDER));
+            }
+        }
     }
 }
