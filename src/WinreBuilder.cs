@@ -357,9 +357,7 @@ namespace OSRIUtils
                     }
                 }
 
-                // When the utility is excluded, winreTempPath is null and the Path.Combine call
-                // throws, which ends the build as failed.
-                if (!File.Exists(BootMenuFullPath))
+                if (!_isRedirectionUtilExcluded && !File.Exists(BootMenuFullPath))
                 {
                     LogWrapper.Logger.Info("There's no bootmenu.xml in the target folder, we need to copy to create it");  
                     LogWrapper.Logger.Debug("winreUtilPath is set to " + winreTempPath);
