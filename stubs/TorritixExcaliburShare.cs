@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Newtonsoft.Json;
 
 namespace TorritixExcaliburShare
 {
@@ -41,9 +42,18 @@ namespace TorritixExcaliburShareWinRE
 
     public class SysSettingsParser
     {
+        public const string SETTINGS_FILE_NAME = "settings.json";
+
+        /// <summary>The key's value in settings.json of the current directory (beside machine.json), else the default.</summary>
         public string GetValue(string key, string defaultValue)
         {
-            throw new NotImplementedException();
+            if (!File.Exists(SETTINGS_FILE_NAME))
+            {
+                return defaultValue;
+            }
+            var settings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(SETTINGS_FILE_NAME));
+            string value;
+            return settings != null && settings.TryGetValue(key, out value) ? value : defaultValue;
         }
 
         public bool GetBoolValue(string key, bool defaultValue)
