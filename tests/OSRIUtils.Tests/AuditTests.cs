@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using utilities;
+using Xunit;
+
+namespace OSRIUtils.Tests
+{
+    /// <summary>
+    /// Audit mode. Each test runs in a fresh temp folder made the current directory, where "E:\"
+    /// is the OS partition and "F:\" the download drive; archives put into the application folder
+    /// are removed afterwards.
+    /// </summary>
+    public class AuditTests : IDisposable
+    {
+        private const string ControlZip = @"osri\audit_control.zip";
+        private const string AfterImageZip = @"osri\afterimage.zip";
+        private const string InstallerZip = @"osri\AuditInstaller.zip";
+        private const string OS = "E:\\";
+        private const string Download = "F:\\";
+        private static readonly XNamespace U = "urn:schemas-microsoft-com:unattend";
+
+        private readonly string m_oldDir = Directory.GetCurrentDirectory();
+        private readonly string m_tmp = Path.Combine(Path.GetTempPath(), "audit" + Guid.NewGuid().ToString("N"));
+
+        public AuditTests()
+        {
+            Directory.CreateDirectory(m_tmp);
+            Directory.SetCurrentDirectory(m_tmp);
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(m_oldDir);
+            foreach (string zip in new[] { ControlZip, AfterImageZip, InstallerZip })
+            {
+                File.Delete(Path.Combine(Utils.ApplicationCurrentFolder, zip));
+            }
+            Directory.Delete(m_tmp, true);
+        }
+
+        /// <summary>A zip whose entries hold their own names.</summary>
+        private static void Zip(string path, params string[] entries)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (string entry in entries)
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                    {
+                        writer.Write(entry);
+                    }
+                }
+            }
+        }
+
+        private static void AppArchive(string name, string entry)
+        {
+            Zip(Path.Combine(Utils.ApplicationCurrentFolder, name), entry);
+        }
+
+        private static string SourceUnattend => Path.Combine(Download, @"osri\config", "unattend.xml");
+        private static string PlacedUnattend => Path.Combine(OS, @"Windows\panther", "unattend.xml");
+        private static string InstallerFolder => Path.Combine(OS, @"torritix\audit\AuditInstaller");
+
+        private static void WriteSourceUnattend()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SourceUnattend));
+            File.WriteAllText(SourceUnattend, "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" />");
+        }
+
+        [Fact]
+        public void SetupAuditMode_ExtractsTheArchivesAndPlacesUnattend()
+        {
+            AppArchive(ControlZip, "LaunchAudit.exe");
+            AppArchive(AfterImageZip, "AfterImage.exe");
+            AppArchive(InstallerZip, "AuditInstaller.exe");
+            WriteSourceUnattend();
+
+            // False: the run stops at PrepareAuditInstallation, which needs the Windows system folder.
+            Assert.False(AuditUtils.SetupAuditMode(OS, Download, "fr-FR"));
+
+            Assert.Equal("LaunchAudit.exe", File.ReadAllText(Path.Combine(OS, @"Windows\panther\audit_control", "LaunchAudit.exe")));
+            Assert.Equal("AfterImage.exe", File.ReadAllText(Path.Combine(OS, @"torritix\apps", "afterimage", "AfterImage.exe")));
+            Assert.Equal("AuditInstaller.exe", File.ReadAllText(Path.Combine(InstallerFolder, "AuditInstaller.exe")));
+            Assert.Equal(File.ReadAllText(SourceUnattend), File.ReadAllText(PlacedUnattend));
+        }
+
+        [Fact]
+        public void SetupAuditMode_WithoutSourceUnattend_TouchesNothing()
+        {
+            AppArchive(ControlZip, "LaunchAudit.exe");
+            AppArchive(AfterImageZip, "AfterImage.exe");
+            AppArchive(InstallerZip, "AuditInstaller.exe");
+            Directory.CreateDirectory(OS);
+
+            Assert.False(AuditUtils.SetupAuditMode(OS, Download));
+
+            Assert.Empty(Directory.GetFileSystemEntries(OS));
+        }
+
+        [Fact]
+        public void SetupAuditMode_WithoutInstallerArchive_PlacesNoUnattend()
+        {
+            AppArchive(ControlZip, "LaunchAudit.exe");
+            AppArchive(AfterImageZip, "AfterImage.exe");
+            WriteSourceUnattend();
+
+            Assert.False(AuditUtils.SetupAuditMode(OS, Download));
+
+            Assert.False(File.Exists(PlacedUnattend));
+            Assert.False(Directory.Exists(InstallerFolder));
+        }
+
+        [Fact]
+        public void SetupAuditMode_WithOnlyInstallerArchive_StillPlacesUnattend()
+        {
+            AppArchive(InstallerZip, "AuditInstaller.exe");
+            WriteSourceUnattend();
+
+            AuditUtils.SetupAuditMode(OS, Download);
+
+            Assert.True(File.Exists(Path.Combine(InstallerFolder, "AuditInstaller.exe")));
+            Assert.True(File.Exists(PlacedUnattend));
+            Assert.False(Directory.Exists(Path.Combine(OS, @"Windows\panther\audit_control")));
+        }
+
+        private static XElement InternationalCore(string unattendFile)
+        {
+            return XDocument.Load(unattendFile).Descendants(U + "settings")
+                .Where(s => (string)s.Attribute("pass") == "oobeSystem").Elements(U + "component")
+                .Single(c => (string)c.Attribute("name") == "Microsoft-Windows-International-Core");
+        }
+
+        private static void AssertLanguage(XElement component, string language)
+        {
+            foreach (string name in new[] { "SystemLocale", "UILanguage", "UserLocale" })
+            {
+                Assert.Equal(language, (string)component.Elements(U + name).Single());
+            }
+        }
+
+        [Fact]
+        public void PrepareLaguageOOBE_ReplacesTheLocalesAndKeepsTheRest()
+        {
+            string file = Path.Combine(m_tmp, "unattend.xml");
+            new XDocument(new XElement(U + "unattend",
+                new XElement(U + "settings", new XAttribute("pass", "auditUser"),
+                    new XElement(U + "component", new XAttribute("name", "Microsoft-Windows-Deployment"))),
+                new XElement(U + "settings", new XAttribute("pass", "oobeSystem"),
+                    new XElement(U + "component", new XAttribute("name", "Microsoft-Windows-Shell-Setup")),
+                    new XElement(U + "component", new XAttribute("name", "Microsoft-Windows-International-Core"),
+                        new XElement(U + "InputLocale", "en-US"),
+                        new XElement(U + "UILanguage", "en-US"))))).Save(file);
+
+            Assert.True(new OSRIAppInstallationWrapper().PrepareLaguageOOBE("fr-FR", file));
+
+            XElement component = InternationalCore(file);
+            AssertLanguage(component, "fr-FR");
+            Assert.Equal("en-US", (string)component.Element(U + "InputLocale"));
+            Assert.Equal(3, XDocument.Load(file).Descendants(U + "component").Count());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PrepareLaguageOOBE_CreatesAMissingFileOrComponent(bool fileExists)
+        {
+            string file = Path.Combine(m_tmp, "unattend.xml");
+            if (fileExists)
+            {
+                File.WriteAllText(file, "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\"><settings pass=\"specialize\" /></unattend>");
+            }
+
+            Assert.True(new OSRIAppInstallationWrapper().PrepareLaguageOOBE("de-DE", file));
+
+            AssertLanguage(InternationalCore(file), "de-DE");
+        }
+
+        [Fact]
+        public void PrepareLaguageOOBE_EmptyLanguage_ChangesNothing()
+        {
+            string file = Path.Combine(m_tmp, "unattend.xml");
+            const string text = "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" />";
+            File.WriteAllText(file, text);
+
+            Assert.True(new OSRIAppInstallationWrapper().PrepareLaguageOOBE("", file));
+
+            Assert.Equal(text, File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void ExtractAllFromZip_MovesProvxmlPackagesAndSkipsBadZips()
+        {
+            string sa = Path.Combine(m_tmp, "sa"), appx = Path.Combine(m_tmp, "appx");
+            Zip(Path.Combine(sa, "store.zip"), "pkg/store.provxml", "pkg/store.appx");
+            Zip(Path.Combine(sa, "tool.zip"), "tool.msi");
+            File.WriteAllText(Path.Combine(sa, "bad.zip"), "not a zip");
+
+            Assert.True(AuditUtils.ExtractAllFromZip(sa, appx));
+
+            Assert.True(File.Exists(Path.Combine(appx, "store", "pkg", "store.appx")));
+            Assert.False(Directory.Exists(Path.Combine(sa, "store")));
+            Assert.True(File.Exists(Path.Combine(sa, "tool", "tool.msi")));
+            Assert.False(Directory.Exists(Path.Combine(appx, "tool")));
+            Assert.False(Directory.Exists(Path.Combine(sa, "bad")));
+            Assert.False(AuditUtils.ExtractAllFromZip(Path.Combine(m_tmp, "none"), appx));
+        }
+
+        [Fact]
+        public void UpdateDescriptionOfMSI_RekeysAKnownFolderToItsMsi()
+        {
+            Dictionary<string, string> titles = AuditInstallerConsts.APPS_INSTALLER_Description_Dicts;
+            var saved = titles.ToList();
+            try
+            {
+                string sa = Path.Combine(m_tmp, "sa");
+                foreach (string file in new[] { "helpertool/bin/Recovery-2.1.msi", "Other/other.msi", "AfterImage/readme.txt" })
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(sa, file)));
+                    File.WriteAllText(Path.Combine(sa, file), "");
+                }
+
+                Assert.True(AuditUtils.UpdateDescriptionOfMSI(sa));
+
+                Assert.Equal("SupportAssist Recovery Assistant", titles["Recovery-2.1"]);
+                Assert.False(titles.ContainsKey("HelperTool"));
+                Assert.False(titles.ContainsKey("other"));
+                Assert.True(titles.ContainsKey("AfterImage"));
+                Assert.False(AuditUtils.UpdateDescriptionOfMSI(Path.Combine(m_tmp, "none")));
+            }
+            finally
+            {
+                titles.Clear();
+                saved.ForEach(t => titles.Add(t.Key, t.Value));
+            }
+        }
+
+        [Fact]
+        public void DeserializeProvxmlFile_ReadsParmsAndSkipsUnreadableFiles()
+        {
+            string good = Path.Combine(m_tmp, "app.provxml"), bad = Path.Combine(m_tmp, "bad.provxml");
+            File.WriteAllText(good, "<wap-provisioningdoc><characteristic type=\"AppInstall\"><characteristic type=\"AppXPackage\">"
+                + "<parm name=\"ProductID\" value=\"9ABC\" /><parm name=\"AppXPath\" value=\"app.appx\" />"
+                + "</characteristic></characteristic></wap-provisioningdoc>");
+            File.WriteAllText(bad, "<wap-provisioningdoc>");
+
+            var docs = AuditUtils.DeserializeProvxmlFile(new[] { new FileInfo(bad), new FileInfo(good) });
+
+            Wapprovisioningdoc doc = Assert.Single(docs);
+            Assert.Equal(good, doc.ProvxmlFullName);
+            Assert.Equal(new[] { "ProductID=9ABC", "AppXPath=app.appx" },
+                doc.Characteristic.SubCharacteristic.Parm.Select(p => p.Name + "=" + p.Value));
+            Assert.Null(AuditUtils.DeserializeProvxmlFile(new FileInfo[0]));
+        }
+    }
+}
