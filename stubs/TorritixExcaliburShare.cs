@@ -42,7 +42,7 @@ namespace TorritixExcaliburShareWinRE
 
     public class SysSettingsParser
     {
-        public const string SETTINGS_FILE_NAME = "settings.json";
+        private const string SETTINGS_FILE_NAME = "settings.json";
 
         /// <summary>The key's value in settings.json of the current directory (beside machine.json), else the default.</summary>
         public string GetValue(string key, string defaultValue)

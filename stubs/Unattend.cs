@@ -61,8 +61,7 @@ namespace UnattendUtils
         public bool Create(string xpath, T value)
         {
             XNamespace ns = UnattendNamespaces.Unattend;
-            var doc = new XDocument(new XElement(ns + "unattend", new XAttribute(XNamespace.Xmlns + "wcm", UnattendNamespaces.Wcm)));
-            return Write(doc, xpath, true, value);
+            return Write(new XDocument(new XElement(ns + "unattend")), xpath, true, value);
         }
 
         private bool Write(XDocument doc, string xpath, bool replace, T value)
@@ -82,10 +81,6 @@ namespace UnattendUtils
                     (target ?? doc.Root).Add(next);
                 }
                 target = next;
-            }
-            if (target == null)
-            {
-                return false;
             }
 
             var names = new XmlSerializerNamespaces();
