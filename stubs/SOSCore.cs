@@ -3,6 +3,7 @@
 // the app session store.
 using System;
 using System.IO;
+using Newtonsoft.Json;
 using utilities;
 
 namespace SOSCore
@@ -37,16 +38,42 @@ namespace SOSCore
         }
     }
 
-    /// <summary>Keeps the app session's data and saves it to CurrentSessionFileFullPath.</summary>
+    /// <summary>
+    /// The app session: saved as a small JSON file (when the session started, when it was saved)
+    /// to CurrentSessionFileFullPath, or to session.json inside it when that names a folder.
+    /// </summary>
     public class AppSessionManager
     {
         public const string SESSION_FILE_NAME = "session.json";
 
-        public string CurrentSessionFileFullPath { get; set; }
+        private readonly DateTime m_started = DateTime.Now;
 
+        public string CurrentSessionFileFullPath { get; set; } = Path.Combine(SOSUtils.GetWorkFolder(), SESSION_FILE_NAME);
+
+        /// <summary>True when the file is written; an existing file is kept unless overwrite.</summary>
         public bool SaveSessionData(bool overwrite)
         {
-            throw new NotImplementedException();
+            string path = CurrentSessionFileFullPath;
+            try
+            {
+                // Callers name a folder with a trailing Windows separator, an ordinary character here.
+                if (Directory.Exists(path) || path.EndsWith("\\") || path.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                {
+                    Directory.CreateDirectory(path);
+                    path = Path.Combine(path, SESSION_FILE_NAME);
+                }
+                if (File.Exists(path) && !overwrite)
+                {
+                    return false;
+                }
+                File.WriteAllText(path, JsonConvert.SerializeObject(new { started = m_started, saved = DateTime.Now }));
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("Saving the session to " + path + " failed: " + ex.Message);
+                return false;
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the shared constants and settings libraries of the recovery OS
 // (TorritixExcaliburShare, TorritixExcaliburShareWinRE): names, paths, the partition kinds,
-// the settings file and the critical-file list that marks an installed Windows.
+// the settings file (settings.ini beside machine.json) and the critical-file list that marks an
+// installed Windows.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,16 +40,37 @@ namespace TorritixExcaliburShareWinRE
         public static readonly char[] FEATURE_OSRI_APPS_EXCLUEDED_VARIABLE_SEPARATORs = { ',', ';' };
     }
 
+    /// <summary>
+    /// The recovery OS's settings: "key=value" lines of settings.ini in the current directory
+    /// (beside machine.json), read on each call; blank lines and lines starting with '#' are skipped.
+    /// </summary>
     public class SysSettingsParser
     {
+        public const string FILE_NAME = "settings.ini";
+
+        /// <summary>The key's value, trimmed; defaultValue when the file or the key is missing.</summary>
         public string GetValue(string key, string defaultValue)
         {
-            throw new NotImplementedException();
+            if (!File.Exists(FILE_NAME))
+            {
+                return defaultValue;
+            }
+            foreach (string line in File.ReadAllLines(FILE_NAME))
+            {
+                int equals = line.IndexOf('=');
+                if (!line.TrimStart().StartsWith("#") && equals > 0 && line.Substring(0, equals).Trim() == key)
+                {
+                    return line.Substring(equals + 1).Trim();
+                }
+            }
+            return defaultValue;
         }
 
+        /// <summary>The key's value as "true" or "false" (any case); defaultValue otherwise.</summary>
         public bool GetBoolValue(string key, bool defaultValue)
         {
-            throw new NotImplementedException();
+            bool value;
+            return bool.TryParse(GetValue(key, null), out value) ? value : defaultValue;
         }
     }
 
