@@ -19,9 +19,14 @@ namespace SOSCore
 
     public static class SOSUtils
     {
+        /// <summary>The machine's bootMode (any of a mode's names), Unknown when it has none.</summary>
         public static SOSBootMode SOSBootMode
         {
-            get { throw new NotImplementedException(); }
+            get
+            {
+                SOSBootMode mode;
+                return Enum.TryParse(Simulated.Machine.Load().BootMode, true, out mode) ? mode : SOSBootMode.Unknown;
+            }
         }
 
         /// <summary>The recovery OS's work folder: the current directory.</summary>
