@@ -9,9 +9,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Microsoft.WMI.Storage;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace utilities
 {
@@ -134,23 +132,17 @@ namespace utilities
     {
         public enum ManipulationType { UEFIBootMode, DisableLegacyRom, EnableSecureBoot }
 
-        /// <summary>0 when set; 1 when the machine has no firmware to set.</summary>
+        /// <summary>0 when set.</summary>
         public static int ConfigureBIOSSettings(string toolPath, ManipulationType type)
         {
-            JObject machine = File.Exists("machine.json") ? JObject.Parse(File.ReadAllText("machine.json")) : null;
-            JObject firmware = machine?["firmware"] as JObject;
-            if (firmware == null)
-            {
-                LogWrapper.Logger.Error("ConfigureBIOSSettings: the machine has no firmware section");
-                return 1;
-            }
+            Simulated.Machine machine = Simulated.Machine.Load();
             switch (type)
             {
-                case ManipulationType.UEFIBootMode: firmware["bootMode"] = "UEFI"; break;
-                case ManipulationType.DisableLegacyRom: firmware["legacyRom"] = false; break;
-                case ManipulationType.EnableSecureBoot: firmware["secureBoot"] = true; break;
+                case ManipulationType.UEFIBootMode: machine.Firmware.BootMode = "UEFI"; break;
+                case ManipulationType.DisableLegacyRom: machine.Firmware.LegacyRom = false; break;
+                case ManipulationType.EnableSecureBoot: machine.Firmware.SecureBoot = true; break;
             }
-            File.WriteAllText("machine.json", machine.ToString());
+            machine.Save();
             return 0;
         }
     }
@@ -198,7 +190,6 @@ namespace utilities
 
     public static partial class Utils
     {
-        private const string ESP_GPT_TYPE = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
         private const string ESP_BIOS_FOLDER = @"EFI\Torritix\Bios";
 
         private static string EspBiosBackup
@@ -210,14 +201,12 @@ namespace utilities
         public static void BackupEspBios()
         {
             FileUtils.DeleteDirQuietly(EspBiosBackup, true);
-            foreach (MSFT_PARTITION esp in MSFT_PARTITION.GetInstances())
+            string folder = Simulated.Machine.Load().Disks.SelectMany(d => d.Partitions)
+                .Where(p => p.GptType == Simulated.Gpt.Esp && p.DriveLetter != "")
+                .Select(p => Path.Combine(Simulated.Machine.Root(p.DriveLetter), ESP_BIOS_FOLDER)).FirstOrDefault(Directory.Exists);
+            if (folder != null)
             {
-                string folder = Path.Combine(esp.DriveLetter + @":\", ESP_BIOS_FOLDER);
-                if (CompareGuids(esp.GptType, ESP_GPT_TYPE) && esp.DriveLetter != '\0' && Directory.Exists(folder))
-                {
-                    FileUtils.CopyDirectory(folder, EspBiosBackup);
-                    return;
-                }
+                FileUtils.CopyDirectory(folder, EspBiosBackup);
             }
         }
 
