@@ -700,9 +700,7 @@ namespace OSRIUtils
 				long num5 = 0L;
 				for (int j = 0; j < list2.Count; j++)
 				{
-					// This index comes from the schema list but is used on list. The two match
-					// only while no SHRINK entry comes before it.
-					int num6 = list2[j];
+					int num6 = list2[j] - partitionSchemas.Take(list2[j]).Count((PartitionSchema ps) => string.Equals(ps.Kind, "SHRINK", StringComparison.InvariantCultureIgnoreCase));
 					if (j == list2.Count - 1)
 					{
 						list[num6].Size = num4 - num5;
@@ -710,7 +708,7 @@ namespace OSRIUtils
 					}
 					else
 					{
-						float num7 = this.ToWeightValue(partitionSchemas[num6].Weight);
+						float num7 = this.ToWeightValue(partitionSchemas[list2[j]].Weight);
 						list[num6].Size = Convert.ToInt64((float)num4 * num7);
 						list[num6].Freespace = list[num6].Size;
 						num5 += list[num6].Size;
@@ -849,11 +847,8 @@ namespace OSRIUtils
 			long result;
 			try
 			{
-				Regex regex = new Regex("[^\\d]");
-				// Match.Index is 0 both when there is no match and when the first character is a
-				// non-digit, so num is never negative. A plain number like "512" therefore returns
-				// 0 below.
-				int num = regex.Match(argSizeName).Index;
+				Regex regex = new Regex("[^\\d.]");
+				int num = regex.IsMatch(argSizeName) ? regex.Match(argSizeName).Index : -1;
 				if (num < 0)
 				{
 					result = Convert.ToInt64(argSizeName);
