@@ -128,11 +128,34 @@ namespace OSRIUtils.Tests
             AppDomain domain = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.DoCallBack(test);
+                domain.DoCallBack(new Runner { Test = test }.Run);
+                if (domain.GetData("failure") is string failure)
+                {
+                    throw new Xunit.Sdk.XunitException(failure);
+                }
             }
             finally
             {
                 AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>Brings a failure back as text, since xunit's exceptions do not cross AppDomains.</summary>
+        [Serializable]
+        private class Runner
+        {
+            public CrossAppDomainDelegate Test;
+
+            public void Run()
+            {
+                try
+                {
+                    Test();
+                }
+                catch (Exception e)
+                {
+                    AppDomain.CurrentDomain.SetData("failure", e.ToString());
+                }
             }
         }
 
