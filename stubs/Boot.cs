@@ -64,7 +64,7 @@ namespace utilities
         private const string BOOTMGR_ID = "{9dea862c-5cdd-4e70-acc1-f32b344d4795}";
         private const uint WINDOWS_BOOTMGR = 0x10100002, OS_LOADER = 0x10200003;
         private const uint APP_DEVICE = 0x11000001, APP_PATH = 0x12000002, DESCRIPTION = 0x12000004, LOCALE = 0x12000005,
-            OS_DEVICE = 0x21000001, SYSTEM_ROOT = 0x22000002;
+            OS_DEVICE = 0x21000001;
 
         /// <summary>As bcdboot: copies the OS image's boot manager to the ESP and writes the ESP's store,
         /// whose boot manager starts a loader of that OS by default.</summary>
@@ -80,7 +80,7 @@ namespace utilities
             string loader = "{" + Guid.NewGuid() + "}";
             Save(Path.Combine(esp, @"EFI\Microsoft\Boot\BCD"),
                 BootManager(esp, @"\EFI\Microsoft\Boot\bootmgfw.efi", loader),
-                Loader(loader, os, "Windows", @"\Windows\system32\winload.efi", null));
+                Loader(loader, os, os, "Windows", @"\Windows\system32\winload.efi", null));
             return true;
         }
 
@@ -94,7 +94,7 @@ namespace utilities
                 return false;
             }
             Save(storePath, BootManager(esp, @"\EFI\Torritix\SOS\bootmgfw.efi", guid),
-                Loader(guid, os, "SOS", @"\EFI\Torritix\SOS\bootx64.efi", locale));
+                Loader(guid, esp, os, "SOS", @"\EFI\Torritix\SOS\bootx64.efi", locale));
             id = guid;
             return true;
         }
@@ -105,10 +105,11 @@ namespace utilities
                 { [APP_DEVICE] = Device(esp), [APP_PATH] = path, [(uint)BCDElementType.BOOT_MGR_DEFAULT_OBJECT] = defaultId } };
         }
 
-        private static BCDObject Loader(string id, string os, string description, string path, string locale)
+        /// <summary>A loader of the program at path on the device volume, for the OS on the os volume.</summary>
+        private static BCDObject Loader(string id, string device, string os, string description, string path, string locale)
         {
             BCDObject loader = new BCDObject { Id = id, Type = OS_LOADER, Elements =
-                { [APP_DEVICE] = Device(os), [APP_PATH] = path, [DESCRIPTION] = description, [OS_DEVICE] = Device(os), [SYSTEM_ROOT] = @"\Windows" } };
+                { [APP_DEVICE] = Device(device), [APP_PATH] = path, [DESCRIPTION] = description, [OS_DEVICE] = Device(os) } };
             if (locale != null)
             {
                 loader.Elements[LOCALE] = locale;
@@ -132,7 +133,7 @@ namespace utilities
     {
         public enum ManipulationType { UEFIBootMode, DisableLegacyRom, EnableSecureBoot }
 
-        /// <summary>0 when set.</summary>
+        /// <summary>0 when set. The tool is the machine's firmware here, so toolPath is not needed.</summary>
         public static int ConfigureBIOSSettings(string toolPath, ManipulationType type)
         {
             Simulated.Machine machine = Simulated.Machine.Load();
@@ -149,41 +150,22 @@ namespace utilities
 
     public static class ProcessHelper
     {
-        /// <summary>Runs a program: its exit code when waited for (0 when not), -1 when it cannot start
-        /// or outlasts a non-zero timeout (ms).</summary>
+        /// <summary>Runs a program and waits for it: its exit code, -1 when it cannot start. The library
+        /// passes no output handler and no timeout, and always waits, so those are not modelled.</summary>
         public static int LaunchApp(string file, string args, int timeout, DataReceivedEventHandler outputHandler, string workDir, ProcessWindowStyle style, bool wait = true)
         {
-            ProcessStartInfo info = new ProcessStartInfo(file, args)
-            {
-                WorkingDirectory = workDir, WindowStyle = style, UseShellExecute = false, RedirectStandardOutput = outputHandler != null,
-            };
-            Process process;
             try
             {
-                process = Process.Start(info);
+                using (Process process = Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = workDir, WindowStyle = style, UseShellExecute = false }))
+                {
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
             }
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("LaunchApp " + file + " failed: " + ex.Message);
                 return -1;
-            }
-            using (process)
-            {
-                if (outputHandler != null)
-                {
-                    process.OutputDataReceived += outputHandler;
-                    process.BeginOutputReadLine();
-                }
-                if (!wait)
-                {
-                    return 0;
-                }
-                if (!process.WaitForExit(timeout > 0 ? timeout : -1))
-                {
-                    return -1;
-                }
-                process.WaitForExit();
-                return process.ExitCode;
             }
         }
     }

@@ -32,9 +32,9 @@ namespace Microsoft.Dism
 
 namespace Microsoft.Wim
 {
-    public enum WimMessageType { Progress, Process, Error, Warning }
+    public enum WimMessageType { Progress }
 
-    public enum WimMessageResult { Success, Skip, Abort, Done }
+    public enum WimMessageResult { Success, Abort }
 
     public class WimMessageProgress
     {
