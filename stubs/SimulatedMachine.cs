@@ -16,9 +16,15 @@
 //                               its folder / size less those (0 for a partition without file system)
 //   Gpt.Esp, Msr, Basic, Recovery: type GUIDs as MSFT_PARTITION.GptType gives them ("{...}")
 //
+// What the stand-ins read from it: the USB key's boot volume (PartitionInfoMng.GetSourceDrive, bootMode
+// USB_SOS only) is the first lettered FAT32 volume on a USB or SD disk; the OS volume
+// (OSUtilities.GetMainOSPartitionLetter) is the lettered one labelled OS; the download place of a
+// network boot (ProgramsInfo.CloudSOSDefaultDownloadPath) is the RAM disk's root "R:\"; a volume is a
+// partition with a file system or a letter; a disk has no reserved areas (partitions may start at 0).
+//
 // machine.json (camelCase; sizes and offsets in bytes):
 //   platformId, make, memoryMB, bootMode (USB_SOS | WINRE_SOS | CLOUD_SOS), ramDisk (letter of
-//   \device\SOSRamDisk), firmware { bootMode, legacyRom, secureBoot },
+//   \device\SOSRamDisk), firmware { bootMode (UEFI | Legacy), legacyRom, secureBoot } (stubs/Boot.cs),
 //   disks [ { number, model, serialNumber, size, mediaType (HDD | SSD), busType (SATA | NVMe | USB | SD),
 //            partitionStyle (GPT | MBR | RAW), partitions [ { number, offset, size, gptType ("{GUID}",
 //            "" on MBR), label, fileSystem (NTFS, FAT32, ...; "" for none), driveLetter ("E" or ""),
