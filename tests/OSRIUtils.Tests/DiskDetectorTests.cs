@@ -87,10 +87,10 @@ namespace OSRIUtils.Tests
         [Fact]
         public void LeavesOutRemovableSmallAndUnknownDisks()
         {
-            using (new MachineFixture().Disk("64G SSD USB").Disk("64G SSD SD").Disk("54G SSD SATA").Disk("64G - SATA"))
+            using (new MachineFixture().Disk("64G SSD USB").Disk("64G SSD SD").Disk("54.9G SSD SATA").Disk("64G - SATA").Disk("55G HDD SATA"))
             {
-                Assert.Equal(-1, Recommended(out List<OSRIDiskItem> disks));
-                Assert.Empty(disks);
+                Assert.Equal(4, Recommended(out List<OSRIDiskItem> disks));
+                Assert.Single(disks);
             }
         }
 
