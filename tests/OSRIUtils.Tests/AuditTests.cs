@@ -23,23 +23,15 @@ namespace OSRIUtils.Tests
         private const string Download = "F:\\";
         private static readonly XNamespace U = "urn:schemas-microsoft-com:unattend";
 
-        private readonly string m_oldDir = Directory.GetCurrentDirectory();
-        private readonly string m_tmp = Path.Combine(Path.GetTempPath(), "audit" + Guid.NewGuid().ToString("N"));
-
-        public AuditTests()
-        {
-            Directory.CreateDirectory(m_tmp);
-            Directory.SetCurrentDirectory(m_tmp);
-        }
+        private readonly MachineFixture m_pc = new MachineFixture();
 
         public void Dispose()
         {
-            Directory.SetCurrentDirectory(m_oldDir);
             foreach (string zip in new[] { ControlZip, AfterImageZip, InstallerZip })
             {
                 File.Delete(Path.Combine(Utils.ApplicationCurrentFolder, zip));
             }
-            Directory.Delete(m_tmp, true);
+            m_pc.Dispose();
         }
 
         /// <summary>A zip whose entries hold their own names.</summary>
@@ -147,7 +139,7 @@ namespace OSRIUtils.Tests
         [Fact]
         public void PrepareLaguageOOBE_ReplacesTheLocalesAndKeepsTheRest()
         {
-            string file = Path.Combine(m_tmp, "unattend.xml");
+            string file = Path.Combine(m_pc.Folder, "unattend.xml");
             new XDocument(new XElement(U + "unattend",
                 new XElement(U + "settings", new XAttribute("pass", "auditUser"),
                     new XElement(U + "component", new XAttribute("name", "Microsoft-Windows-Deployment"))),
@@ -170,7 +162,7 @@ namespace OSRIUtils.Tests
         [InlineData(true)]
         public void PrepareLaguageOOBE_CreatesAMissingFileOrComponent(bool fileExists)
         {
-            string file = Path.Combine(m_tmp, "unattend.xml");
+            string file = Path.Combine(m_pc.Folder, "unattend.xml");
             if (fileExists)
             {
                 File.WriteAllText(file, "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\"><settings pass=\"specialize\" /></unattend>");
@@ -184,7 +176,7 @@ namespace OSRIUtils.Tests
         [Fact]
         public void PrepareLaguageOOBE_EmptyLanguage_ChangesNothing()
         {
-            string file = Path.Combine(m_tmp, "unattend.xml");
+            string file = Path.Combine(m_pc.Folder, "unattend.xml");
             const string text = "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" />";
             File.WriteAllText(file, text);
 
@@ -196,7 +188,7 @@ namespace OSRIUtils.Tests
         [Fact]
         public void ExtractAllFromZip_MovesProvxmlPackagesAndSkipsBadZips()
         {
-            string sa = Path.Combine(m_tmp, "sa"), appx = Path.Combine(m_tmp, "appx");
+            string sa = Path.Combine(m_pc.Folder, "sa"), appx = Path.Combine(m_pc.Folder, "appx");
             Zip(Path.Combine(sa, "store.zip"), "pkg/store.provxml", "pkg/store.appx");
             Zip(Path.Combine(sa, "tool.zip"), "tool.msi");
             File.WriteAllText(Path.Combine(sa, "bad.zip"), "not a zip");
@@ -208,7 +200,7 @@ namespace OSRIUtils.Tests
             Assert.True(File.Exists(Path.Combine(sa, "tool", "tool.msi")));
             Assert.False(Directory.Exists(Path.Combine(appx, "tool")));
             Assert.False(Directory.Exists(Path.Combine(sa, "bad")));
-            Assert.False(AuditUtils.ExtractAllFromZip(Path.Combine(m_tmp, "none"), appx));
+            Assert.False(AuditUtils.ExtractAllFromZip(Path.Combine(m_pc.Folder, "none"), appx));
         }
 
         [Fact]
@@ -218,7 +210,7 @@ namespace OSRIUtils.Tests
             var saved = titles.ToList();
             try
             {
-                string sa = Path.Combine(m_tmp, "sa");
+                string sa = Path.Combine(m_pc.Folder, "sa");
                 foreach (string file in new[] { "helpertool/bin/Recovery-2.1.msi", "Other/other.msi", "AfterImage/readme.txt" })
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(sa, file)));
@@ -231,7 +223,7 @@ namespace OSRIUtils.Tests
                 Assert.False(titles.ContainsKey("HelperTool"));
                 Assert.False(titles.ContainsKey("other"));
                 Assert.True(titles.ContainsKey("AfterImage"));
-                Assert.False(AuditUtils.UpdateDescriptionOfMSI(Path.Combine(m_tmp, "none")));
+                Assert.False(AuditUtils.UpdateDescriptionOfMSI(Path.Combine(m_pc.Folder, "none")));
             }
             finally
             {
@@ -243,7 +235,7 @@ namespace OSRIUtils.Tests
         [Fact]
         public void DeserializeProvxmlFile_ReadsParmsAndSkipsUnreadableFiles()
         {
-            string good = Path.Combine(m_tmp, "app.provxml"), bad = Path.Combine(m_tmp, "bad.provxml");
+            string good = Path.Combine(m_pc.Folder, "app.provxml"), bad = Path.Combine(m_pc.Folder, "bad.provxml");
             File.WriteAllText(good, "<wap-provisioningdoc><characteristic type=\"AppInstall\"><characteristic type=\"AppXPackage\">"
                 + "<parm name=\"ProductID\" value=\"9ABC\" /><parm name=\"AppXPath\" value=\"app.appx\" />"
                 + "</characteristic></characteristic></wap-provisioningdoc>");
