@@ -190,9 +190,7 @@ namespace Simulated
         {
             get
             {
-                string root = Machine.Root(DriveLetter);
-                return DriveLetter == "" || !Directory.Exists(root) ? 0
-                    : (ulong)new DirectoryInfo(root).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+                return DriveLetter == "" ? 0 : (ulong)utilities.FileUtils.GetDirectorySize(new DirectoryInfo(Machine.Root(DriveLetter)), true);
             }
         }
 

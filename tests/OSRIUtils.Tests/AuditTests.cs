@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
 using utilities;
@@ -34,25 +33,9 @@ namespace OSRIUtils.Tests
             m_pc.Dispose();
         }
 
-        /// <summary>A zip whose entries hold their own names.</summary>
-        private static void Zip(string path, params string[] entries)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
-            {
-                foreach (string entry in entries)
-                {
-                    using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
-                    {
-                        writer.Write(entry);
-                    }
-                }
-            }
-        }
-
         private static void AppArchive(string name, string entry)
         {
-            Zip(Path.Combine(Utils.ApplicationCurrentFolder, name), entry);
+            Restore.Zip(Path.Combine(Utils.ApplicationCurrentFolder, name), entry, entry);
         }
 
         private static string SourceUnattend => Path.Combine(Download, @"osri\config", "unattend.xml");
@@ -189,8 +172,8 @@ namespace OSRIUtils.Tests
         public void ExtractAllFromZip_MovesProvxmlPackagesAndSkipsBadZips()
         {
             string sa = Path.Combine(m_pc.Folder, "sa"), appx = Path.Combine(m_pc.Folder, "appx");
-            Zip(Path.Combine(sa, "store.zip"), "pkg/store.provxml", "pkg/store.appx");
-            Zip(Path.Combine(sa, "tool.zip"), "tool.msi");
+            Restore.Zip(Path.Combine(sa, "store.zip"), "pkg/store.provxml", "pkg/store.provxml", "pkg/store.appx", "pkg/store.appx");
+            Restore.Zip(Path.Combine(sa, "tool.zip"), "tool.msi", "tool.msi");
             File.WriteAllText(Path.Combine(sa, "bad.zip"), "not a zip");
 
             Assert.True(AuditUtils.ExtractAllFromZip(sa, appx));
