@@ -316,6 +316,15 @@ namespace OSRIUtils
 					// letter is recorded, and its index is added to the preserve list.
 					for (int k = list.Count - 1; k >= 0; k--)
 					{
+						if (osripartitionCollection.ContainsPartition("WINRETOOLS") && !list2.Contains(osripartitionCollection["WINRETOOLS"].PartitionIndex) && !OSRIPartitionWrapper.s_isPostRecreatingProc)
+						{
+							if (osripartitionCollection.ContainsPartition("Image") && onbox_RequiredSize <= num3)
+							{
+								argSpecialPartitions.Add(PartitionType.WinRE, osripartitionCollection["WINRETOOLS"].DriveLetter);
+								list2.Add(osripartitionCollection["WINRETOOLS"].PartitionIndex);
+								LogWrapper.Logger.Info("Partioning - WINRETOOLS will not be changed as the image partition has no change.");
+							}
+						}
 						if (string.Compare(list[k].Label, "DELLSUPPORT", true) == 0)
 						{
 							if (osripartitionCollection.ContainsPartition("DELLSUPPORT"))
@@ -335,15 +344,6 @@ namespace OSRIUtils
 								argSpecialPartitions.Add(PartitionType.ESP, osripartitionCollection["ESP"].DriveLetter);
 								list2.Add(osripartitionCollection["ESP"].PartitionIndex);
 								LogWrapper.Logger.Info("Partioning - ESP has been removed from partition sehema.");
-							}
-						}
-						else if (osripartitionCollection.ContainsPartition("WINRETOOLS") && !list2.Contains(osripartitionCollection["WINRETOOLS"].PartitionIndex) && !OSRIPartitionWrapper.s_isPostRecreatingProc)
-						{
-							if (osripartitionCollection.ContainsPartition("Image") && onbox_RequiredSize <= num3)
-							{
-								argSpecialPartitions.Add(PartitionType.WinRE, osripartitionCollection["WINRETOOLS"].DriveLetter);
-								list2.Add(osripartitionCollection["WINRETOOLS"].PartitionIndex);
-								LogWrapper.Logger.Info("Partioning - WINRETOOLS will not be changed as the image partition has no change.");
 							}
 						}
 						else if (string.Compare(list[k].Label, "Image", true) == 0)

@@ -178,37 +178,38 @@ namespace OSRIUtils.Tests
         [Fact]
         public void WinreSosKeepsTheFactoryPartitionsForTheDownloadThenRebuildsTheRest()
         {
-            using (OnBox("WINRE_SOS", "ESP esp FAT32 500M S", "MSR msr - 16M", "OS basic NTFS 200G C", "WINRETOOLS recovery NTFS 1G W",
-                "Image recovery NTFS 20G I", "DELLSUPPORT recovery NTFS 2G T", "DATA basic NTFS 30G D"))
+            using (OnBox("WINRE_SOS", "ESP esp FAT32 500M S", "MSR msr - 16M", "OS basic NTFS 228.49609375G C", "WINRETOOLS recovery NTFS 1G W",
+                "Image recovery NTFS 24G I", "DELLSUPPORT recovery NTFS 2G T"))
             {
-                // DATA last: the keep loop runs from the end and spends its WINRETOOLS check on the first entry other
-                // than the support partition or the ESP; were that Image, Image would not be kept.
-                Schema(RamSchema, "ESP - FAT32 Calculate", "MSR 16M RAW", "OS 200G NTFS", "WINRETOOLS - NTFS Calculate",
-                    "Image - NTFS Calculate", "DELLSUPPORT - NTFS Calculate", "DATA - NTFS Expand");
+                Schema(RamSchema, "ESP - FAT32 Calculate", "MSR 16M RAW", "OS - NTFS Expand", "WINRETOOLS - NTFS Calculate",
+                    "Image - NTFS Calculate", "DELLSUPPORT - NTFS Calculate");
                 MachineFixture.Put(X("C:\\"));
                 MachineFixture.Put(X("I:\\"));
                 MachineFixture.Fresh(() =>
                 {
+                    OSRIPartitionWrapper.SetOnboxCloudRestoreRequitedSize(10 * G);
                     OSRIDiskDetector.ChooseDisk(0);
                     var wrapper = new OSRIPartitionWrapper();
 
-                    // First pass: support, ESP, Image (20 GB, over the 3 GB needed) and WINRETOOLS kept, OS and
-                    // MSR spared, the rest removed; it returns there for the download.
+                    // First pass: Image (24 GB, over the 13 GB needed) is kept with WINRETOOLS, the support partition
+                    // and the ESP, OS and MSR are spared: nothing changes and it returns there for the download.
                     Assert.Equal("I:\\", wrapper[PartitionType.OSImage]);
                     Assert.Equal("W:\\", wrapper[PartitionType.WinRE]);
                     Assert.Equal("C:\\", wrapper[PartitionType.OS]);
                     Assert.Equal("T:\\", wrapper[PartitionType.TorritixSupport]);
+                    Assert.Equal("S:\\", wrapper[PartitionType.ESP]);
                     Assert.Equal("ESP MSR OS WINRETOOLS Image DELLSUPPORT", Labels());
                     Assert.True(File.Exists(X("C:\\")));
+                    Assert.True(File.Exists(X("I:\\")));
 
-                    // Second pass: support, ESP and Image kept, everything else removed and the schema rebuilt.
+                    // Second pass: support, ESP and Image kept, MSR and OS rebuilt over the rest, WINRETOOLS's too.
                     OSRIPartitionWrapper.RestartPartitionRecreatingProcess();
                     Assert.Equal("C:\\", wrapper[PartitionType.OS]);
                     Assert.False(OSRIPartitionWrapper.HasPartition(PartitionType.WinRE));
                 });
 
-                Assert.Equal("ESP msr OS Image DELLSUPPORT DATA", Labels());
-                Assert.Equal(new[] { 500 * M, 16 * M, 200 * G, 20 * G, 2 * G, 256 * G - 516 * M - 223 * G }, Sizes());
+                Assert.Equal("ESP msr OS Image DELLSUPPORT", Labels());
+                Assert.Equal(new[] { 500 * M, 16 * M, 230 * G - 516 * M, 24 * G, 2 * G }, Sizes());
                 Assert.False(File.Exists(X("C:\\")));
                 Assert.True(File.Exists(X("I:\\")));
             }
