@@ -50,7 +50,14 @@ namespace UnattendUtils
 
         public bool IsExist() { return File.Exists(m_path); }
 
-        public void Init() { m_doc = XDocument.Load(m_path); }
+        public void Init()
+        {
+            // Over a stream: XDocument.Load(path) takes an "E:\..." name for a URI and opens another file under Mono.
+            using (FileStream file = File.OpenRead(m_path))
+            {
+                m_doc = XDocument.Load(file);
+            }
+        }
 
         public bool Update(string xpath, bool replace, T value)
         {

@@ -106,7 +106,7 @@ namespace OSRIUtils.Tests
 
         private static XElement InternationalCore(string unattendFile)
         {
-            return XDocument.Load(unattendFile).Descendants(U + "settings")
+            return XDocument.Parse(File.ReadAllText(unattendFile)).Descendants(U + "settings")
                 .Where(s => (string)s.Attribute("pass") == "oobeSystem").Elements(U + "component")
                 .Single(c => (string)c.Attribute("name") == "Microsoft-Windows-International-Core");
         }
@@ -122,7 +122,10 @@ namespace OSRIUtils.Tests
         [Fact]
         public void PrepareLaguageOOBE_ReplacesTheLocalesAndKeepsTheRest()
         {
-            string file = Path.Combine(m_pc.Folder, "unattend.xml");
+            // Where SetupAuditMode places it, on the OS volume E:\ (a path XDocument.Load(path) reads elsewhere).
+            m_pc.Disk("256G SSD NVMe", "OS basic NTFS 100G E");
+            string file = PlacedUnattend;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
             new XDocument(new XElement(U + "unattend",
                 new XElement(U + "settings", new XAttribute("pass", "auditUser"),
                     new XElement(U + "component", new XAttribute("name", "Microsoft-Windows-Deployment"))),
@@ -137,7 +140,7 @@ namespace OSRIUtils.Tests
             XElement component = InternationalCore(file);
             AssertLanguage(component, "fr-FR");
             Assert.Equal("en-US", (string)component.Element(U + "InputLocale"));
-            Assert.Equal(3, XDocument.Load(file).Descendants(U + "component").Count());
+            Assert.Equal(3, XDocument.Parse(File.ReadAllText(file)).Descendants(U + "component").Count());
         }
 
         [Theory]
