@@ -62,7 +62,7 @@ namespace utilities
     public class BCDGenerator
     {
         private const string BOOTMGR_ID = "{9dea862c-5cdd-4e70-acc1-f32b344d4795}";
-        private const uint WINDOWS_BOOTMGR = 0x10100002, OS_LOADER = 0x10200003;
+        private const uint OS_LOADER = 0x10200003;
         private const uint APP_DEVICE = 0x11000001, APP_PATH = 0x12000002, DESCRIPTION = 0x12000004, LOCALE = 0x12000005,
             OS_DEVICE = 0x21000001;
 
@@ -101,7 +101,7 @@ namespace utilities
 
         private static BCDObject BootManager(string esp, string path, string defaultId)
         {
-            return new BCDObject { Id = BOOTMGR_ID, Type = WINDOWS_BOOTMGR, Elements =
+            return new BCDObject { Id = BOOTMGR_ID, Type = (uint)BCDObjectType.BCDOBJECT_TYPE_FIRMWARE_BOOTMGR, Elements =
                 { [APP_DEVICE] = Device(esp), [APP_PATH] = path, [(uint)BCDElementType.BOOT_MGR_DEFAULT_OBJECT] = defaultId } };
         }
 
