@@ -140,7 +140,7 @@ namespace OSRIUtils.Tests
             XElement component = InternationalCore(file);
             AssertLanguage(component, "fr-FR");
             Assert.Equal("en-US", (string)component.Element(U + "InputLocale"));
-            Assert.Equal(3, XDocument.Parse(File.ReadAllText(file)).Descendants(U + "component").Count());
+            Assert.Equal(3, component.Document.Descendants(U + "component").Count());
         }
 
         [Theory]
