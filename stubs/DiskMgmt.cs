@@ -133,7 +133,7 @@ namespace diskmgmt
 
         private MPart Find(Machine machine)
         {
-            return machine.Disk((uint)DiskIndex)?.Partitions.FirstOrDefault(p => p.Number == PartitionIndex);
+            return machine.Disk((uint)DiskIndex)?.Part((uint)PartitionIndex);
         }
     }
 
@@ -185,7 +185,7 @@ namespace diskmgmt
         public static bool ShrinkPartition(int disk, int partition, ulong bytesToRemove)
         {
             Machine machine = Machine.Load();
-            MPart part = machine.Disk((uint)disk)?.Partitions.FirstOrDefault(p => p.Number == partition);
+            MPart part = machine.Disk((uint)disk)?.Part((uint)partition);
             if (part == null || bytesToRemove >= part.Size || part.Size - bytesToRemove < part.Used)
             {
                 return false;

@@ -5,7 +5,7 @@
 // Internal API (namespace Simulated):
 //   Machine.Load()              the description (an empty machine when there is no machine.json)
 //   machine.Save()              writes it back
-//   machine.Disk(n)             disk number n, or null
+//   machine.Disk(n)             disk number n, or null;  MDisk.Part(n): its partition number n, or null
 //   machine.Volume(letter)      the partition whose volume has that letter ("E" or "E:\"), or null
 //   machine.DiskOf(letter)      the disk holding that volume, or null
 //   machine.LetterInUse(l)      a partition or the RAM disk holds letter l
@@ -130,6 +130,11 @@ namespace Simulated
         public ulong Unallocated
         {
             get { return Size - Partitions.Aggregate(0UL, (sum, p) => sum + p.Size); }
+        }
+
+        public MPart Part(uint number)
+        {
+            return Partitions.FirstOrDefault(p => p.Number == number);
         }
 
         public MPart Create(ulong size, string gptType)

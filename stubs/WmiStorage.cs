@@ -72,8 +72,7 @@ namespace Microsoft.WMI.Storage
 
         internal MPart Find()
         {
-            MDisk disk = Machine.Load().Disk(DiskNumber);
-            return disk?.Partitions.FirstOrDefault(p => p.Number == PartitionNumber);
+            return Machine.Load().Disk(DiskNumber)?.Part(PartitionNumber);
         }
     }
 
@@ -112,7 +111,7 @@ namespace Microsoft.WMI.Storage
         {
             Machine machine = Machine.Load();
             MDisk disk = machine.Disk(DiskNumber);
-            MPart part = disk?.Partitions.FirstOrDefault(p => p.Number == PartitionNumber);
+            MPart part = disk?.Part(PartitionNumber);
             if (part == null)
             {
                 return 1;
@@ -127,7 +126,7 @@ namespace Microsoft.WMI.Storage
         {
             Machine machine = Machine.Load();
             MDisk disk = machine.Disk(DiskNumber);
-            MPart part = disk?.Partitions.FirstOrDefault(p => p.Number == PartitionNumber);
+            MPart part = disk?.Part(PartitionNumber);
             if (part == null)
             {
                 return 1;
