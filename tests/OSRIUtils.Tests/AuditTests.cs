@@ -44,8 +44,7 @@ namespace OSRIUtils.Tests
 
         private static void WriteSourceUnattend()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(SourceUnattend));
-            File.WriteAllText(SourceUnattend, "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" />");
+            Restore.Write(SourceUnattend, "<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" />");
         }
 
         [Fact]
@@ -124,8 +123,7 @@ namespace OSRIUtils.Tests
         {
             // Where SetupAuditMode places it, on the OS volume E:\ (a path XDocument.Load(path) reads elsewhere).
             m_pc.Disk("256G SSD NVMe", "OS basic NTFS 100G E");
-            string file = PlacedUnattend;
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            string file = MachineFixture.Put(PlacedUnattend);
             new XDocument(new XElement(U + "unattend",
                 new XElement(U + "settings", new XAttribute("pass", "auditUser"),
                     new XElement(U + "component", new XAttribute("name", "Microsoft-Windows-Deployment"))),
@@ -199,8 +197,7 @@ namespace OSRIUtils.Tests
                 string sa = Path.Combine(m_pc.Folder, "sa");
                 foreach (string file in new[] { "helpertool/bin/Recovery-2.1.msi", "Other/other.msi", "AfterImage/readme.txt" })
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(sa, file)));
-                    File.WriteAllText(Path.Combine(sa, file), "");
+                    Restore.Write(Path.Combine(sa, file), "");
                 }
 
                 Assert.True(AuditUtils.UpdateDescriptionOfMSI(sa));

@@ -31,9 +31,7 @@ namespace OSRIUtils.Tests
         }
 
         /// <summary>
-        /// Writes a default layout; an entry is "label size FSType kind weight type", "-" leaving one out. Under Mono
-        /// XDocument.Load takes a "G:\..." path for a Windows file URI and reads the file its LocalPath names, so a
-        /// copy goes there too.
+        /// Writes a default layout; an entry is "label size FSType kind weight type", "-" leaving one out.
         /// </summary>
         private static void Schema(string file, params string[] entries)
         {
@@ -41,10 +39,7 @@ namespace OSRIUtils.Tests
             var schema = new XElement("manifest", new XElement("Object", new XElement("disklayouts", new XElement("disklayout",
                 new XAttribute("default", "true"),
                 entries.Select(e => new XElement("partition", e.Split(' ').Select((v, i) => v == "-" ? null : new XAttribute(names[i], v))))))));
-            foreach (string path in new[] { file, new System.Uri(file).LocalPath })
-            {
-                schema.Save(MachineFixture.Put(path));
-            }
+            Restore.Schema(file, schema.ToString());
         }
 
         private static IEnumerable<Newtonsoft.Json.Linq.JToken> Partitions()

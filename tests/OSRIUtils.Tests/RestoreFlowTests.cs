@@ -63,7 +63,7 @@ namespace OSRIUtils.Tests
             MachineFixture pc = new MachineFixture("USB_SOS")
                 .Disk("128G SSD NVMe", "ESP esp FAT32 300M S", "OS basic NTFS 100G C")
                 .Disk("32G - USB MBR", "SOS - FAT32 2G F", "DATA - NTFS 28G G");
-            Schema(Path.Combine(@"G:\", "OSRI", "Config", "partition_schema_manifest.xml"), false);
+            Schema(Path.Combine(@"G:\", "OSRI", "Config", "partition_schema_manifest.xml"), Layout.Replace("SUPPORT", ""));
             OSRIDiskDetector.ChooseDisk(0);
             return pc;
         }
@@ -73,16 +73,15 @@ namespace OSRIUtils.Tests
         {
             MachineFixture pc = new MachineFixture(bootMode).Set("ramDisk", "R").Disk("256G SSD NVMe", "ESP esp FAT32 300M S",
                 "MSR msr - 16M", "OS basic NTFS 200G C", "DELLSUPPORT recovery NTFS 8G T", "Image recovery NTFS 20G I");
-            Schema(Path.Combine(@"R:\", "Config" + Path.DirectorySeparatorChar + "partition_schema_manifest.xml"), true);
+            Schema(Path.Combine(@"R:\", "Config" + Path.DirectorySeparatorChar + "partition_schema_manifest.xml"), Layout.Replace("SUPPORT", Support));
             OSRIDiskDetector.ChooseDisk(0);
             return pc;
         }
 
         /// <summary>The schema where the library looks for it. XDocument.Load takes a "G:\..." path for a
         /// Windows file URI under Mono and reads the file its LocalPath names, so a copy goes there too.</summary>
-        private static void Schema(string path, bool support)
+        public static void Schema(string path, string text)
         {
-            string text = Layout.Replace("SUPPORT", support ? Support : "");
             Write(path, text);
             Write(new Uri(path).LocalPath, text);
         }
