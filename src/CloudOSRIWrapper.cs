@@ -429,6 +429,7 @@ namespace OSRIUtils
             {
                 errMsgTag = CloudOSRIMsgTag.PartitionRecreatingError;
                 LogWrapper.Logger.Error("Partition recreation failed. Error: " + e.Message);
+                return false;
             }
 
             if (string.IsNullOrEmpty(osPar))
@@ -589,6 +590,7 @@ namespace OSRIUtils
             {
                 errMsgTag = CloudOSRIMsgTag.PartitionRecreatingError;
                 LogWrapper.Logger.Error("Partition recreation failed. Error: " + e.Message);
+                return false;
             }
 
             if (string.IsNullOrEmpty(osPar))
@@ -946,8 +948,10 @@ namespace OSRIUtils
                 // exists.
                 if (Uri.TryCreate(downloadPath, UriKind.Absolute, out uriResult))
                 {
-                    WebClient wc = new WebClient();
-                    wc.DownloadFile(downloadPath, outputSystemInfoFile);
+                    using (WebClient wc = new WebClient())
+                    {
+                        wc.DownloadFile(downloadPath, outputSystemInfoFile);
+                    }
                 }
                 else
                 {
@@ -1209,8 +1213,14 @@ namespace OSRIUtils
                 {
                     // The two flags are passed as true to AddDriver for the extracted driver
                     // folder.
-                    DismUtils.Instance.AddDriver(ses, dstDrvPath, true, true);
-                    DismUtils.Instance.CloseSessionForWimImage(ses);
+                    try
+                    {
+                        DismUtils.Instance.AddDriver(ses, dstDrvPath, true, true);
+                    }
+                    finally
+                    {
+                        DismUtils.Instance.CloseSessionForWimImage(ses);
+                    }
                 }
                 m_callback?.Invoke(CloudOSRIMsgTag.InjectDrivers, 100);
             }

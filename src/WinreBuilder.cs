@@ -301,6 +301,7 @@ namespace OSRIUtils
                     if (!FileUtils.CreateDirQuietly(winreTempPath, false))
                     {
                         LogWrapper.Logger.Error("Failed to create folder for winre util.");
+                        dismUtils.UnmountImage(mountPath2, false);
                         FileUtils.DeleteDirQuietly(mountPath, true);
                         return false;
                     }
@@ -309,6 +310,8 @@ namespace OSRIUtils
                     if (!FileUtils.CopyDirectory(winreTempPath, mountPath2))
                     {
                         LogWrapper.Logger.Error("Failed to copy winre stuffs.");
+                        dismUtils.UnmountImage(mountPath2, false);
+                        FileUtils.DeleteDirQuietly(mountPath, true);
                         return false;
                     }
 
