@@ -334,6 +334,7 @@ namespace OSRIUtils
         {                      
             try
             {
+                DSPDriveLetter = string.Empty;
                 int diskNumber;
                 // When no disk has been chosen, the null converts to an empty string, TryParse
                 // fails and disk 0 is searched.
@@ -353,8 +354,7 @@ namespace OSRIUtils
                         }
                     }
                 }
-                // DSPDriveLetter keeps its earlier value when no partition matches, including a
-                // letter from a previously chosen disk.
+                // DSPDriveLetter is empty when no partition matches.
                 LogWrapper.Logger.Debug("GetDSPPartition:" + DSPDriveLetter);
             }
             catch (Exception ex)

@@ -149,10 +149,8 @@ namespace OSRIUtils
         /// </summary>
         public static void Clean()
         {
-            // Throws NullReferenceException if no collection has been built yet, because the lists
-            // start as null.
-            s_partitions.Clear();
-            s_userCreatedPartitions.Clear();
+            s_partitions?.Clear();
+            s_userCreatedPartitions?.Clear();
             s_targetDiskSize = 0;
             // After this the indexer throws until a new instance rescans the disk.
             s_partitions = null;
@@ -217,6 +215,10 @@ namespace OSRIUtils
 
             LogWrapper.Logger.Info(String.Format("The first hidden partition's offset is {0} ({1}).",
                         iTopEdgeNotOccupiedByUserPartitionOffset, FileUtils.GetFileSizeDisplayName((long)iTopEdgeNotOccupiedByUserPartitionOffset)));
+
+            // With no hidden partition, the free space runs to the end of the disk.
+            if (iTopEdgeNotOccupiedByUserPartitionOffset == Int64.MaxValue)
+                iTopEdgeNotOccupiedByUserPartitionOffset = (long)s_targetDiskSize;
 
             //If user doesn't create partiton, return ESP partition's end offset as bottom edge occupied by user offset. 
             if (sBottomEdgeOccupiedByUserPartitionName == string.Empty)

@@ -25,7 +25,7 @@ namespace OSRIUtils
 
 
 
-        public OSRIBlankSchemaException(string argParameterName, string argKindName)
+        public OSRIBlankSchemaException(string argParameterName, string argKindName) : base(string.Empty)
 
         {
 

@@ -133,8 +133,8 @@ namespace OSRIUtils
 				return result;
 			}
 			int diskLayoutIndex = this.GetDiskLayoutIndex(partitionManifestParser.DisklayoutsData.DisklayoutList);
-			// The static map is assigned through the out parameter, so a failed run leaves a new,
-			// partly filled dictionary in place instead of null.
+			// The static map is assigned through the out parameter; a failed run sets it back to
+			// null, so the next indexer call recreates again.
 			if (this.RecreatePartitions(partitionManifestParser.DisklayoutsData.DisklayoutList[diskLayoutIndex].PartionList, out OSRIPartitionWrapper.s_specialPartitions))
 			{
 				OSRIPartitionCollection.Clean();
@@ -166,6 +166,7 @@ namespace OSRIUtils
 				result = true;
 				return result;
 			}
+			OSRIPartitionWrapper.s_specialPartitions = null;
 			LogWrapper.Logger.Error("Partioning - " + string.Format("Recreate partition failed with disk layout {0} in the partition schema.", diskLayoutIndex));
 			return result;
 		}
@@ -1177,10 +1178,8 @@ namespace OSRIUtils
 						LogWrapper.Logger.Error("Partioning - " + string.Format("Failed to shrink partition {0} of disk {1} ", msft_PARTITION.PartitionNumber, msft_PARTITION.DiskNumber));
 						return USB_FAIL_NTFS.Shrink_Partition_Fail;
 					}
-					// disk must be the MSFT_DISK for this USB, read before the shrink. Its Size
-					// and AllocatedSize are stale by now, so the free space is taken from the
-					// values read before shrinking.
-					return this.CreateNTFSPartiton(disk);
+					// The disk is read again, since the one passed in was read before the shrink.
+					return this.CreateNTFSPartiton(this.getUnallocatedSize((int)msft_PARTITION.DiskNumber, out size));
 				}
 			}
 			return USB_FAIL_NTFS.Others;

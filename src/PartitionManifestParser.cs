@@ -34,8 +34,8 @@ namespace OSRIUtils
 
 
         /// <summary>
-        /// Returns false on a missing file, a failed signature check, or any exception. A file that
-        /// loads but has no layouts still returns true.
+        /// Returns false on a missing file, a failed signature check, a manifest without its
+        /// layouts element, or any exception. A file that loads but has no layouts still returns true.
         /// </summary>
         public bool Parse(string file = null, SchemaCondition condition = SchemaCondition.None, SchemaMode mode = SchemaMode.None)
 
@@ -88,7 +88,7 @@ namespace OSRIUtils
 
                 DisklayoutsData = QueryDisklayouts(doc, condition, mode);
 
-                result = true;
+                result = DisklayoutsData != null;
 
             }
 

@@ -1,7 +1,7 @@
 // Stand-in for the generated WMI storage classes (Microsoft.WMI.Storage), over the simulated
 // machine described by machine.json in the current directory (SimulatedMachine.cs).
-// An MSFT_DISK reads its sizes and style from the machine on every access; the partition and
-// volume classes hold what the machine said when they were made and act on it by number.
+// Like WMI's objects, each class holds what the machine said when it was made (an MSFT_DISK
+// read before a change shows the old sizes); the partition classes act on it by number.
 // MSFT_PartitionToVolume links to its partition and volume by an ObjectPath (Mono's
 // ManagementPath cannot be constructed).
 using System.Collections.Generic;
@@ -17,34 +17,17 @@ namespace Microsoft.WMI.Storage
 
         public static List<MSFT_DISK> GetInstances()
         {
-            return Machine.Load().Disks.Select(d => new MSFT_DISK { Number = d.Number }).ToList();
+            return Machine.Load().Disks.Select(d => new MSFT_DISK
+            {
+                Number = d.Number, Size = d.Size, AllocatedSize = d.Size - d.Unallocated,
+                PartitionStyle = System.Enum.TryParse(d.PartitionStyle, out PartitionStyleValues style) ? style : PartitionStyleValues.Unknown,
+            }).ToList();
         }
 
         public uint Number { get; private set; }
-
-        public ulong Size
-        {
-            get { return Disk.Size; }
-        }
-
-        public ulong AllocatedSize
-        {
-            get { return Disk.Size - Disk.Unallocated; }
-        }
-
-        public PartitionStyleValues PartitionStyle
-        {
-            get
-            {
-                PartitionStyleValues style;
-                return System.Enum.TryParse(Disk.PartitionStyle, out style) ? style : PartitionStyleValues.Unknown;
-            }
-        }
-
-        internal MDisk Disk
-        {
-            get { return Machine.Load().Disk(Number); }
-        }
+        public ulong Size { get; private set; }
+        public ulong AllocatedSize { get; private set; }
+        public PartitionStyleValues PartitionStyle { get; private set; }
     }
 
     public class MSFT_PHYSICALDISK

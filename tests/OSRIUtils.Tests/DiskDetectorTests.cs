@@ -135,14 +135,14 @@ namespace OSRIUtils.Tests
                 .Disk("100G HDD SATA", "DELLSUPPORT basic NTFS 1G D")
                 .Disk("100G HDD SATA", "DELLSUPPORT recovery NTFS 1G E", "Dellsupport recovery NTFS 1G F"))
             {
-                OSRIDiskDetector.DSPDriveLetter = "Q";
-                OSRIDiskDetector.ChooseDisk(0);
-                OSRIDiskDetector.GetDSPPartition();
-                Assert.Equal("Q", OSRIDiskDetector.DSPDriveLetter);
-
                 OSRIDiskDetector.ChooseDisk(1);
                 OSRIDiskDetector.GetDSPPartition();
                 Assert.Equal("F", OSRIDiskDetector.DSPDriveLetter);
+
+                // Disk 0's partition has the label but not the type: no letter, not disk 1's.
+                OSRIDiskDetector.ChooseDisk(0);
+                OSRIDiskDetector.GetDSPPartition();
+                Assert.Equal("", OSRIDiskDetector.DSPDriveLetter);
             }
         }
     }

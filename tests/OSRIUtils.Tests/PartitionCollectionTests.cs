@@ -46,6 +46,7 @@ namespace OSRIUtils.Tests
         [InlineData(150, "ESP esp FAT32 1G", "MSR msr - 1G", "OS basic NTFS 48G")]       // nothing after the OS: to the disk's end
         [InlineData(10, "ESP esp FAT32 1G", "free 10G", "Image recovery NTFS 10G")]   // no basic data: from the ESP to the next partition
         [InlineData(11, "free 11G", "Image recovery NTFS 10G")]                       // nor ESP: up to the first hidden partition
+        [InlineData(199, "ESP esp FAT32 1G")]                                         // nor hidden partition: to the disk's end
         public void MeasuresTheUnallocatedSpaceAfterTheLastUserPartition(int gigabytes, params string[] layout)
         {
             using (new MachineFixture().Disk("200G HDD SATA", layout))

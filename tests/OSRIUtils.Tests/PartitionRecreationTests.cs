@@ -239,20 +239,23 @@ namespace OSRIUtils.Tests
         [Theory]
         [InlineData("- 2G NTFS Calculate")]  // a CALCULATE entry that is not RAW needs a label
         [InlineData("Extra 2G NTFS")]        // a label of no known kind needs a GUID or a type
-        public void ASchemaEntryWithoutLabelOrGuidFailsTheRecreation(string entry)
+        public void ASchemaEntryWithoutLabelOrGuidFailsTheRecreationUntilTheSchemaIsMended(string entry)
         {
             using (Usb("OS basic NTFS 256G C"))
             {
                 Schema(UsbSchema, "ESP 500M FAT32", entry, "OS - NTFS");
-                string before = File.ReadAllText("machine.json");
                 MachineFixture.Fresh(() =>
                 {
+                    string before = File.ReadAllText("machine.json");
                     OSRIDiskDetector.ChooseDisk(0);
                     Assert.Throws<OSRIApplySchemaException>(() => new OSRIPartitionWrapper()[PartitionType.OS]);
-                });
+                    Assert.Equal(before, File.ReadAllText("machine.json"));
+                    Assert.Contains("doesn't have a value", File.ReadAllText(Path.Combine("logs", "osri.log")));
 
-                Assert.Equal(before, File.ReadAllText("machine.json"));
-                Assert.Contains("OSRIBlankSchemaException", File.ReadAllText(Path.Combine("logs", "osri.log")));
+                    // The failed run leaves no letters behind: the next look-up recreates.
+                    Schema(UsbSchema, "ESP 500M FAT32", "OS - NTFS");
+                    Assert.Equal("D:\\", new OSRIPartitionWrapper()[PartitionType.OS]);
+                });
             }
         }
     }
