@@ -54,14 +54,19 @@ namespace OSRIUtils
             errorMessage = string.Empty;
 
             Mutex sFMMutex = null;
+            bool mutexOwned = false;
             try
             {
                 // A null result is only possible if construction throws. Other exceptions from the
                 // constructor are not caught here.
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
+                // Gives up after 500 ms. Failure here returns false without touching the file.
+                mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
             catch (AbandonedMutexException abandonedMuteXE)
             {
+                // The last owner ended without releasing it; the wait still gives it to this thread.
+                mutexOwned = true;
             }
 
             if (sFMMutex == null)
@@ -70,33 +75,40 @@ namespace OSRIUtils
                 return false;
             }
 
-            // Gives up after 500 ms. Failure here returns false without touching the file.
-            if (sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS))
+            if (mutexOwned)
             {
-                bool savePass = false;
-
-                AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
-                if (GetStatusData(ref statusData, out errorMessage))
+                try
                 {
-                    statusData.CurrentInstallerIndex = argCurrentIndex + 1;
+                    bool savePass = false;
+
+                    AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
+                    if (GetStatusData(ref statusData, out errorMessage))
+                    {
+                        statusData.CurrentInstallerIndex = argCurrentIndex + 1;
 
 
-                    Boolean[] installationResults = statusData.InstallationResults;
-                    // Grows the array by one each call. Results start empty and gain one entry per
-                    // call.
-                    Array.Resize(ref installationResults, installationResults.Length + 1);
-                    installationResults[installationResults.Length - 1] = argInstallationSucceed;
-                    statusData.InstallationResults = installationResults;
+                        Boolean[] installationResults = statusData.InstallationResults;
+                        // Grows the array by one each call. Results start empty and gain one entry per
+                        // call.
+                        Array.Resize(ref installationResults, installationResults.Length + 1);
+                        installationResults[installationResults.Length - 1] = argInstallationSucceed;
+                        statusData.InstallationResults = installationResults;
 
-                    savePass = this.SaveStatusData(statusData, out errorMessage);
+                        savePass = this.SaveStatusData(statusData, out errorMessage);
+                    }
+
+                    return savePass;
                 }
-
-                // Release the mutex.
-                sFMMutex.ReleaseMutex();
-                return savePass;
+                finally
+                {
+                    // Release the mutex.
+                    sFMMutex.ReleaseMutex();
+                    sFMMutex.Close();
+                }
             }
             else
             {
+                sFMMutex.Close();
                 errorMessage = "System was unable to update status file.";
                 return false;
             }
@@ -114,12 +126,15 @@ namespace OSRIUtils
             errorMessage = string.Empty;
 
             Mutex sFMMutex = null;
+            bool mutexOwned = false;
             try
             {
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
+                mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
             catch (AbandonedMutexException abandonedMuteXE)
             {
+                mutexOwned = true;
             }
 
             if (sFMMutex == null)
@@ -128,36 +143,44 @@ namespace OSRIUtils
                 return AuditInstllationStatus.Failed;
             }
 
-            if (sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS))
+            if (mutexOwned)
             {
-                // Static callers may run before any instance has set the path.
-                InitializeStatusDataPath();
+                try
+                {
+                    // Static callers may run before any instance has set the path.
+                    InitializeStatusDataPath();
 
-                AuditInstllationStatus retStatus = AuditInstllationStatus.Failed;
-                if (!File.Exists(s_statusDataPath))
-                {
-                    retStatus = AuditInstllationStatus.Unstarted;
-                }
-                else
-                {
-                    AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
-                    if (GetStatusData(ref statusData, out errorMessage))
+                    AuditInstllationStatus retStatus = AuditInstllationStatus.Failed;
+                    if (!File.Exists(s_statusDataPath))
                     {
-                        argCurrentStatusIndex = statusData.CurrentInstallerIndex;
-                        retStatus = AuditInstllationStatus.Succeed;
+                        retStatus = AuditInstllationStatus.Unstarted;
                     }
                     else
                     {
-                        retStatus = AuditInstllationStatus.Failed;
+                        AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
+                        if (GetStatusData(ref statusData, out errorMessage))
+                        {
+                            argCurrentStatusIndex = statusData.CurrentInstallerIndex;
+                            retStatus = AuditInstllationStatus.Succeed;
+                        }
+                        else
+                        {
+                            retStatus = AuditInstllationStatus.Failed;
+                        }
                     }
-                }
 
-                // Release the mutex.
-                sFMMutex.ReleaseMutex();
-                return retStatus;
+                    return retStatus;
+                }
+                finally
+                {
+                    // Release the mutex.
+                    sFMMutex.ReleaseMutex();
+                    sFMMutex.Close();
+                }
             }
             else
             {
+                sFMMutex.Close();
                 errorMessage = "System was unable to access status file.";
                 return AuditInstllationStatus.Failed;
             }
@@ -175,12 +198,15 @@ namespace OSRIUtils
             argInstallerResult = false;
 
             Mutex sFMMutex = null;
+            bool mutexOwned = false;
             try
             {
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
+                mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
             catch (AbandonedMutexException abandonedMuteXE)
             {
+                mutexOwned = true;
             }
 
             if (sFMMutex == null)
@@ -189,38 +215,46 @@ namespace OSRIUtils
                 return AuditInstllationStatus.Failed;
             }
 
-            if (sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS))
+            if (mutexOwned)
             {
-                InitializeStatusDataPath();
+                try
+                {
+                    InitializeStatusDataPath();
 
-                AuditInstllationStatus retStatus = AuditInstllationStatus.Failed;
-                if (!File.Exists(s_statusDataPath))
-                {
-                    retStatus = AuditInstllationStatus.Unstarted;
-                }
-                else
-                {
-                    AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
-                    if (GetStatusData(ref statusData, out errorMessage))
+                    AuditInstllationStatus retStatus = AuditInstllationStatus.Failed;
+                    if (!File.Exists(s_statusDataPath))
                     {
-                        if (argInstallerIndex < 0 || argInstallerIndex >= statusData.InstallationResults.Length)
+                        retStatus = AuditInstllationStatus.Unstarted;
+                    }
+                    else
+                    {
+                        AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
+                        if (GetStatusData(ref statusData, out errorMessage))
                         {
-                            errorMessage = "Index of installer is out of the range of the installer list.";
-                        }
-                        else
-                        {
-                           argInstallerResult = statusData.InstallationResults[argInstallerIndex];
-                           retStatus = AuditInstllationStatus.Succeed;
+                            if (argInstallerIndex < 0 || argInstallerIndex >= statusData.InstallationResults.Length)
+                            {
+                                errorMessage = "Index of installer is out of the range of the installer list.";
+                            }
+                            else
+                            {
+                               argInstallerResult = statusData.InstallationResults[argInstallerIndex];
+                               retStatus = AuditInstllationStatus.Succeed;
+                            }
                         }
                     }
-                }
 
-                // Release the mutex.
-                sFMMutex.ReleaseMutex();
-                return retStatus;
+                    return retStatus;
+                }
+                finally
+                {
+                    // Release the mutex.
+                    sFMMutex.ReleaseMutex();
+                    sFMMutex.Close();
+                }
             }
             else
             {
+                sFMMutex.Close();
                 errorMessage = "System was unable to access status file.";
                 return AuditInstllationStatus.Failed;
             }
@@ -232,12 +266,15 @@ namespace OSRIUtils
         public static void RemoveStatusData()
         {
             Mutex sFMMutex = null;
+            bool mutexOwned = false;
             try
             {
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
+                mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
             catch (AbandonedMutexException abandonedMuteXE)
             {
+                mutexOwned = true;
             }
 
             if (sFMMutex == null)
@@ -248,20 +285,27 @@ namespace OSRIUtils
                 return;
             }
 
-            if (sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS))
+            if (mutexOwned)
             {
-                InitializeStatusDataPath();
-
-                if(!FileUtils.DeleteFileQuietly(s_statusDataPath))
+                try
                 {
-                    LogWrapper.Logger.Error(string.Format("System was unable to delete audit status file at {0}.", s_statusDataPath));
-                }
+                    InitializeStatusDataPath();
 
-                // Release the mutex.
-                sFMMutex.ReleaseMutex();
+                    if(!FileUtils.DeleteFileQuietly(s_statusDataPath))
+                    {
+                        LogWrapper.Logger.Error(string.Format("System was unable to delete audit status file at {0}.", s_statusDataPath));
+                    }
+                }
+                finally
+                {
+                    // Release the mutex.
+                    sFMMutex.ReleaseMutex();
+                    sFMMutex.Close();
+                }
             }
             else
             {
+                sFMMutex.Close();
                 LogWrapper.Logger.Error(string.Format("System was unable to delete audit status file at {0}.", s_statusDataPath));
             }
         }
@@ -345,7 +389,15 @@ namespace OSRIUtils
                 // serializer. This matches SaveStatusData, which writes with the default encoding.
                 MemoryStream statusDatailMStream = new MemoryStream(Encoding.UTF8.GetBytes(statusDatailJsonText));
                 DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(AuditInstallerStatusDatum)); 
-                argStatusData = jsonSerializer.ReadObject(statusDatailMStream) as AuditInstallerStatusDatum;
+                try
+                {
+                    argStatusData = jsonSerializer.ReadObject(statusDatailMStream) as AuditInstallerStatusDatum;
+                }
+                catch (Exception ex)
+                {
+                    readPass = false;
+                    errorMessage = "Error occured when parse audit installer status data. Error: " + ex.Message;
+                }
                 statusDatailMStream.Close();
             }
 

@@ -242,6 +242,7 @@ namespace OSRIUtils
         /// <returns>True indicates success, otherwise failure.</returns>
         public static bool ExtractAllFromZip(string sourcePath, string appxDestPath)
         {
+            bool copyPass = true;
             try
             {
                 if (!Directory.Exists(sourcePath))
@@ -270,6 +271,7 @@ namespace OSRIUtils
                             if (!FileUtils.CopyDirectory(unZipPath, desPath))
                             {
                                 LogWrapper.Logger.Warn("AuditUitls ExtractAllFromZip, failed copy " + unZipPath + " to " + desPath + "!");
+                                copyPass = false;
                             }
 
                             FileUtils.DeleteDirQuietly(unZipPath, true);
@@ -291,7 +293,7 @@ namespace OSRIUtils
                 return false;
             }
             
-            return true;
+            return copyPass;
         }
 
         /// <summary>

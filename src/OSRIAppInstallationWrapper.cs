@@ -57,7 +57,7 @@ namespace OSRIUtils
                 var supportedExcaliburApps = AuditInstallerConsts.ExcludedExcaliburAppDict.Keys;
                 if (supportedExcaliburApps.Contains(a))
                 {
-                    m_excludedExcaliburApps.Add(a, AuditInstallerConsts.ExcludedExcaliburAppDict[a]);
+                    m_excludedExcaliburApps[a] = AuditInstallerConsts.ExcludedExcaliburAppDict[a];
                 }
                 else
                 {
@@ -100,7 +100,11 @@ namespace OSRIUtils
             // GetDirectoryName keeps only the folder part; the .msi file name is not used to pick
             // a file.
             string strAuditInstallerHelperAppSrcDir = Path.GetDirectoryName(Path.Combine(srcDriverRoot, "apps\\bin\\osri\\HelperTool.msi"));
-            if (CopyInstallerApps(strAuditInstallerHelperAppSrcDir, strAuditInstallerHelperAppTargetDir, new string[] { AuditInstallerConsts.APPS_INSTALLER_EXTENSION_SUFFIX_MSI }, out argErrorMessage, out installers) && installers == 0)
+            if (!CopyInstallerApps(strAuditInstallerHelperAppSrcDir, strAuditInstallerHelperAppTargetDir, new string[] { AuditInstallerConsts.APPS_INSTALLER_EXTENSION_SUFFIX_MSI }, out argErrorMessage, out installers))
+            {
+                Logger.Warn("Copy helper installers failed. " + argErrorMessage);
+            }
+            else if (installers == 0)
             {
                 Logger.Warn("There is no helper installer found in folder " + strAuditInstallerHelperAppTargetDir);
             }
@@ -394,9 +398,9 @@ namespace OSRIUtils
 
         /// <summary>
         /// Produces "&lt;AuditInstaller&gt; 0 &lt;index&gt; &lt;command&gt;". For an .msi in
-        /// "X:\torritix\apps\a.msi" the command is "msiexec.exe /i c:\torritix\apps\a.msi /QN /Le
-        /// c:\torritix\apps\logs\a.msi.log". Dup exes get "/factoryinstall /s"; other exes get
-        /// "/quiet /s /norestart /install".
+        /// "X:\torritix\apps\a.msi" the command is "msiexec.exe /i "c:\torritix\apps\a.msi" /QN /Le
+        /// "c:\torritix\apps\logs\a.msi.log"", paths quoted. Dup exes get "/factoryinstall /s"; other
+        /// exes get "/quiet /s /norestart /install".
         /// </summary>
         private string BuildInstallerPathInUnattendXml(FileInfo argInstallerFile, uint argInstallerIndex, bool isDup = false)
         {
@@ -417,12 +421,12 @@ namespace OSRIUtils
                 sb.Append(" ");
                 sb.Append("msiexec.exe");
                 sb.Append(" ");
-                sb.Append(string.Format(@"/i {0} /QN /Le {1}", installerPath, installerPath64));
+                sb.Append(string.Format(@"/i ""{0}"" /QN /Le ""{1}""", installerPath, installerPath64));
             }
             else
             {
                 sb.Append(" ");
-                sb.Append(installerPath);
+                sb.Append("\"" + installerPath + "\"");
                 if (isDup)
                 {
                     sb.Append(@" /factoryinstall /s");
@@ -699,11 +703,11 @@ namespace OSRIUtils
             {
                 FileInfo objFile = new FileInfo(installerFiles[i]);
                 // A file is skipped when its description is empty (see GetInstallerDescription) or
-                // when that description already appears in any earlier command's Path. An
+                // when an earlier command has the same description. An
                 // installer with the same base name in both the helper folder and the dup folder
                 // is therefore added only once. The helper folder is scanned first, so its copy
                 // wins.
-                if (string.IsNullOrEmpty(GetInstallerDescription(objFile)) || runsynccmds.Exists(p => { return p.Path.Contains(GetInstallerDescription(objFile)); }))
+                if (string.IsNullOrEmpty(GetInstallerDescription(objFile)) || runsynccmds.Exists(p => { return string.Equals(p.Description, GetInstallerDescription(objFile), StringComparison.OrdinalIgnoreCase); }))
                 {
                     continue;
                 }
@@ -755,7 +759,7 @@ namespace OSRIUtils
 
                     sb.Append("msiexec.exe");
                     sb.Append(" ");
-                    sb.Append(string.Format(@"/p {0} /QN /Le {1}", installerPath, installerPath64));
+                    sb.Append(string.Format(@"/p ""{0}"" /QN /Le ""{1}""", installerPath, installerPath64));
                     return sb.ToString();
                 }
             }
@@ -800,6 +804,7 @@ namespace OSRIUtils
                     string AppxPath = null;
                     string LicensePath = null;
                     string DependencyPackages = null;
+                    bool bFileMissing = false;
 
                     List<Parm> strParmList = objProvxmlDefinitions[i]?.Characteristic?.SubCharacteristic?.Parm;
 
@@ -820,15 +825,24 @@ namespace OSRIUtils
                         if (item.Name.Equals(csAppxProvxml.AppXPath_Parm, StringComparison.OrdinalIgnoreCase))
                         {
                             // FirstOrDefault returns null when the named file is missing under the
-                            // appx folder. .FullName then throws, and the catch at the end
-                            // abandons this provxml and every one after it.
-                            string appxfile = appxParentDir.EnumerateFiles(Path.GetFileName(item.Value), SearchOption.AllDirectories).FirstOrDefault().FullName;
+                            // appx folder; this provxml then gets no command, and the next is read.
+                            string appxfile = appxParentDir.EnumerateFiles(Path.GetFileName(item.Value), SearchOption.AllDirectories).FirstOrDefault()?.FullName;
+                            if (appxfile == null)
+                            {
+                                bFileMissing = true;
+                                break;
+                            }
                             string AppxPathInUnattendXml = Path.Combine(m_mainOSDriveName, appxfile.Substring(Path.GetPathRoot(appxfile).Length));
                             AppxPath = vcAppxDism.PackagePathCmd + AppxPathInUnattendXml;
                         }
                         else if (item.Name.Equals(csAppxProvxml.LicensePath_Parm, StringComparison.OrdinalIgnoreCase))
                         {
-                            string licensefile = appxParentDir.EnumerateFiles(Path.GetFileName(item.Value), SearchOption.AllDirectories).FirstOrDefault().FullName;
+                            string licensefile = appxParentDir.EnumerateFiles(Path.GetFileName(item.Value), SearchOption.AllDirectories).FirstOrDefault()?.FullName;
+                            if (licensefile == null)
+                            {
+                                bFileMissing = true;
+                                break;
+                            }
                             string LicensePathInUnattendXml = Path.Combine(m_mainOSDriveName, licensefile.Substring(Path.GetPathRoot(licensefile).Length));
                             LicensePath = vcAppxDism.LicensePathCmd + LicensePathInUnattendXml;
                         }
@@ -847,7 +861,12 @@ namespace OSRIUtils
                             }
                             foreach (string packageName in strDependencyPackageNames)
                             {
-                                string dependencyFile = appxParentDir.EnumerateFiles(packageName + csAppxProvxml.AppxFileSuffix, SearchOption.AllDirectories).FirstOrDefault().FullName;
+                                string dependencyFile = appxParentDir.EnumerateFiles(packageName + csAppxProvxml.AppxFileSuffix, SearchOption.AllDirectories).FirstOrDefault()?.FullName;
+                                if (dependencyFile == null)
+                                {
+                                    bFileMissing = true;
+                                    break;
+                                }
                                 string dependencyPathInUnattendXml = Path.Combine(m_mainOSDriveName, dependencyFile.Substring(Path.GetPathRoot(dependencyFile).Length));
                                 DependencyPackages += vcAppxDism.DependencyPackagePath + dependencyPathInUnattendXml;
                             }
@@ -858,7 +877,11 @@ namespace OSRIUtils
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(AppxPath))
+                    if (bFileMissing)
+                    {
+                        Logger.Warn($"OSRIAppInstallationWrapper BuildAppxAppInstallerList, a file named in {objProvxmlDefinitions[i].ProvxmlFullName} is missing.");
+                    }
+                    else if (!string.IsNullOrEmpty(AppxPath))
                     {
                         // DISM needs either a license or the skip-license switch, so the skip
                         // switch is used when no license parm was found.
@@ -886,7 +909,7 @@ namespace OSRIUtils
                         sb.Append("0");
                         sb.Append(" ");
                         sb.Append(intIndex++);
-                        sb.Append(" " + AppxBatchFile);
+                        sb.Append(" \"" + AppxBatchFile + "\"");
                         Logger.Debug("Appx app:" + AppxFileName + " installation command in unattend.xml is:" + sb.ToString());
 
                         // Commands longer than 259 characters are dropped rather than truncated.
