@@ -1003,6 +1003,12 @@ namespace OSRIUtils
 
             DISMAppxParameter vcAppxDism = new DISMAppxParameter();
             string strBatFilePath = Path.Combine(batSavedPath, strBatFileName + vcAppxDism.BatchInstall_Suffix);
+            // A name another app's batch file already took (the same AUMIDs file, or the unknown
+            // app's name) falls back to a GUID too, so no batch file is overwritten.
+            if (File.Exists(strBatFilePath))
+            {
+                strBatFilePath = Path.Combine(batSavedPath, Guid.NewGuid().ToString() + vcAppxDism.BatchInstall_Suffix);
+            }
 
             try
             {
