@@ -186,20 +186,14 @@ namespace OSRIUtils
 			}
 			else
 			{
-				int num = -1;
+				int usbDiskNumber = -1;
 				string sourceDrive = PartitionInfoMng.GetSourceDrive();
-				string text = this.GetNTFSVolumeLetterInUSB(sourceDrive, out num);
-				if (string.IsNullOrEmpty(text))
+				string usbNTFSDriveName = this.GetNTFSVolumeLetterInUSB(sourceDrive, out usbDiskNumber);
+				if (string.IsNullOrEmpty(usbNTFSDriveName))
 				{
 					throw new Exception("System cannot find the Cloud SOS USB while doing cloud restore.");
 				}
-				schemaLocalPath = Path.Combine(new string[]
-				{
-					text, 
-					"OSRI", 
-					"Config", 
-					"partition_schema_manifest.xml"
-				});
+				schemaLocalPath = Path.Combine(usbNTFSDriveName, "OSRI", "Config", "partition_schema_manifest.xml");
 				if (!File.Exists(schemaLocalPath))
 				{
 					return false;
@@ -214,24 +208,24 @@ namespace OSRIUtils
 		/// </summary>
 		private int GetDiskLayoutIndex(List<Disklayout> diskLayouts)
 		{
-			int num = diskLayouts.FindIndex(delegate(Disklayout layout)
+			int defaultIndex = diskLayouts.FindIndex(delegate(Disklayout layout)
 			{
 				return layout.IsDefault;
 			});
-			if (num <= -1)
+			if (defaultIndex <= -1)
 			{
 				return 0;
 			}
-			return num;
+			return defaultIndex;
 		}
 		
 		private ulong GetOnbox_RequiredSize()
 		{
 			// The required Image size is the on-box size plus a 3 GiB buffer. Example: 20 GiB
 			// needed gives 23 GiB.
-			ulong num = (ulong)(OSRIPartitionWrapper.s_onboxRequiredSize + 3221225472L);
-			LogWrapper.Logger.Info("Partioning - System needs to have an Image partition of size " + FileUtils.GetFileSizeDisplayName((long)num));
-			return num;
+			ulong requiredSize = (ulong)OSRIPartitionWrapper.s_onboxRequiredSize + ONBOX_IMAGE_PARTITION_BUFFER_SIZE;
+			LogWrapper.Logger.Info("Partioning - System needs to have an Image partition of size " + FileUtils.GetFileSizeDisplayName((long)requiredSize));
+			return requiredSize;
 		}
 		
 		/// <summary>
@@ -242,7 +236,6 @@ namespace OSRIUtils
 		private bool RecreatePartitions(List<PartitionSchema> partitionSchemas, out Dictionary<PartitionType, string> argSpecialPartitions)
 		{
 			bool result = false;
-			argSpecialPartitions = null;
 			argSpecialPartitions = new Dictionary<PartitionType, string>();
 			try
 			{
@@ -252,16 +245,16 @@ namespace OSRIUtils
 					LogWrapper.Logger.Info("Partioning - " + string.Format("No disks on the target machine so that the recreation of partition cannot be continued."));
 					return false;
 				}
-				int? num2 = OSRIDiskDetector.CurrentDiskNumber();
+				int? chosenDiskNumber = OSRIDiskDetector.CurrentDiskNumber();
 				diskmgmt.Disk disk = null;
-				if (num2 == null)
+				if (chosenDiskNumber == null)
 				{
 					LogWrapper.Logger.Info("Partioning - " + string.Format("No disks are chosen to perform the OSRI."));
 					return false;
 				}
 				for (int j = 0; j < allDisks.Count; j++)
 				{
-					if ((int)allDisks[j].Number == num2.Value)
+					if ((int)allDisks[j].Number == chosenDiskNumber.Value)
 					{
 						disk = allDisks[j];
 						break;
@@ -272,9 +265,9 @@ namespace OSRIUtils
 					LogWrapper.Logger.Error("Partioning - " + string.Format("Unable to find a disk that meets size criteria."));
 					return false;
 				}
-				int num = (int)disk.Number;
-				OSRIPartitionWrapper.s_targetDiskNumber = num;
-				OSRIPartitionCollection osripartitionCollection = new OSRIPartitionCollection((uint)num);
+				int diskNumber = (int)disk.Number;
+				OSRIPartitionWrapper.s_targetDiskNumber = diskNumber;
+				OSRIPartitionCollection osripartitionCollection = new OSRIPartitionCollection((uint)diskNumber);
 				// WINRETOOLS is taken out of the schema list here. This edits the caller's parsed
 				// list in place. It is never built from the schema; an existing WINRETOOLS
 				// partition can only be preserved.
@@ -282,90 +275,87 @@ namespace OSRIUtils
 				partitionSchemas.Remove(partitionSchema);
 				this.FormatPartitionSchemas(partitionSchemas, osripartitionCollection);
 				long totalDiskSizeInByte = 0L;
-				List<diskmgmt.Partition> list = this.FormatPartitions(partitionSchemas, Convert.ToInt64(disk.Size), num, out totalDiskSizeInByte);
-				bool flag = false;
+				List<diskmgmt.Partition> partitionsToBuild = this.FormatPartitions(partitionSchemas, Convert.ToInt64(disk.Size), diskNumber, out totalDiskSizeInByte);
+				bool cleanWholeDisk = false;
 				if (this.m_bootMode == SOSBootMode.CLOUD_SOS && !OSRIPartitionWrapper.s_isPostRecreatingProc)
 				{
 					// In Cloud SOS on the first pass, the disk is wiped fully unless both ESP and
 					// DELLSUPPORT pass IsTorritixPartitionForCloudSos. The result is also stored
 					// so the next RestartPartitionRecreatingProcess call is skipped.
-					flag = (!osripartitionCollection.IsTorritixPartitionForCloudSos("ESP") || !osripartitionCollection.IsTorritixPartitionForCloudSos("DELLSUPPORT"));
-					LogWrapper.Logger.Info(string.Format("Should we clean the disk for cloud SOS? {0}", flag));
+					cleanWholeDisk = (!osripartitionCollection.IsTorritixPartitionForCloudSos("ESP") || !osripartitionCollection.IsTorritixPartitionForCloudSos("DELLSUPPORT"));
+					LogWrapper.Logger.Info(string.Format("Should we clean the disk for cloud SOS? {0}", cleanWholeDisk));
 				}
-				OSRIPartitionWrapper.s_skipPostRecreatingProcForCloudSos = flag;
+				OSRIPartitionWrapper.s_skipPostRecreatingProcForCloudSos = cleanWholeDisk;
 				this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(OSRIPartitioningStatus.Deleting));
-				string text = string.Empty;
-				if (this.m_bootMode == SOSBootMode.WINRE_SOS || (this.m_bootMode == SOSBootMode.CLOUD_SOS && !flag))
+				string errorMessage = string.Empty;
+				if (this.m_bootMode == SOSBootMode.WINRE_SOS || (this.m_bootMode == SOSBootMode.CLOUD_SOS && !cleanWholeDisk))
 				{
-					ulong num3 = 0UL;
+					ulong existingImageSize = 0UL;
 					ulong onbox_RequiredSize = this.GetOnbox_RequiredSize();
 					LogWrapper.Logger.Info("Partioning - OSRI requires Image partition to have at least " + FileUtils.GetFileSizeDisplayName((long)onbox_RequiredSize) + ".");
 					if (osripartitionCollection.ContainsPartition("Image"))
 					{
-						num3 = (ulong)osripartitionCollection["Image"].Size;
-						LogWrapper.Logger.Info("Partioning - The total size of existing Image partition is " + FileUtils.GetFileSizeDisplayName((long)num3));
+						existingImageSize = (ulong)osripartitionCollection["Image"].Size;
+						LogWrapper.Logger.Info("Partioning - The total size of existing Image partition is " + FileUtils.GetFileSizeDisplayName((long)existingImageSize));
 					}
 					else
 					{
 						LogWrapper.Logger.Info("Partioning - There is no Image partition on target disk.");
 					}
-					List<int> list2 = new List<int>();
-					bool flag2 = false;
-					long num4 = 0L;
+					List<int> preservedPartitionNumbers = new List<int>();
+					bool imageKept = false;
 					// Walks the schema list backwards so RemoveAt(k) does not shift the indexes
 					// still to be visited. Each kept partition is removed from the build list, its
 					// letter is recorded, and its index is added to the preserve list.
-					for (int k = list.Count - 1; k >= 0; k--)
+					for (int k = partitionsToBuild.Count - 1; k >= 0; k--)
 					{
-						if (osripartitionCollection.ContainsPartition("WINRETOOLS") && !list2.Contains(osripartitionCollection["WINRETOOLS"].PartitionIndex) && !OSRIPartitionWrapper.s_isPostRecreatingProc)
+						if (osripartitionCollection.ContainsPartition("WINRETOOLS") && !preservedPartitionNumbers.Contains(osripartitionCollection["WINRETOOLS"].PartitionIndex) && !OSRIPartitionWrapper.s_isPostRecreatingProc)
 						{
-							if (osripartitionCollection.ContainsPartition("Image") && onbox_RequiredSize <= num3)
+							if (osripartitionCollection.ContainsPartition("Image") && onbox_RequiredSize <= existingImageSize)
 							{
 								argSpecialPartitions.Add(PartitionType.WinRE, osripartitionCollection["WINRETOOLS"].DriveLetter);
-								list2.Add(osripartitionCollection["WINRETOOLS"].PartitionIndex);
+								preservedPartitionNumbers.Add(osripartitionCollection["WINRETOOLS"].PartitionIndex);
 								LogWrapper.Logger.Info("Partioning - WINRETOOLS will not be changed as the image partition has no change.");
 							}
 						}
-						if (string.Compare(list[k].Label, "DELLSUPPORT", true) == 0)
+						if (string.Compare(partitionsToBuild[k].Label, "DELLSUPPORT", true) == 0)
 						{
 							if (osripartitionCollection.ContainsPartition("DELLSUPPORT"))
 							{
-								num4 += list[k].Size;
-								list.RemoveAt(k);
+								partitionsToBuild.RemoveAt(k);
 								argSpecialPartitions.Add(PartitionType.TorritixSupport, osripartitionCollection["DELLSUPPORT"].DriveLetter);
-								list2.Add(osripartitionCollection["DELLSUPPORT"].PartitionIndex);
+								preservedPartitionNumbers.Add(osripartitionCollection["DELLSUPPORT"].PartitionIndex);
 								LogWrapper.Logger.Info("Partioning - DSP has been removed from partition sehema.");
 							}
 						}
-						else if (string.Compare(list[k].Label, "ESP", true) == 0)
+						else if (string.Compare(partitionsToBuild[k].Label, "ESP", true) == 0)
 						{
 							if (osripartitionCollection.ContainsPartition("ESP"))
 							{
-								list.RemoveAt(k);
+								partitionsToBuild.RemoveAt(k);
 								argSpecialPartitions.Add(PartitionType.ESP, osripartitionCollection["ESP"].DriveLetter);
-								list2.Add(osripartitionCollection["ESP"].PartitionIndex);
+								preservedPartitionNumbers.Add(osripartitionCollection["ESP"].PartitionIndex);
 								LogWrapper.Logger.Info("Partioning - ESP has been removed from partition sehema.");
 							}
 						}
-						else if (string.Compare(list[k].Label, "Image", true) == 0)
+						else if (string.Compare(partitionsToBuild[k].Label, "Image", true) == 0)
 						{
 							// The Image partition is kept when it is already at least the required
 							// size and a support partition exists, or always in the
 							// post-recreating pass.
-							if ((onbox_RequiredSize <= num3 && osripartitionCollection.ContainsPartition("DELLSUPPORT")) || OSRIPartitionWrapper.s_isPostRecreatingProc)
+							if ((onbox_RequiredSize <= existingImageSize && osripartitionCollection.ContainsPartition("DELLSUPPORT")) || OSRIPartitionWrapper.s_isPostRecreatingProc)
 							{
-								num4 += list[k].Size;
-								list.RemoveAt(k);
+								partitionsToBuild.RemoveAt(k);
 								argSpecialPartitions.Add(PartitionType.OSImage, osripartitionCollection["Image"].DriveLetter);
-								list2.Add(osripartitionCollection["Image"].PartitionIndex);
-								flag2 = true;
+								preservedPartitionNumbers.Add(osripartitionCollection["Image"].PartitionIndex);
+								imageKept = true;
 								LogWrapper.Logger.Info("Partioning - Image has been removed from partition sehema.");
 							}
 						}
-						else if (string.Compare(list[k].Label, "OS", true) == 0 && this.m_bootMode == SOSBootMode.WINRE_SOS && CloudOSRIWrapper.Instance.IsInplaceBackup)
+						else if (string.Compare(partitionsToBuild[k].Label, "OS", true) == 0 && this.m_bootMode == SOSBootMode.WINRE_SOS && CloudOSRIWrapper.Instance.IsInplaceBackup)
 						{
-							list.RemoveAt(k);
-							list2.Add(osripartitionCollection["OS"].PartitionIndex);
+							partitionsToBuild.RemoveAt(k);
+							preservedPartitionNumbers.Add(osripartitionCollection["OS"].PartitionIndex);
 							LogWrapper.Logger.Info("Partioning - OS has been removed from partition sehema.");
 						}
 					}
@@ -375,18 +365,18 @@ namespace OSRIUtils
 					{
 						if (osripartitionCollection.ContainsPartition("OS"))
 						{
-							list2.Add(osripartitionCollection["OS"].PartitionIndex);
+							preservedPartitionNumbers.Add(osripartitionCollection["OS"].PartitionIndex);
 						}
 						if (osripartitionCollection.ContainsPartition("MSR"))
 						{
-							list2.Add(osripartitionCollection["MSR"].PartitionIndex);
+							preservedPartitionNumbers.Add(osripartitionCollection["MSR"].PartitionIndex);
 						}
 					}
-					this.RemovePartitionsForRecreating((uint)num, list2);
+					this.RemovePartitionsForRecreating((uint)diskNumber, preservedPartitionNumbers);
 					// When Image was kept on the first pass, the method returns after deleting,
 					// with the OS letter recorded. Layout recreation is left to the pass that
 					// RestartPartitionRecreatingProcess arms.
-					if (flag2 && !OSRIPartitionWrapper.s_isPostRecreatingProc)
+					if (imageKept && !OSRIPartitionWrapper.s_isPostRecreatingProc)
 					{
 						LogWrapper.Logger.Info("Partioning - System will be pending for OSRI download and them to process partition recreation.");
 						if (osripartitionCollection.ContainsPartition("OS"))
@@ -399,157 +389,157 @@ namespace OSRIUtils
 					// The collection is rebuilt after deletions so that offsets and free space
 					// reflect the disk as it is now.
 					OSRIPartitionCollection.Clean();
-					osripartitionCollection = new OSRIPartitionCollection((uint)num);
-					LogWrapper.Logger.Info("Partioning - " + string.Format("System's got {0} partitions from schema, and is going to format disk {1} in order to recreate these partitions on it.", list.Count, num));
-					string text2 = string.Empty;
-					long num5 = 0L;
+					osripartitionCollection = new OSRIPartitionCollection((uint)diskNumber);
+					LogWrapper.Logger.Info("Partioning - " + string.Format("System's got {0} partitions from schema, and is going to format disk {1} in order to recreate these partitions on it.", partitionsToBuild.Count, diskNumber));
+					string newLetter = string.Empty;
+					long preCreatingOffset = 0L;
 					if (!OSRIPartitionWrapper.s_isPostRecreatingProc)
 					{
-						num5 = this.GetPreCreatingOffset(list);
-						long preCreatingSpaceInBytes = this.GetPreCreatingSpaceInBytes(list, num5);
-						long num6 = osripartitionCollection.GetUserAffectedUnallocatedFreeSpaceSizeInBytes();
+						preCreatingOffset = this.GetPreCreatingOffset(partitionsToBuild);
+						long preCreatingSpaceInBytes = this.GetPreCreatingSpaceInBytes(partitionsToBuild, preCreatingOffset);
+						long unallocatedSize = osripartitionCollection.GetUserAffectedUnallocatedFreeSpaceSizeInBytes();
 						// This compares unallocated space with the space the tail partitions need.
 						// Any surplus becomes a temporary primary partition, so the tail is built
 						// at the end of the disk. Any shortfall is covered first by deleting
 						// partitions in front of the offset, then by shrinking the last basic-data
 						// partition.
-						LogWrapper.Logger.Info("Partioning - " + string.Format("lngUnallocatedSize: {0}, lngPreCreatingTotalRequiredSize: {1}", num6, preCreatingSpaceInBytes));
-						if (num6 > preCreatingSpaceInBytes)
+						LogWrapper.Logger.Info("Partioning - " + string.Format("lngUnallocatedSize: {0}, lngPreCreatingTotalRequiredSize: {1}", unallocatedSize, preCreatingSpaceInBytes));
+						if (unallocatedSize > preCreatingSpaceInBytes)
 						{
 							LogWrapper.Logger.Info("Partioning - Now creating temporary partition.");
 							// The temporary partition takes exactly the surplus, so the schema
 							// partitions built next use up what is left.
-							PartitionUtils.CreatePrimaryPartition((uint)num, (ulong)(num6 - preCreatingSpaceInBytes), true, 0UL);
+							PartitionUtils.CreatePrimaryPartition((uint)diskNumber, (ulong)(unallocatedSize - preCreatingSpaceInBytes), true, 0UL);
 						}
-						else if (num6 < preCreatingSpaceInBytes)
+						else if (unallocatedSize < preCreatingSpaceInBytes)
 						{
-							// num6 is passed by ref and comes back larger by the size of every
+							// unallocatedSize is passed by ref and comes back larger by the size of every
 							// partition deleted, so it must be compared with the requirement
 							// again.
-							this.RemovePreCreatingPartitions((uint)num, (ulong)num5, list2, ref num6);
-							if (num6 < preCreatingSpaceInBytes)
+							this.RemovePreCreatingPartitions((uint)diskNumber, (ulong)preCreatingOffset, preservedPartitionNumbers, ref unallocatedSize);
+							if (unallocatedSize < preCreatingSpaceInBytes)
 							{
-								this.ShrinkFromTheLastBasicDataPartition((uint)num, (ulong)num5, preCreatingSpaceInBytes - num6);
+								this.ShrinkFromTheLastBasicDataPartition((uint)diskNumber, (ulong)preCreatingOffset, preCreatingSpaceInBytes - unallocatedSize);
 							}
-							else if (num6 > preCreatingSpaceInBytes)
+							else if (unallocatedSize > preCreatingSpaceInBytes)
 							{
 								LogWrapper.Logger.Info("Partioning - Now creating temporary partition.");
-								PartitionUtils.CreatePrimaryPartition((uint)num, (ulong)(num6 - preCreatingSpaceInBytes), true, 0UL);
+								PartitionUtils.CreatePrimaryPartition((uint)diskNumber, (ulong)(unallocatedSize - preCreatingSpaceInBytes), true, 0UL);
 							}
 						}
 					}
-					for (int l = 0; l < list.Count; l++)
+					for (int l = 0; l < partitionsToBuild.Count; l++)
 					{
 						// Outside the post-recreating pass, only partitions at or past the
 						// pre-creating offset are built. Those in front are kept or were handled
 						// above.
-						if (OSRIPartitionWrapper.s_isPostRecreatingProc || list[l].Offset >= num5)
+						if (OSRIPartitionWrapper.s_isPostRecreatingProc || partitionsToBuild[l].Offset >= preCreatingOffset)
 						{
-							this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(l, list.Count));
-							bool flag3 = false;
-							if (string.IsNullOrEmpty(list[l].Label))
+							this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(l, partitionsToBuild.Count));
+							bool assignLetter = false;
+							if (string.IsNullOrEmpty(partitionsToBuild[l].Label))
 							{
 								LogWrapper.Logger.Warn("Partioning - System found that one partition in schema doesn't have its label specified.");
 							}
-							else if (this.IsSpecialPartition(list[l]))
+							else if (this.IsSpecialPartition(partitionsToBuild[l]))
 							{
-								flag3 = true;
-								LogWrapper.Logger.Info("Partioning - " + string.Format("System will assign letter for partition {0}.", list[l].Label));
+								assignLetter = true;
+								LogWrapper.Logger.Info("Partioning - " + string.Format("System will assign letter for partition {0}.", partitionsToBuild[l].Label));
 							}
 							else
 							{
-								LogWrapper.Logger.Info("Partioning - " + string.Format("System will not assign letter for partition {0}, because it was not viewed as a special partition.", list[l].Label));
+								LogWrapper.Logger.Info("Partioning - " + string.Format("System will not assign letter for partition {0}, because it was not viewed as a special partition.", partitionsToBuild[l].Label));
 							}
-							ulong argAllocatedSpace = (ulong)list[l].Size;
+							ulong allocatedSpace = (ulong)partitionsToBuild[l].Size;
 							// The last partition gets 0 here, which the create call receives as
 							// its size.
-							if (l == list.Count - 1)
+							if (l == partitionsToBuild.Count - 1)
 							{
-								argAllocatedSpace = 0UL;
+								allocatedSpace = 0UL;
 							}
-							this.BuildPartition(list[l], list[l].FileSystem != FileSystem.RAW, flag3, argAllocatedSpace, ref text2, false);
-							if (flag3)
+							this.BuildPartition(partitionsToBuild[l], partitionsToBuild[l].FileSystem != FileSystem.RAW, assignLetter, allocatedSpace, ref newLetter, false);
+							if (assignLetter)
 							{
-								PartitionType partitionType = PartitionInfoMng.GetPartitionType(list[l].Label);
+								PartitionType partitionType = PartitionInfoMng.GetPartitionType(partitionsToBuild[l].Label);
 								if (partitionType != PartitionType.Unknown)
 								{
 									if (argSpecialPartitions == null)
 									{
 										argSpecialPartitions = new Dictionary<PartitionType, string>();
 									}
-									argSpecialPartitions.Add(partitionType, text2);
+									argSpecialPartitions.Add(partitionType, newLetter);
 								}
-								if (!string.IsNullOrEmpty(text2))
+								if (!string.IsNullOrEmpty(newLetter))
 								{
 									// After a lettered partition is built, the letter string
 									// becomes the next character, e.g. "E" becomes "F".
 									// BuildPartition replaces it anyway whenever it assigns a
 									// letter.
-									text2 = Convert.ToString((char)(text2[0] + '\u0001'));
+									newLetter = Convert.ToString((char)(newLetter[0] + '\u0001'));
 								}
 							}
-							LogWrapper.Logger.Info("Partioning - OSRI has successfully created partition " + list[l].Label + " on drive " + text2 + " for on-box cloud restore process.");
+							LogWrapper.Logger.Info("Partioning - OSRI has successfully created partition " + partitionsToBuild[l].Label + " on drive " + newLetter + " for on-box cloud restore process.");
 						}
 					}
 					OSRIPartitionCollection.Clean();
-					osripartitionCollection = new OSRIPartitionCollection((uint)num);
+					osripartitionCollection = new OSRIPartitionCollection((uint)diskNumber);
 					LogWrapper.Logger.Info("Partioning - OSRI has finished the process on disk partitioning for on-box cloud restore.");
 				}
-				else if (this.m_bootMode == SOSBootMode.USB_SOS || (this.m_bootMode == SOSBootMode.CLOUD_SOS && flag))
+				else if (this.m_bootMode == SOSBootMode.USB_SOS || (this.m_bootMode == SOSBootMode.CLOUD_SOS && cleanWholeDisk))
 				{
-					LogWrapper.Logger.Info("Partioning - " + string.Format("System's got {0} partitions from schema, and is going to format disk {1} in order to recreate these partitions on it.", list.Count, num));
-					if (!this.FullyDeleteDisk(num, out text))
+					LogWrapper.Logger.Info("Partioning - " + string.Format("System's got {0} partitions from schema, and is going to format disk {1} in order to recreate these partitions on it.", partitionsToBuild.Count, diskNumber));
+					if (!this.FullyDeleteDisk(diskNumber, out errorMessage))
 					{
-						LogWrapper.Logger.Error("Partioning - " + text);
+						LogWrapper.Logger.Error("Partioning - " + errorMessage);
 						result = false;
 						return result;
 					}
-					string text3 = string.Empty;
-					for (int m = 0; m < list.Count; m++)
+					string newLetter = string.Empty;
+					for (int m = 0; m < partitionsToBuild.Count; m++)
 					{
-						this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(m, list.Count));
-						bool flag4 = false;
-						if (string.IsNullOrEmpty(list[m].Label))
+						this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(m, partitionsToBuild.Count));
+						bool assignLetter = false;
+						if (string.IsNullOrEmpty(partitionsToBuild[m].Label))
 						{
 							LogWrapper.Logger.Warn("Partioning - System found that one partition in schema doesn't have its label specified.");
 						}
-						else if (this.IsSpecialPartition(list[m]))
+						else if (this.IsSpecialPartition(partitionsToBuild[m]))
 						{
-							flag4 = true;
-							LogWrapper.Logger.Info("Partioning - " + string.Format("System will assign letter for partition {0}.", list[m].Label));
+							assignLetter = true;
+							LogWrapper.Logger.Info("Partioning - " + string.Format("System will assign letter for partition {0}.", partitionsToBuild[m].Label));
 						}
 						else
 						{
-							LogWrapper.Logger.Info("Partioning - " + string.Format("System will not assign letter for partition {0}, because it was not viewed as a special partition.", list[m].Label));
+							LogWrapper.Logger.Info("Partioning - " + string.Format("System will not assign letter for partition {0}, because it was not viewed as a special partition.", partitionsToBuild[m].Label));
 						}
-						ulong argAllocatedSpace2 = (ulong)list[m].Size;
-						if (m == list.Count - 1)
+						ulong allocatedSpace = (ulong)partitionsToBuild[m].Size;
+						if (m == partitionsToBuild.Count - 1)
 						{
 							// In the full-wipe path, the last partition gets the disk's free size
 							// minus the SHRINK amount that FormatPartitions returned, so that
 							// amount stays unallocated.
-							argAllocatedSpace2 = DiskUtils.GetDiskFreeSizeInBytes((uint)num) - (ulong)totalDiskSizeInByte;
+							allocatedSpace = DiskUtils.GetDiskFreeSizeInBytes((uint)diskNumber) - (ulong)totalDiskSizeInByte;
 						}
-						this.BuildPartition(list[m], list[m].FileSystem != FileSystem.RAW, flag4, argAllocatedSpace2, ref text3, true);
-						if (flag4)
+						this.BuildPartition(partitionsToBuild[m], partitionsToBuild[m].FileSystem != FileSystem.RAW, assignLetter, allocatedSpace, ref newLetter, true);
+						if (assignLetter)
 						{
-							PartitionType partitionType2 = PartitionInfoMng.GetPartitionType(list[m].Label);
-							if (partitionType2 != PartitionType.Unknown)
+							PartitionType partitionType = PartitionInfoMng.GetPartitionType(partitionsToBuild[m].Label);
+							if (partitionType != PartitionType.Unknown)
 							{
 								if (argSpecialPartitions == null)
 								{
 									argSpecialPartitions = new Dictionary<PartitionType, string>();
 								}
-								argSpecialPartitions.Add(partitionType2, text3);
+								argSpecialPartitions.Add(partitionType, newLetter);
 							}
-							if (!string.IsNullOrEmpty(text3))
+							if (!string.IsNullOrEmpty(newLetter))
 							{
-								text3 = Convert.ToString((char)(text3[0] + '\u0001'));
+								newLetter = Convert.ToString((char)(newLetter[0] + '\u0001'));
 							}
 						}
 					}
 				}
-				this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(list.Count, list.Count));
+				this.OnRecreating.Invoke(this, new OSRIPartitioningEventArgs(partitionsToBuild.Count, partitionsToBuild.Count));
 				result = true;
 			}
 			catch (Exception ex)
@@ -576,75 +566,75 @@ namespace OSRIUtils
 		private long FormatPartitionSchemas(List<PartitionSchema> partitionSchemas, OSRIPartitionCollection diskPartitions = null)
 		{
 			PartitionCalculatingSettingReader partitionCalculatingSettingReader = new PartitionCalculatingSettingReader(diskPartitions);
-			long num = 0L;
-			bool flag = false;
+			long totalSize = 0L;
+			bool hasExpand = false;
 			for (int i = 0; i < partitionSchemas.Count; i++)
 			{
-				string argFileSystemTypeSchema = this.ToFileSystemTypeString(partitionSchemas[i].FSType);
-				bool flag2 = false;
-				long num2 = this.ToStorageSize(partitionSchemas[i].Size, out flag2);
-				string text = (partitionSchemas[i].GUID == null) ? string.Empty : partitionSchemas[i].GUID;
-				string text2 = (partitionSchemas[i].Label == null) ? string.Empty : partitionSchemas[i].Label;
-				string text3 = (partitionSchemas[i].Type == null) ? string.Empty : partitionSchemas[i].Type.ToUpper(OSRIPartitionWrapper.ENCULTURE);
-				string text4 = (partitionSchemas[i].Kind == null) ? string.Empty : partitionSchemas[i].Kind.ToUpper(OSRIPartitionWrapper.ENCULTURE);
-				if (text == string.Empty)
+				string fileSystemType = this.ToFileSystemTypeString(partitionSchemas[i].FSType);
+				bool isBufferSize = false;
+				long size = this.ToStorageSize(partitionSchemas[i].Size, out isBufferSize);
+				string guid = (partitionSchemas[i].GUID == null) ? string.Empty : partitionSchemas[i].GUID;
+				string label = (partitionSchemas[i].Label == null) ? string.Empty : partitionSchemas[i].Label;
+				string type = (partitionSchemas[i].Type == null) ? string.Empty : partitionSchemas[i].Type.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				string kind = (partitionSchemas[i].Kind == null) ? string.Empty : partitionSchemas[i].Kind.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				if (guid == string.Empty)
 				{
-					text = this.MatchPartitionTypeID(text3);
+					guid = this.MatchPartitionTypeID(type);
 				}
-				if (text4 == "CALCULATE")
+				if (kind == "CALCULATE")
 				{
-					if (text2 == string.Empty)
+					if (label == string.Empty)
 					{
-						if (!(argFileSystemTypeSchema.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "RAW"))
+						if (!(fileSystemType.ToUpper(OSRIPartitionWrapper.ENCULTURE) == "RAW"))
 						{
 							throw new OSRIBlankSchemaException("Label", "Calculate");
 						}
 						// A CALCULATE entry with no label must be RAW. It is sized as total memory
 						// times 1 MiB, e.g. 16384 gives 16 GiB.
-						num2 = (long)SystemInfo.GetTotalMemSize() * 1048576L;
+						size = (long)SystemInfo.GetTotalMemSize() * SizeValueConst.ONE_MB;
 					}
 					else
 					{
-						long num3 = 0L;
+						long calculatedSize = 0L;
 						// The calculated size is applied only when no weight is set, and either
 						// the size was empty or zero, or it was a "+" buffer. A buffer is added to
 						// the calculated size; otherwise the calculated size replaces it.
-						if (partitionCalculatingSettingReader.MatchPartitionSize(text2, out num3) && ((!flag2 && num2 == 0L && string.IsNullOrEmpty(partitionSchemas[i].Weight)) || (flag2 && string.IsNullOrEmpty(partitionSchemas[i].Weight))))
+						if (partitionCalculatingSettingReader.MatchPartitionSize(label, out calculatedSize) && ((!isBufferSize && size == 0L && string.IsNullOrEmpty(partitionSchemas[i].Weight)) || (isBufferSize && string.IsNullOrEmpty(partitionSchemas[i].Weight))))
 						{
-							if (flag2)
+							if (isBufferSize)
 							{
-								num2 += num3;
+								size += calculatedSize;
 							}
 							else
 							{
-								num2 = num3;
+								size = calculatedSize;
 							}
 						}
 					}
 				}
-				else if (text4 == "EXPAND")
+				else if (kind == "EXPAND")
 				{
-					flag = true;
+					hasExpand = true;
 				}
-				num += num2;
-				if (argFileSystemTypeSchema == string.Empty)
+				totalSize += size;
+				if (fileSystemType == string.Empty)
 				{
-					throw new OSRIBlankSchemaException("FSType", text4);
+					throw new OSRIBlankSchemaException("FSType", kind);
 				}
 				// Every kind except SHRINK must end up with a GUID, taken either from the schema
 				// or from its Type.
-				if (text4 != "SHRINK" && text == string.Empty)
+				if (kind != "SHRINK" && guid == string.Empty)
 				{
-					throw new OSRIBlankSchemaException("GUID", text4);
+					throw new OSRIBlankSchemaException("GUID", kind);
 				}
-				partitionSchemas[i].FSType = argFileSystemTypeSchema;
-				partitionSchemas[i].Size = num2.ToString();
+				partitionSchemas[i].FSType = fileSystemType;
+				partitionSchemas[i].Size = size.ToString();
 			}
-			if (flag)
+			if (hasExpand)
 			{
-				num += this.GetMinimalExpandSizeInBytes();
+				totalSize += this.GetMinimalExpandSizeInBytes();
 			}
-			return num;
+			return totalSize;
 		}
 		
 		/// <summary>
@@ -654,77 +644,77 @@ namespace OSRIUtils
 		private List<diskmgmt.Partition> FormatPartitions(List<PartitionSchema> partitionSchemas, long argTotalDiskSizeInByte, int argDiskNumber, out long argRemainUnallocated)
 		{
 			argRemainUnallocated = 0L;
-			List<diskmgmt.Partition> list = new List<diskmgmt.Partition>();
+			List<diskmgmt.Partition> partitions = new List<diskmgmt.Partition>();
 			PartitionCalculatingSettingReader partitionCalculatingSettingReader = new PartitionCalculatingSettingReader(null);
-			long num = 0L;
-			List<int> list2 = new List<int>();
+			long totalSchemaSize = 0L;
+			List<int> expandIndexes = new List<int>();
 			for (int i = 0; i < partitionSchemas.Count; i++)
 			{
-				bool argBootable = false;
-				string argDriveLetter = string.Empty;
-				string argFileSystem = partitionSchemas[i].FSType;
-				long num2 = Convert.ToInt64(partitionSchemas[i].Size);
-				string text = (partitionSchemas[i].GUID == null) ? string.Empty : partitionSchemas[i].GUID;
-				string text2 = (partitionSchemas[i].Label == null) ? string.Empty : partitionSchemas[i].Label;
-				long argOffset = -1L;
-				int num3 = (partitionSchemas[i].Index == null) ? -1 : Convert.ToInt32(partitionSchemas[i].Index);
-				long argFreespace = num2;
-				ManagementObject argPartitionObject = null;
-				ManagementObject argDiskObject = null;
-				string text3 = (partitionSchemas[i].Type == null) ? string.Empty : partitionSchemas[i].Type.ToUpper(OSRIPartitionWrapper.ENCULTURE);
-				string text4 = (partitionSchemas[i].Kind == null) ? string.Empty : partitionSchemas[i].Kind.ToUpper(OSRIPartitionWrapper.ENCULTURE);
-				if (text == string.Empty)
+				bool bootable = false;
+				string driveLetter = string.Empty;
+				string fileSystem = partitionSchemas[i].FSType;
+				long size = Convert.ToInt64(partitionSchemas[i].Size);
+				string guid = (partitionSchemas[i].GUID == null) ? string.Empty : partitionSchemas[i].GUID;
+				string label = (partitionSchemas[i].Label == null) ? string.Empty : partitionSchemas[i].Label;
+				long offset = -1L;
+				int index = (partitionSchemas[i].Index == null) ? -1 : Convert.ToInt32(partitionSchemas[i].Index);
+				long freespace = size;
+				ManagementObject partitionObject = null;
+				ManagementObject diskObject = null;
+				string type = (partitionSchemas[i].Type == null) ? string.Empty : partitionSchemas[i].Type.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				string kind = (partitionSchemas[i].Kind == null) ? string.Empty : partitionSchemas[i].Kind.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+				if (guid == string.Empty)
 				{
-					text = this.MatchPartitionTypeID(text3);
+					guid = this.MatchPartitionTypeID(type);
 				}
-				if (text4 == "EXPAND")
+				if (kind == "EXPAND")
 				{
-					list2.Add(i);
+					expandIndexes.Add(i);
 				}
-				num += argFreespace;
-				if (text4 == "SHRINK")
+				totalSchemaSize += freespace;
+				if (kind == "SHRINK")
 				{
-					argRemainUnallocated = argFreespace;
+					argRemainUnallocated = freespace;
 				}
 				else
 				{
-					diskmgmt.Partition item = new diskmgmt.Partition(argBootable, argDiskNumber, argDriveLetter, argFileSystem, num2, text, text2, argOffset, num3, argFreespace, text, argPartitionObject, argDiskObject);
-					list.Add(item);
+					diskmgmt.Partition partition = new diskmgmt.Partition(bootable, argDiskNumber, driveLetter, fileSystem, size, guid, label, offset, index, freespace, guid, partitionObject, diskObject);
+					partitions.Add(partition);
 				}
 			}
-			if (list2.Count > 0)
+			if (expandIndexes.Count > 0)
 			{
 				// The remainder is the disk size minus every schema size, including SHRINK. Every
 				// EXPAND entry except the last gets remainder × weight, and the last gets whatever
 				// is left. Example: 400 GB left with weights 25% and none gives 100 GB and 300 GB.
-				long num4 = argTotalDiskSizeInByte - num;
-				long num5 = 0L;
-				for (int j = 0; j < list2.Count; j++)
+				long remainder = argTotalDiskSizeInByte - totalSchemaSize;
+				long assignedSize = 0L;
+				for (int j = 0; j < expandIndexes.Count; j++)
 				{
-					int num6 = list2[j] - partitionSchemas.Take(list2[j]).Count((PartitionSchema ps) => string.Equals(ps.Kind, "SHRINK", StringComparison.InvariantCultureIgnoreCase));
-					if (j == list2.Count - 1)
+					int partitionIndex = expandIndexes[j] - partitionSchemas.Take(expandIndexes[j]).Count((PartitionSchema ps) => string.Equals(ps.Kind, "SHRINK", StringComparison.InvariantCultureIgnoreCase));
+					if (j == expandIndexes.Count - 1)
 					{
-						list[num6].Size = num4 - num5;
-						list[num6].Freespace = list[num6].Size;
+						partitions[partitionIndex].Size = remainder - assignedSize;
+						partitions[partitionIndex].Freespace = partitions[partitionIndex].Size;
 					}
 					else
 					{
-						float num7 = this.ToWeightValue(partitionSchemas[list2[j]].Weight);
-						list[num6].Size = Convert.ToInt64((float)num4 * num7);
-						list[num6].Freespace = list[num6].Size;
-						num5 += list[num6].Size;
+						float weight = this.ToWeightValue(partitionSchemas[expandIndexes[j]].Weight);
+						partitions[partitionIndex].Size = Convert.ToInt64(remainder * weight);
+						partitions[partitionIndex].Freespace = partitions[partitionIndex].Size;
+						assignedSize += partitions[partitionIndex].Size;
 					}
 				}
 			}
 			// Offsets are laid out back to back from 0 in list order. These are logical positions
 			// used by GetPreCreatingOffset, not disk offsets.
-			long num8 = 0L;
-			for (int k = 0; k < list.Count; k++)
+			long nextOffset = 0L;
+			for (int k = 0; k < partitions.Count; k++)
 			{
-				list[k].Offset = num8;
-				num8 += list[k].Size;
+				partitions[k].Offset = nextOffset;
+				nextOffset += partitions[k].Size;
 			}
-			return list;
+			return partitions;
 		}
 		
 		/// <summary>
@@ -791,34 +781,30 @@ namespace OSRIUtils
 			{
 				return FileSystem.Unknown.ToString();
 			}
-			string text = argFileSystemTypeSchema.ToUpper(OSRIPartitionWrapper.ENCULTURE);
-			string text2 = text;
-			if (text2 != null)
+			string fileSystemType = argFileSystemTypeSchema.ToUpper(OSRIPartitionWrapper.ENCULTURE);
+			if (fileSystemType == "EXFAT")
 			{
-				if (text2 == "EXFAT")
-				{
-					return FileSystem.exFAT.ToString();
-				}
-				if (text2 == "FAT")
-				{
-					return FileSystem.FAT.ToString();
-				}
-				if (text2 == "FAT32")
-				{
-					return FileSystem.FAT32.ToString();
-				}
-				if (text2 == "NTFS")
-				{
-					return FileSystem.NTFS.ToString();
-				}
-				if (text2 == "REFS")
-				{
-					return FileSystem.REFS.ToString();
-				}
-				if (text2 == "RAW")
-				{
-					return FileSystem.RAW.ToString();
-				}
+				return FileSystem.exFAT.ToString();
+			}
+			if (fileSystemType == "FAT")
+			{
+				return FileSystem.FAT.ToString();
+			}
+			if (fileSystemType == "FAT32")
+			{
+				return FileSystem.FAT32.ToString();
+			}
+			if (fileSystemType == "NTFS")
+			{
+				return FileSystem.NTFS.ToString();
+			}
+			if (fileSystemType == "REFS")
+			{
+				return FileSystem.REFS.ToString();
+			}
+			if (fileSystemType == "RAW")
+			{
+				return FileSystem.RAW.ToString();
 			}
 			return FileSystem.Unknown.ToString();
 		}
@@ -849,50 +835,37 @@ namespace OSRIUtils
 			try
 			{
 				Regex regex = new Regex("[^\\d.]");
-				int num = regex.IsMatch(argSizeName) ? regex.Match(argSizeName).Index : -1;
-				if (num < 0)
+				int unitIndex = regex.IsMatch(argSizeName) ? regex.Match(argSizeName).Index : -1;
+				if (unitIndex < 0)
 				{
 					result = Convert.ToInt64(argSizeName);
 				}
 				else
 				{
-					if (num == 0 || num <= 0 || num >= argSizeName.Length)
+					if (unitIndex <= 0 || unitIndex >= argSizeName.Length)
 					{
 						return 0L;
 					}
-					string value = argSizeName.Substring(0, num);
-					string text = argSizeName.Substring(num);
-					double num2 = Convert.ToDouble(value);
-					string a = text.ToUpper(OSRIPartitionWrapper.ENCULTURE);
-					if (a != null)
+					string number = argSizeName.Substring(0, unitIndex);
+					string unit = argSizeName.Substring(unitIndex).ToUpper(OSRIPartitionWrapper.ENCULTURE);
+					double size = Convert.ToDouble(number);
+					if (unit == "G" || unit == "GB")
 					{
-						if (!(a == "G") && !(a == "GB"))
-						{
-							if (!(a == "K") && !(a == "KB"))
-							{
-								if (!(a == "M") && !(a == "MB"))
-								{
-									if (a == "T" || a == "TB")
-									{
-										num2 *= 1099511627776.0;
-									}
-								}
-								else
-								{
-									num2 *= 1048576.0;
-								}
-							}
-							else
-							{
-								num2 *= 1024.0;
-							}
-						}
-						else
-						{
-							num2 *= 1073741824.0;
-						}
+						size *= SizeValueConst.ONE_GB;
 					}
-					result = (long)num2;
+					else if (unit == "K" || unit == "KB")
+					{
+						size *= SizeValueConst.ONE_KB;
+					}
+					else if (unit == "M" || unit == "MB")
+					{
+						size *= SizeValueConst.ONE_MB;
+					}
+					else if (unit == "T" || unit == "TB")
+					{
+						size *= SizeValueConst.ONE_TB;
+					}
+					result = (long)size;
 				}
 			}
 			catch (Exception ex)
@@ -916,10 +889,10 @@ namespace OSRIUtils
 			float result;
 			try
 			{
-				int num = argWeightName.IndexOf('%');
-				if (num > 0)
+				int percentIndex = argWeightName.IndexOf('%');
+				if (percentIndex > 0)
 				{
-					result = Convert.ToSingle(argWeightName.Substring(0, num)) / 100f;
+					result = Convert.ToSingle(argWeightName.Substring(0, percentIndex)) / 100f;
 				}
 				else
 				{
@@ -939,32 +912,23 @@ namespace OSRIUtils
 		/// </summary>
 		private string MatchPartitionTypeID(string argPartitionTypeName)
 		{
-			string result;
-			if (argPartitionTypeName != null)
+			if (argPartitionTypeName == "PRIMARY")
 			{
-				if (argPartitionTypeName == "PRIMARY")
-				{
-					result = "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7";
-					return result;
-				}
-				if (argPartitionTypeName == "RECOVERY")
-				{
-					result = "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
-					return result;
-				}
-				if (argPartitionTypeName == "RESERVED")
-				{
-					result = "E3C9E316-0B5C-4DB8-817D-F92DF00215AE";
-					return result;
-				}
-				if (argPartitionTypeName == "SYSTEM")
-				{
-					result = "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
-					return result;
-				}
+				return "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7";
 			}
-			result = string.Empty;
-			return result;
+			if (argPartitionTypeName == "RECOVERY")
+			{
+				return "DE94BBA4-06D1-4D40-A16A-BFD50179D6AC";
+			}
+			if (argPartitionTypeName == "RESERVED")
+			{
+				return "E3C9E316-0B5C-4DB8-817D-F92DF00215AE";
+			}
+			if (argPartitionTypeName == "SYSTEM")
+			{
+				return "C12A7328-F81F-11D2-BA4B-00A0C93EC93B";
+			}
+			return string.Empty;
 		}
 		
 		private long GetMinimalExpandSizeInBytes()
@@ -1037,52 +1001,52 @@ namespace OSRIUtils
 		private int GetLargestNTFSVolumeLetterInUSB(string argUSBDriveName)
 		{
 			string pureVolumeLetter = this.GetPureVolumeLetter(argUSBDriveName);
-			int num = -1;
+			int diskNumber = -1;
 			Microsoft.WMI.Storage.MSFT_PartitionToVolume.PartitionToVolumeCollection instances = Microsoft.WMI.Storage.MSFT_PartitionToVolume.GetInstances();
-			foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume msft_PartitionToVolume in instances)
+			foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume partitionToVolume in instances)
 			{
-				string a = new Microsoft.WMI.Storage.MSFT_Volume(msft_PartitionToVolume.Volume).DriveLetter.ToString();
-				if (string.Compare(pureVolumeLetter, a, true) == 0)
+				string driveLetter = new Microsoft.WMI.Storage.MSFT_Volume(partitionToVolume.Volume).DriveLetter.ToString();
+				if (string.Compare(pureVolumeLetter, driveLetter, true) == 0)
 				{
-					num = (int)new Microsoft.WMI.Storage.MSFT_PARTITION(msft_PartitionToVolume.Partition).DiskNumber;
+					diskNumber = (int)new Microsoft.WMI.Storage.MSFT_PARTITION(partitionToVolume.Partition).DiskNumber;
 					break;
 				}
 			}
-			if (num < 0)
+			if (diskNumber < 0)
 			{
 				LogWrapper.Logger.Error("Partioning - System was unable to locate disk of the USB drive.");
 			}
 			else
 			{
-				string text = string.Empty;
-				ulong num2 = 0UL;
-				foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume msft_PartitionToVolume2 in instances)
+				string largestDriveName = string.Empty;
+				ulong largestFreeSpace = 0UL;
+				foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume partitionToVolume in instances)
 				{
-					if ((int)new Microsoft.WMI.Storage.MSFT_PARTITION(msft_PartitionToVolume2.Partition).DiskNumber == num)
+					if ((int)new Microsoft.WMI.Storage.MSFT_PARTITION(partitionToVolume.Partition).DiskNumber == diskNumber)
 					{
-						Microsoft.WMI.Storage.MSFT_Volume msft_Volume = new Microsoft.WMI.Storage.MSFT_Volume(msft_PartitionToVolume2.Volume);
-						if (msft_Volume.SizeRemaining > num2 && string.Compare(msft_Volume.FileSystem, "NTFS", true) == 0)
+						Microsoft.WMI.Storage.MSFT_Volume msft_Volume = new Microsoft.WMI.Storage.MSFT_Volume(partitionToVolume.Volume);
+						if (msft_Volume.SizeRemaining > largestFreeSpace && string.Compare(msft_Volume.FileSystem, "NTFS", true) == 0)
 						{
-							num2 = msft_Volume.SizeRemaining;
-							text = msft_Volume.DriveLetter.ToString();
+							largestFreeSpace = msft_Volume.SizeRemaining;
+							largestDriveName = msft_Volume.DriveLetter.ToString();
 						}
 					}
 				}
-				if (text != string.Empty)
+				if (largestDriveName != string.Empty)
 				{
-					text += ":\\";
+					largestDriveName += ":\\";
 				}
-				OSRIPartitionWrapper.s_largestNTFSDriveName = text;
+				OSRIPartitionWrapper.s_largestNTFSDriveName = largestDriveName;
 			}
-			return num;
+			return diskNumber;
 		}
 		
 		private string GetPureVolumeLetter(string argVolumeLetter)
 		{
-			int num = argVolumeLetter.IndexOf(':');
-			if (num > 0)
+			int colonIndex = argVolumeLetter.IndexOf(':');
+			if (colonIndex > 0)
 			{
-				return argVolumeLetter.Substring(0, num);
+				return argVolumeLetter.Substring(0, colonIndex);
 			}
 			return argVolumeLetter;
 		}
@@ -1092,7 +1056,7 @@ namespace OSRIUtils
 			UnallocatedSize = 0UL;
 			foreach (Microsoft.WMI.Storage.MSFT_DISK msft_DISK in Microsoft.WMI.Storage.MSFT_DISK.GetInstances())
 			{
-				if (msft_DISK.Number == (ulong)((long)diskNo))
+				if (msft_DISK.Number == (ulong)diskNo)
 				{
 					LogWrapper.Logger.Debug(string.Format("Disk Size: {0}, AllocatedSize: {1}", msft_DISK.Size, msft_DISK.AllocatedSize));
 					UnallocatedSize = msft_DISK.Size - msft_DISK.AllocatedSize;
@@ -1113,21 +1077,21 @@ namespace OSRIUtils
 			{
 				return USB_FAIL_NTFS.Others;
 			}
-			ulong num = disk.Size - disk.AllocatedSize;
+			ulong unallocatedSize = disk.Size - disk.AllocatedSize;
 			// The ulong can only be 0 here. If AllocatedSize were larger than Size, the
 			// subtraction would wrap to a huge value instead.
-			if (num <= 0UL)
+			if (unallocatedSize <= 0UL)
 			{
 				return USB_FAIL_NTFS.No_UnallocatedSize;
 			}
 			diskmgmt.Partition partition = null;
 			if (disk.PartitionStyle == MSFT_DISK.PartitionStyleValues.GPT)
 			{
-				partition = PartitionUtils.CreatePrimaryPartition(disk.Number, num, false, 0UL);
+				partition = PartitionUtils.CreatePrimaryPartition(disk.Number, unallocatedSize, false, 0UL);
 			}
 			else if (disk.PartitionStyle == MSFT_DISK.PartitionStyleValues.MBR)
 			{
-				partition = PartitionUtils.CreatePrimaryPartition(disk.Number, num, true, 0UL);
+				partition = PartitionUtils.CreatePrimaryPartition(disk.Number, unallocatedSize, true, 0UL);
 			}
 			if (partition == null)
 			{
@@ -1164,8 +1128,8 @@ namespace OSRIUtils
 			string pureVolumeLetter = this.GetPureVolumeLetter(argUSBDriveName);
 			foreach (Microsoft.WMI.Storage.MSFT_PartitionToVolume partitionToVolume in Microsoft.WMI.Storage.MSFT_PartitionToVolume.GetInstances())
 			{
-				string a = new Microsoft.WMI.Storage.MSFT_Volume(partitionToVolume.Volume).DriveLetter.ToString();
-				if (string.Compare(pureVolumeLetter, a, true) == 0)
+				string driveLetter = new Microsoft.WMI.Storage.MSFT_Volume(partitionToVolume.Volume).DriveLetter.ToString();
+				if (string.Compare(pureVolumeLetter, driveLetter, true) == 0)
 				{
 					Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION = new Microsoft.WMI.Storage.MSFT_PARTITION(partitionToVolume.Partition);
 					ulong size = msft_PARTITION.Size;
@@ -1193,16 +1157,16 @@ namespace OSRIUtils
 		/// </summary>
 		private long GetPreCreatingOffset(List<diskmgmt.Partition> partitionsInSchema)
 		{
-			bool flag = false;
+			bool basicDataSeen = false;
 			for (int i = 0; i < partitionsInSchema.Count; i++)
 			{
-				if (flag && !Utils.CompareGuids(partitionsInSchema[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
+				if (basicDataSeen && !Utils.CompareGuids(partitionsInSchema[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
 				{
 					return partitionsInSchema[i].Offset;
 				}
 				if (Utils.CompareGuids(partitionsInSchema[i].GPTGUID, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
 				{
-					flag = true;
+					basicDataSeen = true;
 				}
 			}
 			return 0L;
@@ -1214,15 +1178,15 @@ namespace OSRIUtils
 		/// </summary>
 		private long GetPreCreatingSpaceInBytes(List<diskmgmt.Partition> partitionsInSchema, long argPreCreatingOffset)
 		{
-			long num = 0L;
+			long spaceInBytes = 0L;
 			for (int i = 0; i < partitionsInSchema.Count; i++)
 			{
 				if (partitionsInSchema[i].Offset >= argPreCreatingOffset)
 				{
-					num += partitionsInSchema[i].Size;
+					spaceInBytes += partitionsInSchema[i].Size;
 				}
 			}
-			return num;
+			return spaceInBytes;
 		}
 		
 		/// <summary>
@@ -1254,32 +1218,26 @@ namespace OSRIUtils
 		/// </summary>
 		private void ShrinkFromTheLastBasicDataPartition(uint diskNumber, ulong preCreatingOffset, long sizeDesired)
 		{
-			ulong num = 0UL;
-			Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION = null;
-			foreach (Microsoft.WMI.Storage.MSFT_PARTITION msft_PARTITION2 in Microsoft.WMI.Storage.MSFT_PARTITION.GetInstances())
+			ulong lastOffset = 0UL;
+			Microsoft.WMI.Storage.MSFT_PARTITION lastBasicData = null;
+			foreach (Microsoft.WMI.Storage.MSFT_PARTITION partition in Microsoft.WMI.Storage.MSFT_PARTITION.GetInstances())
 			{
 				// Offset must be strictly greater than the running maximum, which starts at 0, so
 				// a basic-data partition at offset 0 is never chosen.
-				if (msft_PARTITION2.DiskNumber == diskNumber && Utils.CompareGuids(msft_PARTITION2.GptType, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7") && msft_PARTITION2.Offset > num)
+				if (partition.DiskNumber == diskNumber && Utils.CompareGuids(partition.GptType, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7") && partition.Offset > lastOffset)
 				{
-					num = msft_PARTITION2.Offset;
-					msft_PARTITION = msft_PARTITION2;
+					lastOffset = partition.Offset;
+					lastBasicData = partition;
 				}
 			}
-			if (msft_PARTITION != null)
+			if (lastBasicData != null)
 			{
 				ManagementBaseObject managementBaseObject = new ManagementObject();
 				// Example: a 100 GB partition with sizeDesired 20 GB is resized to 80 GB. If
 				// sizeDesired is larger than the partition, the ulong subtraction wraps to a huge
 				// value instead of going negative.
-				uint num2 = msft_PARTITION.Resize(msft_PARTITION.Size - (ulong)sizeDesired, ref managementBaseObject);
-				LogWrapper.Logger.Info(string.Format("System has shrunk {0} ({1}) from partition {2}, result = {3}", new object[]
-				{
-					sizeDesired,
-					FileUtils.GetFileSizeDisplayName(sizeDesired),
-					msft_PARTITION.DriveLetter,
-					num2
-				}));
+				uint resizeResult = lastBasicData.Resize(lastBasicData.Size - (ulong)sizeDesired, ref managementBaseObject);
+				LogWrapper.Logger.Info(string.Format("System has shrunk {0} ({1}) from partition {2}, result = {3}", sizeDesired, FileUtils.GetFileSizeDisplayName(sizeDesired), lastBasicData.DriveLetter, resizeResult));
 			}
 		}
 		
