@@ -29,40 +29,39 @@ namespace OSRIUtils
 
             m_status = argStatus;
 
-            // Each status maps to a fixed starting percentage. These values are not in step order:
-            // Praparing 7, Downloading 12, Translating 17, Deleting 22, Creating 27. Any other
-            // status reports 0.
+            // Each status maps to its fixed starting percentage in PartitionRecreatingProgress. Any
+            // other status reports 0.
             switch (m_status)
 
             {
 
                 case OSRIPartitioningStatus.Downloading:
 
-                    m_percentage = 12;
+                    m_percentage = PartitionRecreatingProgress.DOWNLOADING;
 
                     break;
 
                 case OSRIPartitioningStatus.Deleting:
 
-                    m_percentage = 22;
+                    m_percentage = PartitionRecreatingProgress.DELETING;
 
                     break;
 
                 case OSRIPartitioningStatus.Praparing:
 
-                    m_percentage = 7;
+                    m_percentage = PartitionRecreatingProgress.PREPARING;
 
                     break;
 
                 case OSRIPartitioningStatus.Creating:
 
-                    m_percentage = 27;
+                    m_percentage = PartitionRecreatingProgress.CREATING;
 
                     break;
 
                 case OSRIPartitioningStatus.Translating:
 
-                    m_percentage = 17;
+                    m_percentage = PartitionRecreatingProgress.TRANSLATING;
 
                     break;
 
@@ -90,9 +89,9 @@ namespace OSRIUtils
 
             // A count of 0 makes the float division give Infinity or NaN, and the int cast of that
             // result is not a meaningful percentage.
-            float localPercentage = 73f * (float)argIndexOfSchema / (float)argCountOfSchema;
+            float localPercentage = 73f * argIndexOfSchema / argCountOfSchema;
 
-            m_percentage = 27 + (int)localPercentage;
+            m_percentage = PartitionRecreatingProgress.CREATING + (int)localPercentage;
 
         }
 
