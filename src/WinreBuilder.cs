@@ -280,8 +280,8 @@ namespace OSRIUtils
                     // A timestamped folder keeps each run's mount point separate. The "hh" format
                     // is 12-hour, so runs twelve hours apart in the same second would collide.
                     mountPath = Path.Combine(rootPath, winrePath, tool + currentTime.ToString("yyyyMMddhhmmss"));
-                    string mountPath2 = Path.Combine(mountPath, "winre");
-                    if (!FileUtils.CreateDirQuietly(mountPath2, true))
+                    string winreMountPath = Path.Combine(mountPath, "winre");
+                    if (!FileUtils.CreateDirQuietly(winreMountPath, true))
                     {
                         LogWrapper.Logger.Error("Failed to create winre mount folder.");
                         return false;
@@ -291,7 +291,7 @@ namespace OSRIUtils
 
                     // The copy on the recovery partition is mounted and edited in place, so
                     // changes land in the image that reagentc registers.
-                    if (!dismUtils.MountImage(wim_target, mountPath2))
+                    if (!dismUtils.MountImage(wim_target, winreMountPath))
                     {
                         FileUtils.DeleteDirQuietly(mountPath, true);
                         return false;
@@ -301,37 +301,36 @@ namespace OSRIUtils
                     if (!FileUtils.CreateDirQuietly(winreTempPath, false))
                     {
                         LogWrapper.Logger.Error("Failed to create folder for winre util.");
-                        dismUtils.UnmountImage(mountPath2, false);
+                        dismUtils.UnmountImage(winreMountPath, false);
                         FileUtils.DeleteDirQuietly(mountPath, true);
                         return false;
                     }
                     ZipCompress zip = new ZipCompress();
                     zip.ExtractZipFile(winreUtilPack, winreTempPath, true);
-                    if (!FileUtils.CopyDirectory(winreTempPath, mountPath2))
+                    if (!FileUtils.CopyDirectory(winreTempPath, winreMountPath))
                     {
                         LogWrapper.Logger.Error("Failed to copy winre stuffs.");
-                        dismUtils.UnmountImage(mountPath2, false);
+                        dismUtils.UnmountImage(winreMountPath, false);
                         FileUtils.DeleteDirQuietly(mountPath, true);
                         return false;
                     }
 
                     // The true argument is passed to commit the edits. If this is skipped, the
                     // utility never reaches the image.
-                    if (!dismUtils.UnmountImage(mountPath2, true))
+                    if (!dismUtils.UnmountImage(winreMountPath, true))
                     {
                         FileUtils.DeleteDirQuietly(mountPath, true);
                         return false;
                     }
-                    LogWrapper.Logger.Info($"[WinRE_Builder]: WinRE redirection utility has been added into Win RE image file mount point '{mountPath2}'.");
+                    LogWrapper.Logger.Info($"[WinRE_Builder]: WinRE redirection utility has been added into Win RE image file mount point '{winreMountPath}'.");
                 }
                 else
                 {
                     LogWrapper.Logger.Info("[WinRE_Builder]: WinRE redireciton utility is excluded and not added into WinRE image file.");
                 }               
-                string WinRE_Osguid = string.Empty;
                 // The loader id is needed for /enable below. If it is empty, the call runs with no
                 // id.
-                WinRE_Osguid = GetDefaultOSLoaderID(Path.Combine(_partitions.csEspPartition, @"EFI\Microsoft\Boot\BCD"));
+                string WinRE_Osguid = GetDefaultOSLoaderID(Path.Combine(_partitions.csEspPartition, @"EFI\Microsoft\Boot\BCD"));
                 if (!string.IsNullOrWhiteSpace(WinRE_Osguid))
                 {
                     LogWrapper.Logger.Info("Succeed in finding the osguid by WMI BCD: " + WinRE_Osguid);
@@ -429,7 +428,7 @@ namespace OSRIUtils
                 // 137438953472 bytes is 128 GiB; above that the partition is a fixed 990 MiB.
                 if (disksize > 137438953472)
                 {
-                    winrePartitionSize = 990L * 1024 * 1024;
+                    winrePartitionSize = 990 * SizeValueConst.ONE_MB;
                     LogWrapper.Logger.Info(
                         $"[WinRE_Builder]: The target disk size is {disksize} which is larger than 128GB, WINRE partition size would be fixed to 990MB.");
                 }
@@ -473,18 +472,18 @@ namespace OSRIUtils
 
                     // Headroom grows with the image size, for example a 420 MiB image gives 420 +
                     // 100 = 520 MiB, and a 600 MiB image gives 600 + 370 = 970 MiB.
-                    if (wimFileInfo.Length < (long)500 * SizeValueConst.ONE_MB) //Not bigger than 500MB
+                    if (wimFileInfo.Length < 500 * SizeValueConst.ONE_MB) //Not bigger than 500MB
                     {
-                        winrePartitionSize = winreFileSize + ((long)100 * 1024 * 1024);
+                        winrePartitionSize = winreFileSize + 100 * SizeValueConst.ONE_MB;
                     }
-                    else if (wimFileInfo.Length >= (long)500 * SizeValueConst.ONE_MB
-                       && wimFileInfo.Length <= (long)1000 * SizeValueConst.ONE_MB)// bigger than 500MB adn not bigger than 1000MB
+                    else if (wimFileInfo.Length >= 500 * SizeValueConst.ONE_MB
+                       && wimFileInfo.Length <= 1000 * SizeValueConst.ONE_MB)// bigger than 500MB adn not bigger than 1000MB
                     {
-                        winrePartitionSize = winreFileSize + ((long)370 * 1024 * 1024);
+                        winrePartitionSize = winreFileSize + 370 * SizeValueConst.ONE_MB;
                     }
                     else //bigger than 1000MB
                     {
-                        winrePartitionSize = winreFileSize + ((long)1050 * 1024 * 1024);
+                        winrePartitionSize = winreFileSize + 1050 * SizeValueConst.ONE_MB;
                     }
                     LogWrapper.Logger.Info($"[WinRE_Builder]: winre partition size should be {winrePartitionSize}.");
                 }
