@@ -410,7 +410,7 @@ namespace OSRIUtils
             StringBuilder sb = new StringBuilder();
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
-            sb.Append("0");
+            sb.Append(AuditInstallerModeNames.INSTALLATION);
             sb.Append(" ");
             sb.Append(argInstallerIndex);
             // Replace swaps every occurrence of the root text, not only the leading one.
@@ -452,7 +452,7 @@ namespace OSRIUtils
             StringBuilder sb = new StringBuilder();
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
-            sb.Append("3");
+            sb.Append(AuditInstallerModeNames.ADD_REGKEY);
             sb.Append(" " + SOSUtils.SOSBootMode);
             return sb.ToString();
         }
@@ -464,7 +464,7 @@ namespace OSRIUtils
             strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
-            sb.Append("1");
+            sb.Append(AuditInstallerModeNames.CLEAN_UP);
             return sb.ToString();
         }
 
@@ -475,7 +475,7 @@ namespace OSRIUtils
             strAuditInstallerFullPath = Path.Combine(strAuditInstallerFullPath, AuditInstallerConsts.AUDIT_INSTALLER_PROCESS_NAME);
             sb.Append(strAuditInstallerFullPath);
             sb.Append(" ");
-            sb.Append("2");
+            sb.Append(AuditInstallerModeNames.LOG_CSUP);
             return sb.ToString();
         }
 
@@ -521,9 +521,9 @@ namespace OSRIUtils
                 }
             }
 
-            if (description.Length > 75)
+            if (description.Length > AuditInstallerConsts.MAX_APP_TITLE_LENGTH)
             {
-                description = description.Substring(0, 75) + "...";
+                description = description.Substring(0, AuditInstallerConsts.MAX_APP_TITLE_LENGTH) + AuditInstallerConsts.ELLIPSIS;
             }
 
             return description;
@@ -687,12 +687,10 @@ namespace OSRIUtils
         }
 
         /// <summary>
-        /// The ref parameters are named the other way round from the caller's variables. The caller
-        /// passes its app counter as intIndex, which becomes the AuditInstaller index argument, and
-        /// its command counter as intAppIndex, which becomes Order. Keep that argument order when
-        /// calling, or Order values in unattend.xml will collide or leave gaps.
+        /// intAppIndex, the app counter, becomes the AuditInstaller index argument, and intIndex, the
+        /// command counter, becomes Order, as in BuildAppInstallerList.
         /// </summary>
-        private void BuildOtherAppInstallerList(string argIntallerDir, ref uint intIndex, ref uint intAppIndex, ref List<RunSynchronousCommand> runsynccmds, bool isDup = false)
+        private void BuildOtherAppInstallerList(string argIntallerDir, ref uint intAppIndex, ref uint intIndex, ref List<RunSynchronousCommand> runsynccmds, bool isDup = false)
         {
             if (!Directory.Exists(argIntallerDir))
             {
@@ -724,13 +722,13 @@ namespace OSRIUtils
                     }
                 }
 
-                // intIndex is incremented even if a later step throws. Consumed indexes are never
+                // intAppIndex is incremented even if a later step throws. Consumed indexes are never
                 // reused.
-                string cmdInstaller = BuildInstallerPathInUnattendXml(objFile, intIndex++, isDup);
+                string cmdInstaller = BuildInstallerPathInUnattendXml(objFile, intAppIndex++, isDup);
                 RunSynchronousCommand runSynchronousCommand4 = new RunSynchronousCommand();
                 runSynchronousCommand4.Action = "add";
                 runSynchronousCommand4.Description = GetInstallerDescription(objFile);
-                runSynchronousCommand4.Order = intAppIndex++;
+                runSynchronousCommand4.Order = intIndex++;
                 runSynchronousCommand4.Path = cmdInstaller;
                 runSynchronousCommand4.WillReboot = WillReboot.Never;
                 runsynccmds.Add(runSynchronousCommand4);
@@ -767,11 +765,11 @@ namespace OSRIUtils
         }
 
         /// <summary>
-        /// Same swapped ref convention as BuildOtherAppInstallerList: intIndex feeds the
-        /// AuditInstaller index argument and intAppIndex feeds Order. A provxml only produces a
-        /// command when it has an AppXPath parm and its batch file could be written.
+        /// As in BuildOtherAppInstallerList, intAppIndex feeds the AuditInstaller index argument and
+        /// intIndex feeds Order. A provxml only produces a command when it has an AppXPath parm and
+        /// its batch file could be written.
         /// </summary>
-        private void BuildAppxAppInstallerList(string strAppxTargetDir, ref uint intIndex, ref uint intAppIndex, ref List<RunSynchronousCommand> runsynccmds)
+        private void BuildAppxAppInstallerList(string strAppxTargetDir, ref uint intAppIndex, ref uint intIndex, ref List<RunSynchronousCommand> runsynccmds)
         {
             if (!Directory.Exists(strAppxTargetDir))
             {
@@ -906,14 +904,14 @@ namespace OSRIUtils
                         StringBuilder sb = new StringBuilder();
                         sb.Append(strAuditInstallerFullPath);
                         sb.Append(" ");
-                        sb.Append("0");
+                        sb.Append(AuditInstallerModeNames.INSTALLATION);
                         sb.Append(" ");
-                        sb.Append(intIndex++);
+                        sb.Append(intAppIndex++);
                         sb.Append(" \"" + AppxBatchFile + "\"");
                         Logger.Debug("Appx app:" + AppxFileName + " installation command in unattend.xml is:" + sb.ToString());
 
                         // Commands longer than 259 characters are dropped rather than truncated.
-                        // intIndex was already incremented above, so that installer index is
+                        // intAppIndex was already incremented above, so that installer index is
                         // consumed without a command.
                         if (sb.Length > 259)
                         {
@@ -924,7 +922,7 @@ namespace OSRIUtils
                         RunSynchronousCommand runSynchronousCommand = new RunSynchronousCommand();
                         runSynchronousCommand.Action = "add";
                         runSynchronousCommand.Description = AppxFileName;
-                        runSynchronousCommand.Order = intAppIndex++;
+                        runSynchronousCommand.Order = intIndex++;
                         runSynchronousCommand.Path = sb.ToString();
                         runSynchronousCommand.WillReboot = WillReboot.Never;
                         runsynccmds.Add(runSynchronousCommand);
@@ -1069,10 +1067,10 @@ namespace OSRIUtils
             }
         }
         /// <summary>
-        /// appIndex becomes Order and internalIndex becomes the AuditInstaller index; the caller
-        /// passes them in that order. Only the first .msi found anywhere under installDir is used.
+        /// index becomes Order and appIndex becomes the AuditInstaller index. Only the first .msi
+        /// found anywhere under installDir is used.
         /// </summary>
-        private RunSynchronousCommand getSARunSynchronousCommand(string installDir, uint appIndex, uint internalIndex)
+        private RunSynchronousCommand getSARunSynchronousCommand(string installDir, uint index, uint appIndex)
         {
             if (!Directory.Exists(installDir))
             {
@@ -1098,8 +1096,8 @@ namespace OSRIUtils
                         {
                             Action = "add",
                             Description = GetInstallerDescription(objFile),
-                            Order = appIndex,
-                            Path = BuildInstallerPathInUnattendXml(objFile, internalIndex),
+                            Order = index,
+                            Path = BuildInstallerPathInUnattendXml(objFile, appIndex),
                             WillReboot = WillReboot.Never
                         };
                     }
