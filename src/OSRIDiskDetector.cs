@@ -73,9 +73,9 @@ namespace OSRIUtils
 
             // Starts at 0, so if nothing scores above zero the recommendation search looks for
             // disk number 0.
-            uint m_iFinalDiskNumber = 0;
-            DiskType m_iFinalDiskType = DiskType.Unknown;
-            ulong m_iFinalSize = 0;
+            uint finalDiskNumber = 0;
+            DiskType finalDiskType = DiskType.Unknown;
+            ulong finalDiskSize = 0;
             List<OSRIDiskItem> disks = DiskUtils.GetDiskMOMap<OSRIDiskItem>();
             if (disks.Count > 0)
             {
@@ -119,35 +119,35 @@ namespace OSRIUtils
                             if (iPickedDiskPointPoints > iLastPickedDiskPointPoints)
                             {
                                 iLastPickedDiskPointPoints = iPickedDiskPointPoints;
-                                m_iFinalDiskNumber = disks[iDiskIndex].Number;
-                                m_iFinalDiskType = disks[iDiskIndex].Type;
-                                m_iFinalSize = disks[iDiskIndex].Size;
+                                finalDiskNumber = disks[iDiskIndex].Number;
+                                finalDiskType = disks[iDiskIndex].Type;
+                                finalDiskSize = disks[iDiskIndex].Size;
                             }
                             else if (iPickedDiskPointPoints == iLastPickedDiskPointPoints)
                             {
-                                if (disks[iDiskIndex].Type != DiskType.SSD && m_iFinalDiskType != DiskType.SSD) //Both disk type != ssd. pick up the larger one.
+                                if (disks[iDiskIndex].Type != DiskType.SSD && finalDiskType != DiskType.SSD) //Both disk type != ssd. pick up the larger one.
                                 {
-                                    if (m_iFinalSize > disks[iDiskIndex].Size)
+                                    if (finalDiskSize > disks[iDiskIndex].Size)
                                         continue;
 
-                                    m_iFinalDiskNumber = disks[iDiskIndex].Number;
-                                    m_iFinalDiskType = disks[iDiskIndex].Type;
-                                    m_iFinalSize = disks[iDiskIndex].Size;
+                                    finalDiskNumber = disks[iDiskIndex].Number;
+                                    finalDiskType = disks[iDiskIndex].Type;
+                                    finalDiskSize = disks[iDiskIndex].Size;
                                 }
-                                else if (m_iFinalDiskType != DiskType.SSD && disks[iDiskIndex].Type == DiskType.SSD) //New SSD, have to pick up SSD
+                                else if (finalDiskType != DiskType.SSD && disks[iDiskIndex].Type == DiskType.SSD) //New SSD, have to pick up SSD
                                 {
-                                    m_iFinalDiskNumber = disks[iDiskIndex].Number;
-                                    m_iFinalDiskType = disks[iDiskIndex].Type;
-                                    m_iFinalSize = disks[iDiskIndex].Size;
+                                    finalDiskNumber = disks[iDiskIndex].Number;
+                                    finalDiskType = disks[iDiskIndex].Type;
+                                    finalDiskSize = disks[iDiskIndex].Size;
                                 }
-                                else if (m_iFinalDiskType == DiskType.SSD && disks[iDiskIndex].Type == DiskType.SSD) //Both disk type = ssd. pick up the larger one.
+                                else if (finalDiskType == DiskType.SSD && disks[iDiskIndex].Type == DiskType.SSD) //Both disk type = ssd. pick up the larger one.
                                 {
-                                    if (m_iFinalSize > disks[iDiskIndex].Size)
+                                    if (finalDiskSize > disks[iDiskIndex].Size)
                                         continue;
 
-                                    m_iFinalDiskNumber = disks[iDiskIndex].Number;
-                                    m_iFinalDiskType = disks[iDiskIndex].Type;
-                                    m_iFinalSize = disks[iDiskIndex].Size;
+                                    finalDiskNumber = disks[iDiskIndex].Number;
+                                    finalDiskType = disks[iDiskIndex].Type;
+                                    finalDiskSize = disks[iDiskIndex].Size;
                                 }
                             }
                             // Skips the removal below, so the disk stays listed.
@@ -164,7 +164,7 @@ namespace OSRIUtils
             // The default choice is the index in the filtered list, not the disk number.
             for (int iDiskIndex = 0; iDiskIndex < disks.Count; iDiskIndex++)
             {
-                if (disks[iDiskIndex].Number == m_iFinalDiskNumber)
+                if (disks[iDiskIndex].Number == finalDiskNumber)
                 {
                     disks[iDiskIndex].IsRecommended = true;
                     argDefaultChoice = iDiskIndex;
@@ -186,10 +186,10 @@ namespace OSRIUtils
 
             // Maps each lettered partition to its disk; partitions without a drive letter are
             // skipped, so a disk may be absent from the result.
-            foreach (MSFT_PartitionToVolume car in MSFT_PartitionToVolume.GetInstances())
+            foreach (MSFT_PartitionToVolume partitionToVolume in MSFT_PartitionToVolume.GetInstances())
             {
 
-                MSFT_PARTITION part = new MSFT_PARTITION(car.Partition);
+                MSFT_PARTITION part = new MSFT_PARTITION(partitionToVolume.Partition);
                 // The letter is trimmed of spaces and NUL characters, so an unassigned letter
                 // becomes an empty string and is skipped.
                 string sDriveRoot = Convert.ToString(part.DriveLetter).Trim(new char[]{' ','\0'});
@@ -296,9 +296,9 @@ namespace OSRIUtils
             }
 
             // One matching volume is enough to mark the disk as having Windows 10.
-            for (int iColumeIndex = 0; iColumeIndex < argVolumeNames.Count; iColumeIndex++)
+            for (int iVolumeIndex = 0; iVolumeIndex < argVolumeNames.Count; iVolumeIndex++)
             {
-                if (IdentifyPartition(argVolumeNames[iColumeIndex], settings["Win10"]))
+                if (IdentifyPartition(argVolumeNames[iVolumeIndex], settings["Win10"]))
                 {
                     argHavingWindows10 = true;
                     break;
