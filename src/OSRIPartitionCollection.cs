@@ -214,7 +214,7 @@ namespace OSRIUtils
             }
 
             LogWrapper.Logger.Info(String.Format("The first hidden partition's offset is {0} ({1}).",
-                        iTopEdgeNotOccupiedByUserPartitionOffset, FileUtils.GetFileSizeDisplayName((long)iTopEdgeNotOccupiedByUserPartitionOffset)));
+                        iTopEdgeNotOccupiedByUserPartitionOffset, FileUtils.GetFileSizeDisplayName(iTopEdgeNotOccupiedByUserPartitionOffset)));
 
             // With no hidden partition, the free space runs to the end of the disk.
             if (iTopEdgeNotOccupiedByUserPartitionOffset == Int64.MaxValue)
@@ -224,9 +224,9 @@ namespace OSRIUtils
             if (sBottomEdgeOccupiedByUserPartitionName == string.Empty)
             {
                 if(s_partitions.ContainsKey("ESP"))
-                    return iTopEdgeNotOccupiedByUserPartitionOffset - (long)(s_partitions["ESP"].Offset + s_partitions["ESP"].Size);
+                    return iTopEdgeNotOccupiedByUserPartitionOffset - (s_partitions["ESP"].Offset + s_partitions["ESP"].Size);
                 else
-                    return (long)iTopEdgeNotOccupiedByUserPartitionOffset;
+                    return iTopEdgeNotOccupiedByUserPartitionOffset;
             }
 
             // If user creates partition, identify the last user created partition
@@ -243,8 +243,8 @@ namespace OSRIUtils
             }
 
             LogWrapper.Logger.Info("The last user created partition is " + sBottomEdgeOccupiedByUserPartitionName + ".");
-            LogWrapper.Logger.Info(String.Format("The last user affected partition's offset = {0} ({1})", iBottomEdgeOccupiedByUserPartitionOffset, FileUtils.GetFileSizeDisplayName((long)iBottomEdgeOccupiedByUserPartitionOffset)));
-            LogWrapper.Logger.Info(String.Format("The last user affected partition's size = {0} ({1})", iBottomEdgeOccupiedByUserPartitionSize, FileUtils.GetFileSizeDisplayName((long)iBottomEdgeOccupiedByUserPartitionSize)));
+            LogWrapper.Logger.Info(String.Format("The last user affected partition's offset = {0} ({1})", iBottomEdgeOccupiedByUserPartitionOffset, FileUtils.GetFileSizeDisplayName(iBottomEdgeOccupiedByUserPartitionOffset)));
+            LogWrapper.Logger.Info(String.Format("The last user affected partition's size = {0} ({1})", iBottomEdgeOccupiedByUserPartitionSize, FileUtils.GetFileSizeDisplayName(iBottomEdgeOccupiedByUserPartitionSize)));
             // Identify the next partition of user created partition
             foreach (string sParitionKey in s_partitions.Keys)
             {
@@ -264,17 +264,17 @@ namespace OSRIUtils
                     // Example: disk 500 GB, last partition at offset 400 GB, size 50 GB, nothing
                     // after it gives 50 GB.
                     iUserAffectedDiskFreeSpaceSize =
-                        (long)s_targetDiskSize - (long)iBottomEdgeOccupiedByUserPartitionOffset - (long)iBottomEdgeOccupiedByUserPartitionSize;
+                        (long)s_targetDiskSize - iBottomEdgeOccupiedByUserPartitionOffset - iBottomEdgeOccupiedByUserPartitionSize;
                 }
                 else
                 {
                     LogWrapper.Logger.Info(String.Format("The subsequent partition's offset = {0} ({1})",
-                                iSubsequentPartitionOffset, FileUtils.GetFileSizeDisplayName((long)iSubsequentPartitionOffset)));
+                                iSubsequentPartitionOffset, FileUtils.GetFileSizeDisplayName(iSubsequentPartitionOffset)));
                     iUserAffectedDiskFreeSpaceSize =
-                        (long)iSubsequentPartitionOffset - (long)iBottomEdgeOccupiedByUserPartitionOffset - (long)iBottomEdgeOccupiedByUserPartitionSize;
+                        iSubsequentPartitionOffset - iBottomEdgeOccupiedByUserPartitionOffset - iBottomEdgeOccupiedByUserPartitionSize;
                 }
                 LogWrapper.Logger.Info(String.Format("User affected unallocated space size = {0} ({1})",
-                    iUserAffectedDiskFreeSpaceSize, FileUtils.GetFileSizeDisplayName((long)iUserAffectedDiskFreeSpaceSize)));
+                    iUserAffectedDiskFreeSpaceSize, FileUtils.GetFileSizeDisplayName(iUserAffectedDiskFreeSpaceSize)));
                 return iUserAffectedDiskFreeSpaceSize;
             }
         }

@@ -128,9 +128,9 @@ namespace OSRIUtils
                 // equal the enum name exactly, including case.
                 query =  (from e in doc.Root.Element(ns + "Object").Element(ns + "disklayouts").Elements(ns + "disklayout")
 
-                           where (int)condition == (int)SchemaCondition.None || (String)e.Attribute("condition") == condition.ToString()
+                           where condition == SchemaCondition.None || (String)e.Attribute("condition") == condition.ToString()
 
-                           where (int)mode == (int)SchemaMode.None || (String)e.Attribute("mode") == mode.ToString()
+                           where mode == SchemaMode.None || (String)e.Attribute("mode") == mode.ToString()
 
                            select new Disklayout
 
