@@ -63,7 +63,7 @@ namespace OSRIUtils
                 // Gives up after 500 ms. Failure here returns false without touching the file.
                 mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
-            catch (AbandonedMutexException abandonedMuteXE)
+            catch (AbandonedMutexException)
             {
                 // The last owner ended without releasing it; the wait still gives it to this thread.
                 mutexOwned = true;
@@ -132,7 +132,7 @@ namespace OSRIUtils
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
                 mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
-            catch (AbandonedMutexException abandonedMuteXE)
+            catch (AbandonedMutexException)
             {
                 mutexOwned = true;
             }
@@ -204,7 +204,7 @@ namespace OSRIUtils
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
                 mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
-            catch (AbandonedMutexException abandonedMuteXE)
+            catch (AbandonedMutexException)
             {
                 mutexOwned = true;
             }
@@ -272,7 +272,7 @@ namespace OSRIUtils
                 sFMMutex = new Mutex(false, FM_MUTEXT_TEXT_NAME);
                 mutexOwned = sFMMutex.WaitOne(TIMEOUT_FM_INIT_MS);
             }
-            catch (AbandonedMutexException abandonedMuteXE)
+            catch (AbandonedMutexException)
             {
                 mutexOwned = true;
             }
@@ -325,11 +325,11 @@ namespace OSRIUtils
 
             if (!File.Exists(s_statusDataPath))
             {
-                AuditInstallerStatusDatum stutsuData = new AuditInstallerStatusDatum();
-                stutsuData.CurrentInstallerIndex = 0;
+                AuditInstallerStatusDatum statusData = new AuditInstallerStatusDatum();
+                statusData.CurrentInstallerIndex = 0;
 
                 string errorMessage = string.Empty;
-                if (this.SaveStatusData(stutsuData, out errorMessage))
+                if (this.SaveStatusData(statusData, out errorMessage))
                 {
                     LogWrapper.Logger.Info("Audit installer status was initialized.");
                 }

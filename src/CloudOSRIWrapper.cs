@@ -547,7 +547,6 @@ namespace OSRIUtils
                 string sourcePath = Singleton<OSRILocalManifestHelper>.Instance.GetCurrentWorkManifestFile(argUSBPath);
                 string targetPath = Singleton<OSRILocalManifestHelper>.Instance.GetCurrentWorkManifestFile(argDspPath);
                 bool result = FileUtils.CopyFileQuietly(sourcePath, targetPath);
-                string strFromDirectory = Path.GetDirectoryName(sourcePath);
 
                 LogWrapper.Logger.Info(string.Format("CloudOSRIWrapper.CopyLocalManifestContents():sourcePath={0}, targetPath={1}, CopyResult={2}",sourcePath, targetPath, result));
             }
@@ -802,8 +801,9 @@ namespace OSRIUtils
 
                         string fileSOSWim = Path.Combine(targetPath, "sos.wim");
                         DismProgressCallback sosWimCallback = new DismProgressCallback(MountSosWimProgressCallBackHandler);
-                        // Index 1 of sos.wim is mounted read-only for reading. On failure the
-                        // empty temp folder is removed so no stale mount directory is left.
+                        // Index 1 of sos.wim is mounted writable, since its apps folder is deleted
+                        // and the change committed at the unmount below. On failure the empty temp
+                        // folder is removed so no stale mount directory is left.
                         if (!DismUtils.Instance.MountImage(fileSOSWim, mountTempPath, false, 1, sosWimCallback))
                         {
                             LogWrapper.Logger.Error(string.Format("Failed to mount sos wim file:{0}", fileSOSWim));
@@ -1245,11 +1245,11 @@ namespace OSRIUtils
                     string destDir = Path.Combine(dstDrvPath, zipFileName);
                     ZipCompress zip = new ZipCompress();
                     zip.ExtractZipFile(zipFilePath, destDir);
-                    (i)++;
+                    i++;
                     // Extraction maps onto 5..45 of the inject-drivers bar. For example, after 3
                     // of 6 zips the value is 3/6*40+5 = 25. A zip that throws is not counted, so
                     // the bar can stop short of 45.
-                    int value = (int)(((double)(i)/drvZipFilePathLst.Count())*40 + 5);
+                    int value = (int)(((double)i/drvZipFilePathLst.Count())*40 + 5);
                     m_callback?.Invoke(CloudOSRIMsgTag.InjectDrivers, value);
                 }
                 catch (Exception e)

@@ -93,10 +93,10 @@ namespace OSRIUtils
                 {
                     // Reparsed so the output can carry its own utf-8 declaration and be rewritten
                     // element by element.
-                    var railElement = XDocument.Parse(xmlDataStr)?.Root;
+                    var rootElement = XDocument.Parse(xmlDataStr)?.Root;
 
                     XDocument xdoc = new XDocument(new XDeclaration(XML_VERSION, XML_ENCODING, null));
-                    xdoc.Add(railElement);
+                    xdoc.Add(rootElement);
 
                     // Renames every unqualified element into its parent's namespace and drops any
                     // stray xmlns attribute, so children do not get xmlns="" when the root is

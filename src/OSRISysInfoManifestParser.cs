@@ -145,12 +145,11 @@ namespace OSRIUtils
 
         {
 
-            string sourceDrive = string.Empty;
+            string sysinfoPath = string.Empty;
 
 
 
-            // The out value is the full path of the XML file, not just the drive root.
-            if (!GetSysInfoPath(out sourceDrive)||string.IsNullOrWhiteSpace(sourceDrive))
+            if (!GetSysInfoPath(out sysinfoPath)||string.IsNullOrWhiteSpace(sysinfoPath))
 
             {
 
@@ -194,7 +193,7 @@ namespace OSRIUtils
 
 
 
-                return OSysInfo.SaveToFile(sourceDrive);
+                return OSysInfo.SaveToFile(sysinfoPath);
 
             }
 

@@ -116,9 +116,9 @@ namespace OSRIUtils
 
 
 
-                int ntfsVolumeIndexInUSB = 0;
+                int usbDiskNumber = 0;
 
-                string ntfsVolumeDriveLetterInUSB = SysPart.GetNTFSVolumeLetterInUSB(usbBootableDriveName, out ntfsVolumeIndexInUSB);
+                string ntfsVolumeDriveLetterInUSB = SysPart.GetNTFSVolumeLetterInUSB(usbBootableDriveName, out usbDiskNumber);
 
 
 

@@ -49,11 +49,11 @@ namespace utilities
         public DriveLoader(int diskIndex)
         {
             _diskIndex = diskIndex;
-            string physicalDriveLetter = string.Format("{0}{1}", DEVICE_PHSYICAL_DRIVE_PRE, diskIndex);
+            string physicalDrivePath = string.Format("{0}{1}", DEVICE_PHSYICAL_DRIVE_PRE, diskIndex);
             // The path has the form "\\.\PhysicalDrive" plus the index, so index 1 opens
             // "\\.\PhysicalDrive1". Other processes may still read the disk but not write it while
             // this handle is open.
-            _DriveHandle = CreateFile(physicalDriveLetter, GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+            _DriveHandle = CreateFile(physicalDrivePath, GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
             // The stream takes over the handle, so closing the stream also closes the disk handle.
             _DriveStream = new FileStream(_DriveHandle, FileAccess.Read);
             this._initialized = true;
