@@ -1,4 +1,4 @@
-// The simulated machine that every device stand-in works on (gaps.md part 3): the PC is the current
+// The simulated machine that every device stand-in works on: the PC is the current
 // directory, described by machine.json there; the volume with letter X is the folder "X:\" beside it.
 // Stand-ins read the description on every call and save it after every change (no cache).
 //

@@ -68,8 +68,8 @@ namespace OSRIUtils.Tests
                 OSRIPartitionCollection partitions = Scan(0);
 
                 Assert.Equal(layout[0].StartsWith("ESP"), partitions.IsTorritixPartitionForCloudSos("ESP"));
-                // A well placed support partition goes on to the size check, which needs the system
-                // folder and throws here (gaps.md part 2); a misplaced one is refused before it.
+                // A well placed support partition goes on to the size check, which needs the Windows
+                // system folder and throws under Mono on Linux; a misplaced one is refused before it.
                 if (placed)
                 {
                     Assert.Throws<ArgumentException>(() => partitions.IsTorritixPartitionForCloudSos("DELLSUPPORT"));
